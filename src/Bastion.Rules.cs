@@ -38,10 +38,10 @@ internal sealed class BastionBank
         // Fabrication is capped at 99999 wherever it is added.
         Fabrication = System.Math.Min(99999f, Fabrication + KillFabrication(boss, elite));
     }
-    internal static float MissileRadius(bool heavy) => BastionBalance.Get(heavy ? BastionSetting.HeavyRadius : BastionSetting.SmallRadius);
+    internal static float MissileRadius(bool heavy) => BastionBalance.Get(heavy ? BastionSetting.HeavyRadius : BastionSetting.MissileRadius);
     internal static float LaserBlastRadius => BastionBalance.Get(BastionSetting.LaserRadius);
     internal static float MissileDamage(bool heavy, bool ultimate) =>
-        BastionBalance.Fraction(heavy ? BastionSetting.HeavyDamage : BastionSetting.SmallDamage) * (ultimate ? 1.25f : 1f);
+        BastionBalance.Fraction(heavy ? BastionSetting.HeavyDamage : BastionSetting.MissileDamage) * (ultimate ? 1.25f : 1f);
     /// <summary>
     /// The upgraded capacity can only raise capacity, never lower it.
     /// </summary>
@@ -57,8 +57,8 @@ internal sealed class BastionBank
         : Ranks[2] >= 1
             ? System.Math.Max(BastionBalance.Int(BastionSetting.BaseSlots), BastionBalance.Int(BastionSetting.SecondSlots))
             : BastionBalance.Int(BastionSetting.BaseSlots);
-    internal float LaserInterval => BastionBalance.Get(Ranks[0] == 3 && Choices[0] == 1 ? BastionSetting.OvercoolInterval : BastionSetting.LaserInterval);
-    internal float LaserDamage => BastionBalance.Fraction(Ranks[0] == 3 && Choices[0] == 1 ? BastionSetting.OvercoolDamage : BastionSetting.LaserDamage);
+    internal float LaserInterval => BastionBalance.Get(Ranks[0] == 3 && Choices[0] == 1 ? BastionSetting.UpgradedLaserCooldown : BastionSetting.LaserCooldown);
+    internal float LaserDamage => BastionBalance.Fraction(Ranks[0] == 3 && Choices[0] == 1 ? BastionSetting.UpgradedLaserDamage : BastionSetting.LaserDamage);
     internal int ThrusterBaseCapacity => Ranks[3] >= 2
         ? System.Math.Max(BastionBalance.Int(BastionSetting.BoostFuel), BastionBalance.Int(BastionSetting.UpgradedFuel))
         : BastionBalance.Int(BastionSetting.BoostFuel);
@@ -67,7 +67,7 @@ internal sealed class BastionBank
         ? barrage ? 4 : BastionBalance.Int(BastionSetting.UpgradedHeavyEvery)
         : barrage ? 5 : BastionBalance.Int(BastionSetting.HeavyEvery);
     internal float AmmoRate(bool siege) => (siege
-        ? BastionBalance.Get(Ranks[0] >= 2 ? BastionSetting.SiegeReloadTwo : BastionSetting.SiegeReloadOne)
+        ? BastionBalance.Get(Ranks[0] >= 2 ? BastionSetting.UpgradedReload : BastionSetting.SiegeReload)
         : BastionBalance.Get(BastionSetting.MobileReload)) *
         (siege && DefenseTime > 0 ? BastionBalance.Get(BastionSetting.AegisReload) : 1);
     internal float ShieldCapacityMultiplier => Ranks[1] >= 2
@@ -81,9 +81,9 @@ internal sealed class BastionBank
     internal float ShieldReduction(bool siege) => System.Math.Min(.95f,
         (siege ? BastionDefenseRules.SiegeShieldReduction : BastionDefenseRules.MobileShieldReduction) +
         (HardenedShield ? BastionBalance.Fraction(BastionSetting.HardeningBonus) : 0));
-    internal float AegisReduction => BastionBalance.Fraction(HardenedShield ? BastionSetting.HardenedAegis : BastionSetting.AegisNormal);
-    internal float BarrierFraction => BastionBalance.Fraction(Ranks[1] >= 1 ? BastionSetting.BarrierHardened : BastionSetting.BarrierNormal);
-    internal float DefenseHealFraction => BastionBalance.Fraction(RenewalShield ? BastionSetting.HealRenewal : Ranks[1] >= 2 ? BastionSetting.HealMajor : BastionSetting.HealMinor);
+    internal float AegisReduction => BastionBalance.Fraction(HardenedShield ? BastionSetting.HardeningDR : BastionSetting.AegisDR);
+    internal float BarrierFraction => BastionBalance.Fraction(Ranks[1] >= 1 ? BastionSetting.UpgradedBarrier : BastionSetting.AegisBarrier);
+    internal float DefenseHealFraction => BastionBalance.Fraction(RenewalShield ? BastionSetting.RenewalHealing : Ranks[1] >= 2 ? BastionSetting.UpgradedHealing : BastionSetting.AegisHealing);
     internal static int Cost(int rank) => rank == 0
         ? BastionBalance.Int(BastionSetting.CostOne) : rank == 1
             ? BastionBalance.Int(BastionSetting.CostTwo)
@@ -124,7 +124,7 @@ internal sealed class BastionBank
         if (dt <= 0 || float.IsNaN(dt) || float.IsInfinity(dt)) return;
         // Only the part of this tick covered by the defense timer earns the Aegis reload bonus.
         float defended = System.Math.Min(dt, System.Math.Max(0, DefenseTime));
-        float reload = siege ? BastionBalance.Get(Ranks[0] >= 2 ? BastionSetting.SiegeReloadTwo : BastionSetting.SiegeReloadOne) :
+        float reload = siege ? BastionBalance.Get(Ranks[0] >= 2 ? BastionSetting.UpgradedReload : BastionSetting.SiegeReload) :
             BastionBalance.Get(BastionSetting.MobileReload);
         // e.g. reload 2, dt 1, defended .5, Aegis factor 1.5 gives 2*(1+.25)=2.5 ammo.
         Ammo = System.Math.Min(Capacity - Reserved, Ammo + reload * (dt +

@@ -142,7 +142,7 @@ internal static class BastionAbilityShield {
         if (multiplier <= 0f) return;
         // The rate is capacity divided by the setting in seconds, scaled by RechargeStep. For
         // example, capacity 200 with a setting of 4 adds 50 per second at multiplier 1.
-        bool changed = c.AbilityShield.Recharge(c.AbilityShield.Capacity / BastionBalance.Get(c.Sieged ? BastionSetting.FlightShieldTime : BastionSetting.FlightShieldGrowth) * multiplier);
+        bool changed = c.AbilityShield.Recharge(c.AbilityShield.Capacity / BastionBalance.Get(c.Sieged ? BastionSetting.SiegeShieldRefill : BastionSetting.MobileShieldRefill) * multiplier);
         if (c.AbilityShield.Charge > 0f) c.Body.SetBuffCount(BastionContent.FlightShield.buffIndex, 1);
         if (changed) c.Emit(BastionFxKind.ShieldRecharge, c.Body.corePosition, Vector3.zero);
     }
@@ -178,7 +178,7 @@ public sealed class BastionAccentFx : MonoBehaviour {
         int lineCount = kind == BastionFxKind.Saturation ? 10 : kind == BastionFxKind.Transform ? 12 : 6;
         fx.lines = new LineRenderer[lineCount];
         for (int i = 0; i < lineCount; i++) {
-            fx.lines[i] = BastionFx.Line(go.transform, 5, .035f, BastionModel.Blue);
+            fx.lines[i] = BastionFx.Line(go.transform, 5, .035f, BastionModel.Blue, false);
             fx.lines[i].widthCurve = new AnimationCurve(
                 new Keyframe(0f, 0.3f), new Keyframe(0.25f, 1f),
                 new Keyframe(0.75f, 1f), new Keyframe(1f, 0.3f));

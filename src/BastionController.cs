@@ -256,9 +256,9 @@ namespace IvoryBastion {
                 LastCombat = Time.time; Emit(BastionFxKind.Saturation, Body.corePosition, Vector3.up);
             } else {
                 if (!Ready(BastionAction.Redline)) return;
-                // At rank 3 in the fourth upgrade track, the Redline buff lasts for the Fulcrum
+                // At rank 3 in the fourth upgrade track, the Redline buff lasts for the upgraded Shift
                 // duration instead.
-                Bank.Spend(BastionAction.Redline, Recharge(BastionBalance.Get(BastionSetting.ShiftCooldown), Body.skillLocator.special)); Bank.RedlineTime = BastionBalance.Get(Bank.Ranks[3] == 3 ? BastionSetting.FulcrumDuration : BastionSetting.ShiftDuration);
+                Bank.Spend(BastionAction.Redline, Recharge(BastionBalance.Get(BastionSetting.ShiftCooldown), Body.skillLocator.special)); Bank.RedlineTime = BastionBalance.Get(Bank.Ranks[3] == 3 ? BastionSetting.UpgradedShiftDuration : BastionSetting.ShiftDuration);
                 Bank.Thruster.Restore(Bank.Thruster.Capacity * BastionBalance.Fraction(BastionSetting.ShiftRestore));
                 Emit(BastionFxKind.Redline, Body.corePosition, Vector3.up);
             }

@@ -56,7 +56,7 @@ internal static class BastionDamageHook
                 // Intensity starts at 0.45 and grows with the share of capacity lost; absorbing 55
                 // of a 100 capacity reaches 1.0, and the Max(1) keeps a zero capacity from
                 // dividing by zero.
-                controller.Emit(BastionFxKind.ShieldHit, incoming.normalized, Vector3.zero, intensity: Mathf.Clamp01(0.45f + shieldAbsorbed / Mathf.Max(1f, controller.AbilityShield.Capacity)));
+                controller.Emit(BastionFxKind.ShieldHit, incoming.normalized, Vector3.zero, value: Mathf.Clamp01(0.45f + shieldAbsorbed / Mathf.Max(1f, controller.AbilityShield.Capacity)));
             }
         }
     }

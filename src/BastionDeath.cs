@@ -32,8 +32,8 @@ public sealed class BastionDeath : GenericCharacterDeath
         // A sieged death uses a pulse about three times larger than a mobile one.
         var scale = mode ? 4f : 1.3f;
 
-        BastionFx.Pulse(characterBody.corePosition, scale, 0.7f, BastionModel.Blue, higher: true);
+        BastionFx.Pulse(characterBody.corePosition, scale, 0.7f, BastionModel.Blue, dome: true);
         // The foot pulse is 20% wider than the core pulse, so it rings outside it.
-        BastionFx.Pulse(characterBody.footPosition, scale * 1.2f, 0.7f, BastionModel.White, higher: false);
+        BastionFx.Pulse(characterBody.footPosition, scale * 1.2f, 0.7f, BastionModel.White, dome: false);
     }
 }

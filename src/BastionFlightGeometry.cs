@@ -13,7 +13,7 @@ internal const float SkyfallVisualWidthScale = 0.5833333f;
 internal static float MissileLifetime => BastionBalance.Get(BastionSetting.MissileLifetime);
 
 internal static float Speed(bool heavy)
-    => BastionBalance.Get(heavy ? BastionSetting.HeavyMissileSpeed : BastionSetting.NormalMissileSpeed);
+    => BastionBalance.Get(heavy ? BastionSetting.HeavySpeed : BastionSetting.MissileSpeed);
 
 /// <summary>Advance one simulation tick toward the destination at the constant missile speed.</summary>
 internal static Vector3 Step(Vector3 from, Vector3 destination, bool heavy, float dt)

@@ -155,9 +155,9 @@ namespace IvoryBastion
    // Heavy progress counts missiles fired since the last heavy shot. For example, sequence 7 with
    // heavyEvery 3 gives 1, so the display reads "HEAVY IN 2".
    int heavyEvery=bank.HeavyEvery(false),heavyProgress=bank.MissileSequence%heavyEvery;
-   ammoFill.Set(c.Sieged?shownAmmo:shownFuel,c.Sieged?BastionResourceKind.Ammo:BastionResourceKind.Thruster,c.Sieged?bank.Capacity:1);
-   secondaryFill.Set(c.Sieged?(float)heavyProgress/heavyEvery:shownAmmo,c.Sieged?BastionResourceKind.HeavyAmmo:BastionResourceKind.Ammo,c.Sieged?heavyEvery:bank.Capacity);
-   ammo.color=BastionPalette.Tint(c.Sieged?BastionResourceKind.Ammo:BastionResourceKind.Thruster);
+   ammoFill.Set(c.Sieged?shownAmmo:shownFuel,c.Sieged?BastionResourceKind.Missiles:BastionResourceKind.Fuel,c.Sieged?bank.Capacity:1);
+   secondaryFill.Set(c.Sieged?(float)heavyProgress/heavyEvery:shownAmmo,c.Sieged?BastionResourceKind.Heavy:BastionResourceKind.Missiles,c.Sieged?heavyEvery:bank.Capacity);
+   ammo.color=BastionPalette.Tint(c.Sieged?BastionResourceKind.Missiles:BastionResourceKind.Fuel);
    feed.text=c.Sieged?$"RELOAD {bank.AmmoRate(true):0.#}/s  /  HEAVY IN {heavyEvery-heavyProgress}":bank.Thruster.Exhausted?"RELEASE SECONDARY TO REARM":$"MISSILE STOCKPILE {Mathf.FloorToInt(bank.Ammo)}/{bank.Capacity}";
    var lance=c.GetComponent<BastionLaserTracker>();
    system.text=c.Sieged?(bank.Laser<=0?(lance&&lance.Target?"LANCE LOCKED":"NO LANCE TARGET"):$"LANCE RECHARGE {bank.Laser:0.0}s")+(defense?$"  /  AEGIS {bank.DefenseTime:0.0}s":""):bank.RedlineTime>0?$"BLUE SHIFT {bank.RedlineTime:0.0}s":c.Boosting?"BOOST ACTIVE":bank.Thruster.Exhausted?"THRUSTERS EXHAUSTED":"FLIGHT SYSTEMS READY";

@@ -130,7 +130,7 @@ static class BastionModel {
         if(dual){highDetailMeshes.Add(mesh);continue;}
         var go=new GameObject(mesh.name);go.transform.SetParent(rig,false);
         var s=go.AddComponent<SkinnedMeshRenderer>();s.sharedMesh=mesh;s.bones=bones;s.rootBone=bones[0];
-        s.quality=UnityEngine.Rendering.SkinQuality.Bone2;
+        s.quality=SkinQuality.Bone2;
         // Bounds are enlarged per form, 1.6 for siege and 1 for mobile, because culling uses these
         // fixed bounds while updateWhenOffscreen is off.
         var bounds=mesh.bounds;bounds.Expand(asset=="siege"?1.6f:asset=="mobile"?1f:.3f);

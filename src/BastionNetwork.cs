@@ -11,7 +11,7 @@ namespace IvoryBastion {
 		internal BastionTransformResult Result { get; private set; }
 		internal const float Timeout = 8f;
 		private uint sequence;
-		internal static float Duration(bool siege) => BastionBalance.Get(siege ? BastionSetting.TransformDuration : BastionSetting.DeployDuration);
+		internal static float Duration(bool siege) => BastionBalance.Get(siege ? BastionSetting.DeployDuration : BastionSetting.PackDuration);
 		/// <summary>
 		/// Wrap-aware ordering: the unsigned difference is read as signed, so an id just past the
 		/// uint limit still counts as newer. With a = 1 and b = 0xFFFFFFFF, a - b is 2, so a is
@@ -30,16 +30,16 @@ namespace IvoryBastion {
 			return sequence;
 		}
 		internal void ReceiveReply(uint id, BastionTransformResult result) {
-			// Ignores id 0, Pending and any result value past Unavailable, so only a final, known
+			// Ignores id 0, None and any result value past Interrupted, so only a final, known
 			// outcome is stored.
-			if (id == 0 || result == BastionTransformResult.Pending || result > BastionTransformResult.Unavailable) return;
+			if (id == 0 || result == BastionTransformResult.None || result > BastionTransformResult.Interrupted) return;
 			// Only the first reply is taken unconditionally; after that, duplicates and older ids
 			// are dropped, so a late reply cannot overwrite a newer one.
 			if (ReplyId != 0 && (id == ReplyId || !Newer(id, ReplyId))) return;
 			ReplyId = id;
 			Result = result;
 		}
-		internal bool HasReply(uint id) => id != 0 && ReplyId == id && Result != BastionTransformResult.Pending;
+		internal bool HasReply(uint id) => id != 0 && ReplyId == id && Result != BastionTransformResult.None;
 		/// <summary>
 		/// A reply other than Applied releases at once. An Applied reply also waits until the
 		/// actual siege state matches the requested one.

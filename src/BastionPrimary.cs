@@ -94,7 +94,7 @@ public class BastionSecondary : BaseState
         if (isAuthority)
         {
             var c = GetComponent<BastionController>();
-            if (c) c.Requests?.Submit(BastionRequestKind.Warheads, default);
+            if (c) c.Requests?.Submit(BastionRequestKind.Aegis, default);
         }
     }
 

@@ -92,7 +92,7 @@ public sealed class BastionAnimation : MonoBehaviour
     }
     internal void Cue(BastionFxKind kind,float value=0,Vector3 source=default,uint id=0)
     {
-        if(kind==BastionFxKind.Fire)
+        if(kind==BastionFxKind.Pistol)
         {
             // Fire cues whose source is more than 5 units from this body belong to another shooter
             // and are ignored.

@@ -270,7 +270,7 @@ namespace IvoryBastion
             if (loft && (to - waypoint).sqrMagnitude < .01f) loft = false;
         }
 
-        private void Impact(Vector3 at) { impacted = true; BastionCombat.Blast(Owner.gameObject, Owner.Body, at, Damage, BastionBank.MissileRadius(Heavy), BastionBalance.Get(Heavy ? BastionSetting.MissileHeavyProc : BastionSetting.MissileProc)); Owner.Emit(Heavy ? BastionFxKind.HeavyImpact : BastionFxKind.Impact, at, Vector3.up, null, Id, 0); Destroy(gameObject); }
+        private void Impact(Vector3 at) { impacted = true; BastionCombat.Blast(Owner.gameObject, Owner.Body, at, Damage, BastionBank.MissileRadius(Heavy), BastionBalance.Get(Heavy ? BastionSetting.HeavyProc : BastionSetting.MissileProc)); Owner.Emit(Heavy ? BastionFxKind.HeavyImpact : BastionFxKind.Impact, at, Vector3.up, null, Id, 0); Destroy(gameObject); }
         /// <summary>
         /// Reservation is always released on destroy; the end effect is sent only when the missile
         /// vanished without impacting.

@@ -13,7 +13,7 @@ namespace IvoryBastion
     public enum BastionUnitKind : byte { Guardian, Gunner, Interceptor, Repair }
 
     /// <summary>Hostile class recognized by the warhead's declared response multipliers.</summary>
-    internal enum BastionWarheadTargetKind { Ordinary, Elite, Boss }
+    internal enum BastionWarheadTargetKind { Ordinary, Elite, Boss, Horde }
 
     /// <summary>Material color and brightness layer in a generated pyrotechnic flipbook.</summary>
     enum BastionExplosionLayer { Fireball, Smoke, Spark, Flash }

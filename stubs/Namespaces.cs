@@ -1,0 +1,19 @@
+// TEMP: namespace markers while the stand-ins are written
+namespace RoR2.Projectile { internal static class NamespaceMarker { } }
+namespace RoR2.Networking { internal static class NamespaceMarker { } }
+namespace RoR2.Navigation { internal static class NamespaceMarker { } }
+namespace RoR2.Orbs { internal static class NamespaceMarker { } }
+namespace RoR2.Items { internal static class NamespaceMarker { } }
+namespace RoR2.HudOverlay { internal static class NamespaceMarker { } }
+namespace RoR2.CharacterAI { internal static class NamespaceMarker { } }
+namespace RoR2.Artifacts { internal static class NamespaceMarker { } }
+namespace RoR2.UI.SkinControllers { internal static class NamespaceMarker { } }
+namespace HG { internal static class NamespaceMarker { } }
+namespace HG.Coroutines { internal static class NamespaceMarker { } }
+namespace HG.BlendableTypes { internal static class NamespaceMarker { } }
+namespace HGUnityUtils { internal static class NamespaceMarker { } }
+namespace MonoMod.RuntimeDetour { internal static class NamespaceMarker { } }
+namespace KinematicCharacterController { internal static class NamespaceMarker { } }
+namespace RiskOfOptions.Options { internal static class NamespaceMarker { } }
+namespace RiskOfOptions.OptionConfigs { internal static class NamespaceMarker { } }
+namespace UnityEngine.AddressableAssets { internal static class NamespaceMarker { } }
