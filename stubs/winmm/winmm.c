@@ -3,8 +3,9 @@
  *
  * It exports the six waveOut functions that src/BastionWaveOut.cs imports. Nothing is played:
  * each buffer handed to waveOutWrite is appended to a WAV file named by the environment variable
- * BASTION_WAV (read when the device is opened; no file is written when it is unset or empty),
- * and the header is marked done at once so the caller's pump refills it. waveOutClose writes the
+ * BASTION_WAV (read when the device is opened; no file is written when it is unset or empty).
+ * Like a device, it takes PCM at the format's real-time rate: a write waits while more than two
+ * buffers are already "playing", then marks the header done so the caller's pump refills it. waveOutClose writes the
  * final RIFF and data sizes and closes the file.
  *
  * Build: gcc -shared -fPIC -O2 -o winmm.dll winmm.c  (an ELF shared object named like the DLL,
@@ -15,6 +16,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <pthread.h>
+#include <time.h>
 
 #if defined(_WIN32)
 #define EXPORT __declspec(dllexport)
@@ -74,6 +76,7 @@ typedef struct {
     WAVEFORMATEX format;
     FILE *file;          /* NULL when BASTION_WAV is unset or empty */
     uint64_t dataBytes;  /* PCM bytes written after the 44-byte header */
+    double playedUntil;  /* monotonic time at which the audio written so far ends */
 } Device;
 
 typedef Device *HWAVEOUT;
@@ -147,12 +150,20 @@ EXPORT MMRESULT waveOutUnprepareHeader(HWAVEOUT d, WAVEHDR *header, uint32_t siz
     return MMSYSERR_NOERROR;
 }
 
-/* "Plays" the buffer at once: appends it to the WAV file and marks the header done. */
+static double now(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec + t.tv_nsec / 1e9; }
+
+/* "Plays" the buffer: appends it to the WAV file and marks the header done. */
 EXPORT MMRESULT waveOutWrite(HWAVEOUT d, WAVEHDR *header, uint32_t size) {
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!header || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
     if (!(header->dwFlags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
     if (header->dwFlags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
+    double seconds = (double)header->dwBufferLength / d->format.nAvgBytesPerSec, t = now();
+    if (d->playedUntil < t) d->playedUntil = t;
+    /* Real-time pace: no more than two buffers ahead of the playback clock. */
+    double wait = d->playedUntil - t - 2 * seconds;
+    if (wait > 0) { struct timespec w = { (time_t)wait, (long)((wait - (time_t)wait) * 1e9) }; nanosleep(&w, NULL); }
+    d->playedUntil += seconds;
     pthread_mutex_lock(&d->lock);
     header->dwFlags &= ~WHDR_DONE;
     header->dwFlags |= WHDR_INQUEUE;
