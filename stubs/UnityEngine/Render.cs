@@ -1,21 +1,182 @@
-// Stand-in for the engine's (UnityEngine) rendering data: meshes, materials, renderers, particles, lights, textures.
-// Nothing is drawn; each type only holds what is set on it.
+// Stand-in for the engine's (UnityEngine) rendering data: meshes, materials, shaders, renderers, lights, textures, sprites, LODs.
+// Nothing is drawn; each type only holds what is set on it (meshes also compute bounds, normals and tangents).
 using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
 namespace UnityEngine {
-public partial class Mesh : Object { }
-public partial class Material : Object { }
-public partial class Renderer : Component { }
-public partial class SkinnedMeshRenderer : Renderer { }
-public partial class LineRenderer : Renderer { }
-public partial class TrailRenderer : Renderer { }
-public partial class ParticleSystem : Component { public partial struct Particle { } }
-public partial class Light : Behaviour { }
-public partial class Texture : Object { }
-public partial class Texture2D : Texture { }
-public partial class Sprite : Object { }
-public sealed partial class MaterialPropertyBlock { }
-public partial struct BoneWeight { }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
+public enum LightType { Spot, Directional, Point, Area }
+public enum LightShadows { None, Hard, Soft }
+public enum LODFadeMode { None, CrossFade, SpeedTree }
+public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum FilterMode { Point, Bilinear, Trilinear }
+public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public partial struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+public partial class Mesh : Object {
+    Vector3[] verts = new Vector3[0], norms = new Vector3[0]; Vector4[] tans = new Vector4[0]; Vector2[] uvs = new Vector2[0];
+    Color[] cols = new Color[0]; BoneWeight[] weights = new BoneWeight[0]; Matrix4x4[] binds = new Matrix4x4[0];
+    readonly List<int[]> subs = new List<int[]> { new int[0] };
+    internal bool dynamic;
+    public IndexFormat indexFormat;
+    public Bounds bounds { get; set; }
+    static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
+    public Vector3[] vertices { get => Copy(verts); set => verts = Copy(value); }
+    public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
+    public Vector4[] tangents { get => Copy(tans); set => tans = Copy(value); }
+    public Vector2[] uv { get => Copy(uvs); set => uvs = Copy(value); }
+    public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
+    public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
+    public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
+    public int vertexCount => verts.Length;
+    public int subMeshCount { get => subs.Count; set { while (subs.Count < value) subs.Add(new int[0]); if (value >= 1) subs.RemoveRange(value, subs.Count - value); } }
+    // Setting triangles replaces every submesh with one, as the engine does.
+    public int[] triangles { get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
+        set { subs.Clear(); subs.Add(Copy(value)); RecalculateBounds(); } }
+    public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
+    public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subs[submesh] = Copy(tris); if (calculateBounds) RecalculateBounds(); }
+    public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
+    public void SetVertices(List<Vector3> v) => verts = v.ToArray();
+    public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uvs = v.ToArray(); }
+    public void SetColors(List<Color> v) => cols = v.ToArray();
+    public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; uvs = new Vector2[0]; cols = new Color[0]; weights = new BoneWeight[0]; subs.Clear(); subs.Add(new int[0]); }
+    public void MarkDynamic() => dynamic = true;
+    public void RecalculateBounds() {
+        if (verts.Length == 0) { bounds = new Bounds(); return; }
+        Vector3 lo = verts[0], hi = verts[0]; foreach (var v in verts) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+        var b = new Bounds(); b.SetMinMax(lo, hi); bounds = b; }
+    // Area-weighted face normals summed per vertex.
+    public void RecalculateNormals() {
+        var n = new Vector3[verts.Length]; var t = triangles;
+        for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]); n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f; }
+        for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; norms = n; }
+    // Per-triangle UV tangents summed per vertex, made orthogonal to the normal; w holds the bitangent's handedness.
+    public void RecalculateTangents() {
+        int c = verts.Length; var tan = new Vector3[c]; var bit = new Vector3[c]; var t = triangles; if (uvs.Length != c || norms.Length != c) { tans = new Vector4[c]; return; }
+        for (int i = 0; i + 2 < t.Length; i += 3) {
+            int a = t[i], b = t[i + 1], d = t[i + 2]; Vector3 e1 = verts[b] - verts[a], e2 = verts[d] - verts[a]; Vector2 u1 = uvs[b] - uvs[a], u2 = uvs[d] - uvs[a];
+            float det = u1.x * u2.y - u2.x * u1.y; float r = Math.Abs(det) < 1e-12f ? 0f : 1f / det;
+            var sd = (e1 * u2.y - e2 * u1.y) * r; var td = (e2 * u1.x - e1 * u2.x) * r;
+            tan[a] += sd; tan[b] += sd; tan[d] += sd; bit[a] += td; bit[b] += td; bit[d] += td; }
+        tans = new Vector4[c];
+        for (int i = 0; i < c; i++) { var n = norms[i]; var o = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized; if (o.sqrMagnitude == 0f) o = Vector3.Cross(n, Mathf.Abs(n.x) < .9f ? Vector3.right : Vector3.up).normalized;
+            tans[i] = new Vector4(o.x, o.y, o.z, Vector3.Dot(Vector3.Cross(n, o), bit[i]) < 0f ? -1f : 1f); }
+    }
+}
+public partial class Shader : Object {
+    static readonly Dictionary<string, Shader> named = new Dictionary<string, Shader>();
+    // Every named shader exists here; the stand-in has no shader files to miss.
+    public static Shader Find(string name) { if (!named.TryGetValue(name, out var s)) { s = new Shader { name = name }; named[name] = s; } return s; }
+}
+public partial class Material : Object {
+    internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
+    internal readonly HashSet<string> keywords = new HashSet<string>();
+    int queue = -1;
+    public Shader shader;
+    public Material(Shader shader) { this.shader = shader; }
+    public Material(Material source) { shader = source.shader; name = source.name; queue = source.queue; foreach (var kv in source.values) values[kv.Key] = kv.Value; keywords.UnionWith(source.keywords); }
+    // -1 means the shader's queue (geometry, 2000).
+    public int renderQueue { get => queue < 0 ? 2000 : queue; set => queue = value; }
+    public void EnableKeyword(string k) => keywords.Add(k); public void DisableKeyword(string k) => keywords.Remove(k); public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    // The stand-in shader has a slot for every property, so the mod's guarded settings all land.
+    public bool HasProperty(string name) => true;
+    T Get<T>(string n, T d) => values.TryGetValue(n, out var v) && v is T t ? t : d;
+    public void SetFloat(string n, float v) => values[n] = v; public float GetFloat(string n) => Get(n, 0f);
+    public void SetInt(string n, int v) => values[n] = (float)v; public int GetInt(string n) => (int)Get(n, 0f);
+    public void SetColor(string n, Color v) => values[n] = v; public Color GetColor(string n) => Get(n, new Color(0, 0, 0, 0));
+    public void SetTexture(string n, Texture v) => values[n] = v; public Texture GetTexture(string n) => Get<Texture>(n, null);
+    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+}
+public sealed partial class MaterialPropertyBlock {
+    internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
+    public bool isEmpty => values.Count == 0;
+    public void Clear() => values.Clear();
+    public void SetFloat(string n, float v) => values[n] = v; public float GetFloat(string n) => values.TryGetValue(n, out var v) && v is float f ? f : 0f;
+    public void SetColor(string n, Color v) => values[n] = v; public Color GetColor(string n) => values.TryGetValue(n, out var v) && v is Color c ? c : new Color(0, 0, 0, 0);
+    public void SetTexture(string n, Texture v) => values[n] = v;
+}
+public partial class Renderer : Component {
+    Material[] shared = new Material[0]; Material[] owned;
+    internal readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+    public bool enabled = true, receiveShadows = true;
+    public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+    public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
+    public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+    public int sortingOrder;
+    public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; owned = null; } }
+    public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value == null ? new Material[0] : (Material[])value.Clone(); owned = null; } }
+    // Reading material(s) gives this renderer its own copies, as the engine does.
+    public Material[] materials { get { if (owned == null) { owned = Array.ConvertAll(shared, m => m ? new Material(m) : null); shared = (Material[])owned.Clone(); } return (Material[])owned.Clone(); }
+        set => sharedMaterials = value; }
+    public Material material { get { var m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
+    public void SetPropertyBlock(MaterialPropertyBlock p) { block.values.Clear(); foreach (var kv in p.values) block.values[kv.Key] = kv.Value; }
+    public void GetPropertyBlock(MaterialPropertyBlock p) { p.values.Clear(); foreach (var kv in block.values) p.values[kv.Key] = kv.Value; }
+}
+public partial class MeshRenderer : Renderer { }
+public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+public partial class SkinnedMeshRenderer : Renderer {
+    public Mesh sharedMesh; public Transform[] bones = new Transform[0]; public Transform rootBone;
+    public SkinQuality quality; public bool updateWhenOffscreen; public Bounds localBounds { get; set; }
+}
+public partial class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; }
+public partial class LineRenderer : Renderer {
+    Vector3[] points = new Vector3[0];
+    public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
+    public void SetPosition(int i, Vector3 p) => points[i] = p; public Vector3 GetPosition(int i) => points[i];
+    public void SetPositions(Vector3[] p) { for (int i = 0; i < p.Length && i < points.Length; i++) points[i] = p[i]; }
+    public Color startColor = Color.white, endColor = Color.white;
+    public float widthMultiplier = 1f; public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
+    public bool useWorldSpace = true; public int numCapVertices, numCornerVertices;
+}
+public partial class TrailRenderer : Renderer {
+    internal int clears;
+    public float time = 5f, minVertexDistance = .1f, widthMultiplier = 1f; public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
+    public Gradient colorGradient = new Gradient(); public bool emitting = true, autodestruct; public int numCapVertices, numCornerVertices;
+    public void Clear() => clears++;
+}
+public partial class Light : Behaviour {
+    public LightType type = LightType.Point; public Color color = Color.white; public float intensity = 1f, range = 10f; public LightShadows shadows;
+}
+public partial struct LOD {
+    public float screenRelativeTransitionHeight, fadeTransitionWidth; public Renderer[] renderers;
+    public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
+}
+public partial class LODGroup : Component {
+    LOD[] lods = new LOD[0];
+    public bool enabled = true, animateCrossFading; public LODFadeMode fadeMode; public Vector3 localReferencePoint; public float size = 1f;
+    public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone(); public LOD[] GetLODs() => (LOD[])lods.Clone();
+}
+public partial class Texture : Object {
+    public int width, height, anisoLevel = 1; public TextureWrapMode wrapMode; public FilterMode filterMode = FilterMode.Bilinear;
+}
+public partial class Texture2D : Texture {
+    Color[] pixels; static Texture2D white;
+    public TextureFormat format; public bool isReadable = true; internal bool mipChain;
+    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+    public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.format = format; this.mipChain = mipChain; pixels = new Color[width * height]; }
+    public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" }; Array.Fill(white.pixels, Color.white); } return white; } }
+    internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
+    public void SetPixels(Color[] c) { if (c.Length != width * height) throw new ArgumentException("Array size must be width*height"); pixels = (Color[])c.Clone(); }
+    public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+    public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
+    public void Apply() => Apply(true, false);
+    public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+}
+public static partial class ImageConversion {
+    // Takes the size from the PNG's IHDR chunk (big-endian width and height after the 8-byte signature and chunk header).
+    public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) {
+        if (tex == null || data == null || data.Length < 24 || data[0] != 0x89 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G'
+            || data[12] != (byte)'I' || data[13] != (byte)'H' || data[14] != (byte)'D' || data[15] != (byte)'R') return false;
+        int BE(int o) => data[o] << 24 | data[o + 1] << 16 | data[o + 2] << 8 | data[o + 3];
+        tex.Resize(BE(16), BE(20)); if (markNonReadable) tex.isReadable = false; return true; }
+    public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+}
+public partial class Sprite : Object {
+    public Texture2D texture; public Rect rect; public Vector2 pivot; public float pixelsPerUnit = 100f;
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+        new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name };
+}
 }
 namespace UnityEngine.Rendering {
 public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }

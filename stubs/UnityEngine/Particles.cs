@@ -1,0 +1,112 @@
+// Stand-in for the engine's (UnityEngine) particle systems: modules, curves, gradients, emitted and set particles.
+// Nothing is drawn. Particles age and move by their velocity as game time passes; modules are views that write through to the system.
+using System;
+using System.Collections.Generic;
+namespace UnityEngine {
+public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+public enum ParticleSystemSimulationSpace { Local, World, Custom }
+public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
+public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+public enum ParticleSystemGradientMode { Color, Gradient, TwoGradients, TwoColors, RandomColor }
+public partial class ParticleSystemRenderer : Renderer {
+    public ParticleSystemRenderMode renderMode; public float velocityScale, lengthScale = 2f, maxParticleSize = .5f, sortingFudge;
+}
+public partial class ParticleSystem : Component {
+    public partial struct Particle {
+        public Vector3 position, velocity; public float startSize, rotation, startLifetime, remainingLifetime; public uint randomSeed;
+        Color32 color; public Color32 startColor { get => color; set => color = value; }
+    }
+    public partial struct EmitParams {
+        internal Vector3? pos, vel; internal float? size, life, rot; internal Color32? col;
+        public Vector3 position { get => pos ?? default; set => pos = value; } public Vector3 velocity { get => vel ?? default; set => vel = value; }
+        public float startSize { get => size ?? 0f; set => size = value; } public float startLifetime { get => life ?? 0f; set => life = value; }
+        public float rotation { get => rot ?? 0f; set => rot = value; } public Color32 startColor { get => col ?? default; set => col = value; }
+    }
+    public partial struct MinMaxCurve {
+        public ParticleSystemCurveMode mode; public float constant, constantMin, constantMax, curveMultiplier; public AnimationCurve curve;
+        public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; this.constant = constant; }
+        public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
+        public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
+        public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        // t is the normalised age; lerp picks between the two constants.
+        public float Evaluate(float t, float lerp = .5f) => mode switch {
+            ParticleSystemCurveMode.Constant => constant, ParticleSystemCurveMode.TwoConstants => Mathf.Lerp(constantMin, constantMax, lerp),
+            _ => curve != null ? curve.Evaluate(t) * curveMultiplier : curveMultiplier };
+    }
+    public partial struct MinMaxGradient {
+        public ParticleSystemGradientMode mode; public Color color, colorMin, colorMax; public Gradient gradient;
+        public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
+        public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
+        public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
+        public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        public Color Evaluate(float t, float lerp = .5f) => mode switch {
+            ParticleSystemGradientMode.Color => color, ParticleSystemGradientMode.TwoColors => Color.Lerp(colorMin, colorMax, lerp),
+            _ => gradient != null ? gradient.Evaluate(t) : Color.white };
+    }
+    // Module state lives in plain fields on the system so a cloned system copies it.
+    internal bool playOnAwake = true, loop = true, emissionOn = true, shapeOn = true, colorOn, sizeOn, sheetOn, playing, emitting;
+    internal float duration = 5f, gravityModifier, simulationSpeed = 1f; internal int maxParticles = 1000, numTilesX = 1, numTilesY = 1, cycleCount = 1;
+    internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, sizeCurve = 1f, frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+    internal MinMaxGradient startColor = Color.white, colorGradient = Color.white;
+    internal ParticleSystemSimulationSpace simulationSpace; internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+    internal ParticleSystemCullingMode cullingMode; internal ParticleSystemAnimationType sheetAnimation;
+    Particle[] live = new Particle[0];
+    public bool useAutoRandomSeed = true; public uint randomSeed;
+    public MainModule main { get { Ensure(); return new MainModule(this); } } public EmissionModule emission => new EmissionModule(this); public ShapeModule shape => new ShapeModule(this);
+    public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this); public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+    public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
+    public partial struct MainModule { readonly ParticleSystem s; internal MainModule(ParticleSystem s) { this.s = s; }
+        public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; } public bool loop { get => s.loop; set => s.loop = value; }
+        public float duration { get => s.duration; set => s.duration = value; } public float gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
+        public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; } public int maxParticles { get => s.maxParticles; set => s.maxParticles = Math.Max(0, value); }
+        public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; } public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
+        public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; } public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
+        public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
+        public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
+        public ParticleSystemCullingMode cullingMode { get => s.cullingMode; set => s.cullingMode = value; } }
+    public partial struct EmissionModule { readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) { this.s = s; } public bool enabled { get => s.emissionOn; set => s.emissionOn = value; } }
+    public partial struct ShapeModule { readonly ParticleSystem s; internal ShapeModule(ParticleSystem s) { this.s = s; } public bool enabled { get => s.shapeOn; set => s.shapeOn = value; } }
+    public partial struct ColorOverLifetimeModule { readonly ParticleSystem s; internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
+        public bool enabled { get => s.colorOn; set => s.colorOn = value; } public MinMaxGradient color { get => s.colorGradient; set => s.colorGradient = value; } }
+    public partial struct SizeOverLifetimeModule { readonly ParticleSystem s; internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
+        public bool enabled { get => s.sizeOn; set => s.sizeOn = value; } public MinMaxCurve size { get => s.sizeCurve; set => s.sizeCurve = value; } }
+    public partial struct TextureSheetAnimationModule { readonly ParticleSystem s; internal TextureSheetAnimationModule(ParticleSystem s) { this.s = s; }
+        public bool enabled { get => s.sheetOn; set => s.sheetOn = value; } public int numTilesX { get => s.numTilesX; set => s.numTilesX = value; }
+        public int numTilesY { get => s.numTilesY; set => s.numTilesY = value; } public int cycleCount { get => s.cycleCount; set => s.cycleCount = value; }
+        public ParticleSystemAnimationType animation { get => s.sheetAnimation; set => s.sheetAnimation = value; }
+        public MinMaxCurve frameOverTime { get => s.frameOverTime; set => s.frameOverTime = value; } }
+    public bool isPlaying { get { Advance(); return playing; } } public bool isEmitting => emitting; public bool isStopped => !isPlaying && live.Length == 0;
+    public int particleCount { get { Advance(); return live.Length; } }
+    // The engine adds the system's renderer with it. Awake does not run on inactive objects, so the renderer is also
+    // added on first use (src always calls Stop or main first); playOnAwake starts the system.
+    void Awake() { Ensure(); if (playOnAwake) playing = emitting = true; }
+    void Ensure() { if (gameObject && !GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
+    IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+    public void Play(bool withChildren = true) { Ensure(); foreach (var p in Family(withChildren)) p.playing = p.emitting = true; }
+    public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) {
+        Ensure(); foreach (var p in Family(withChildren)) { p.emitting = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.live = new Particle[0]; p.playing = false; } else p.playing = p.live.Length > 0; } }
+    public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.live = new Particle[0]; }
+    public void Emit(int count) => Emit(new EmitParams(), count);
+    // Unset emit parameters take the main module's start values.
+    public void Emit(EmitParams e, int count) {
+        Advance(); var list = new List<Particle>(live); var at = simulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero;
+        for (int i = 0; i < count && list.Count < maxParticles; i++) { float life = e.life ?? startLifetime.Evaluate(0f);
+            list.Add(new Particle { position = e.pos ?? at, velocity = e.vel ?? Vector3.zero, startSize = e.size ?? startSize.Evaluate(0f), rotation = e.rot ?? 0f,
+                startColor = e.col ?? (Color32)startColor.Evaluate(0f), startLifetime = life, remainingLifetime = life, randomSeed = (uint)list.Count + 1 }); }
+        live = list.ToArray(); playing = true; }
+    public void SetParticles(Particle[] particles, int size) { simulated = Time.time; live = new Particle[Math.Min(Math.Min(size, particles.Length), maxParticles)]; Array.Copy(particles, live, live.Length); }
+    public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
+    public int GetParticles(Particle[] particles) { Advance(); int n = Math.Min(particles.Length, live.Length); Array.Copy(live, particles, n); return n; }
+    // Particles age by the time passed since the system was last looked at, since the engine has no pass for plain components.
+    float simulated = -1f;
+    void Advance() {
+        float now = Time.time, dt = simulated < 0f ? 0f : (now - simulated) * simulationSpeed; simulated = now; if (dt <= 0f || live.Length == 0) return;
+        var list = new List<Particle>(live.Length);
+        foreach (var p0 in live) { var p = p0; p.remainingLifetime -= dt; if (p.remainingLifetime <= 0f) continue; p.velocity += Vector3.down * (9.81f * gravityModifier * dt); p.position += p.velocity * dt; list.Add(p); }
+        live = list.ToArray(); if (live.Length == 0 && !emitting) playing = false; }
+}
+}
