@@ -86,7 +86,8 @@ public sealed partial class ConfigEntry<T> : ConfigEntryBase {
         value = Clamp(value); if (Equals(this.value, value)) return;
         this.value = value; SettingChanged?.Invoke(this, EventArgs.Empty); ConfigFile.OnSettingChanged();
     } }
-    public override object BoxedValue { get => Value; set => Value = (T)value; }
+    // The host may hand a slider any number: it is converted to the entry's type first.
+    public override object BoxedValue { get => Value; set => Value = value is T t ? t : (T)System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture); }
 }
 // The .cfg file: [Section] headers, "## description" and "# ..." comments, "Key = value" lines. Values read from the file
 // wait in `orphans` until their entry is bound (and are written back unchanged if it never is).

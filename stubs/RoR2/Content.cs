@@ -41,7 +41,7 @@ internal static class GameContent {
     // Children are parented before they get components, so a prefab's parts never run lifecycle calls.
     static GameObject Child(string name, Transform parent, int layer = 0) { var go = new GameObject(name); go.transform.SetParent(parent, false); go.layer = layer; return go; }
     static EntityStateMachine Machine(GameObject go, string name, Type main) {
-        var m = go.AddComponent<EntityStateMachine>(); m.customName = name; m.initialStateType = m.mainStateType = new SerializableEntityStateType(main); return m;
+        var m = go.AddComponent<EntityStateMachine>(); m.customName = name; m.mainStateType = new SerializableEntityStateType(main); return m; // no initial state: the machine starts in its main state
     }
     static GenericSkill Slot(GameObject go, string name) {
         var skill = ScriptableObject.CreateInstance<SkillDef>(); skill.skillName = name; skill.activationState = new SerializableEntityStateType(typeof(Idle));

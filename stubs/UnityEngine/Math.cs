@@ -2,6 +2,7 @@
 // Real results throughout: left-handed, Y up, Z forward, Euler order Z then X then Y, as src's geometry expects.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 namespace UnityEngine {
 public static partial class Mathf {
     public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
@@ -205,11 +206,9 @@ public partial struct Matrix4x4 : IEquatable<Matrix4x4> {
         m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w; m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
         m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w; m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w; }
     public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
-    public float this[int i] {
-        get => i switch { 0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31, 8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33, _ => throw new IndexOutOfRangeException() };
-        set { switch (i) { case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break; case 4: m01 = value; break; case 5: m11 = value; break;
-            case 6: m21 = value; break; case 7: m31 = value; break; case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-            case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break; default: throw new IndexOutOfRangeException(); } } }
+    // Fields are declared in index order, so the index steps through them.
+    public float this[int i] { get => Unsafe.Add(ref m00, Check(i)); set => Unsafe.Add(ref m00, Check(i)) = value; }
+    static int Check(int i) => (uint)i < 16u ? i : throw new IndexOutOfRangeException();
     public static Matrix4x4 zero => new Matrix4x4();
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);

@@ -70,14 +70,14 @@ public partial class Shader : Object {
 }
 public partial class Material : Object {
     internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-    internal readonly HashSet<string> keywords = new HashSet<string>();
+    internal readonly List<string> keywords = new List<string>();
     int queue = -1;
     public Shader shader;
     public Material(Shader shader) { this.shader = shader; }
-    public Material(Material source) { shader = source.shader; name = source.name; queue = source.queue; foreach (var kv in source.values) values[kv.Key] = kv.Value; keywords.UnionWith(source.keywords); }
+    public Material(Material source) { shader = source.shader; name = source.name; queue = source.queue; foreach (var kv in source.values) values[kv.Key] = kv.Value; keywords.AddRange(source.keywords); }
     // -1 means the shader's queue (geometry, 2000).
     public int renderQueue { get => queue < 0 ? 2000 : queue; set => queue = value; }
-    public void EnableKeyword(string k) => keywords.Add(k); public void DisableKeyword(string k) => keywords.Remove(k); public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); } public void DisableKeyword(string k) => keywords.Remove(k); public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     // The stand-in shader has a slot for every property, so the mod's guarded settings all land.
     public bool HasProperty(string name) => true;
     T Get<T>(string n, T d) => values.TryGetValue(n, out var v) && v is T t ? t : d;
@@ -130,10 +130,9 @@ public partial class LineRenderer : Renderer {
     public bool useWorldSpace = true; public int numCapVertices, numCornerVertices;
 }
 public partial class TrailRenderer : Renderer {
-    internal int clears;
     public float time = 5f, minVertexDistance = .1f, widthMultiplier = 1f; public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
     public Gradient colorGradient = new Gradient(); public bool emitting = true, autodestruct; public int numCapVertices, numCornerVertices;
-    public void Clear() => clears++;
+    public void Clear() { } // no trail points are kept, so there is nothing to drop
 }
 public partial class Light : Behaviour {
     public LightType type = LightType.Point; public Color color = Color.white; public float intensity = 1f, range = 10f; public LightShadows shadows;
