@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using EntityStates;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 namespace IvoryBastion {

@@ -4,7 +4,6 @@ using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using UnityEngine;
 using RoR2;
-using RoR2.HudOverlay;
 
 namespace IvoryBastion
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using RoR2;
-using RoR2.Navigation;
-using RoR2.Orbs;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;

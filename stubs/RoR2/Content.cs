@@ -17,6 +17,7 @@ public partial class SurvivorDef : ScriptableObject {
 }
 // The token table; R2API's LanguageAPI.Add writes it through SetToken (held in Libs/Borrowed.cs until that goes).
 public partial class Language {
+    internal static readonly Dictionary<string, string> tokens = new(); internal static void SetToken(string token, string text) => tokens[token] = text;
     public static string GetString(string token) => token != null && tokens.TryGetValue(token, out var text) ? text : token;
 }
 // The game's assets by key, each built once: a survivor body and its display, masters, a drone, an enemy, a reticle, a material.
