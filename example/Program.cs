@@ -20,14 +20,14 @@ public sealed class Session : IDisposable {
     public readonly GameObject Loader; public readonly BastionPlugin Plugin; public readonly LocalUser User; public readonly HUD Hud;
     public readonly List<CharacterBody> Enemies = new();
     public CharacterBody Player => User.cachedBody;
-    readonly TextWriter output; readonly bool realTime;
+    readonly TextWriter output; readonly System.Diagnostics.Stopwatch realTime; long frames;
     readonly Dictionary<string, float> held = new(); Vector3 move; float moveFor; Func<Vector3> aim;
     Dictionary<string, string> shown = new(); readonly HashSet<GameObject> seen = new();
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
     // Loader: plug-in list and config folder, then the plug-in object (Awake runs). Game: ground, run, local player, HUD.
     public Session(string configFolder, TextWriter output = null) {
-        this.output = output ?? TextWriter.Null; realTime = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BASTION_WAV"));
+        this.output = output ?? TextWriter.Null; if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BASTION_WAV"))) realTime = System.Diagnostics.Stopwatch.StartNew();
         Paths.ConfigPath = configFolder; Directory.CreateDirectory(configFolder);
         Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo { Metadata = new BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "2.8.2") };
         Loader = new GameObject("BepInEx_Manager"); Plugin = Loader.AddComponent<BastionPlugin>();
@@ -55,7 +55,8 @@ public sealed class Session : IDisposable {
             }
             foreach (var k in held.Keys.ToList()) held[k] -= 1 / 60f;
             EngineLoop.Frame();
-            if (realTime) System.Threading.Thread.Sleep(16);
+            // With audio written to a file, frames keep to the wall clock so the file follows the session's time.
+            if (realTime != null && ++frames * 1000 / 60 > realTime.ElapsedMilliseconds) System.Threading.Thread.Sleep((int)(frames * 1000 / 60 - realTime.ElapsedMilliseconds));
         }
     }
     bool Down(string skill) => held.TryGetValue(skill, out var t) && t > 0;
