@@ -81,7 +81,8 @@ public sealed class Session : IDisposable {
         try {
             switch (words[0]) {
             case "wait": Step(F(1)); break;
-            case "press": Skill(words[1]); held[words[1]] = 1 / 60f; Step(1 / 60f); break;
+            // Two frames, so the press spans a fixed step (0.02 s) in which the body reads its input bank.
+            case "press": Skill(words[1]); held[words[1]] = 2 / 60f; Step(2 / 60f); break;
             case "hold": Skill(words[1]); held[words[1]] = F(2); Step(F(2)); break;
             case "move": move = new Vector3(F(1), 0, F(2)); moveFor = F(3); Step(F(3)); break;
             case "aim" when words[1] == "enemy": { var e = Enemies[int.Parse(words[2]) - 1]; aim = () => e ? e.corePosition - Player.inputBank.aimOrigin : Vector3.zero; Step(1 / 60f); break; }

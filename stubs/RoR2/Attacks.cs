@@ -45,7 +45,8 @@ public partial class BulletAttack {
         return !hit.collider || (b.stopperMask & 1 << hit.collider.gameObject.layer) == 0;
     };
     // One ray (spread and distance falloff are not modelled): the first world surface in hitMask, and the nearest
-    // hurt box of each other body within radius of the ray, taken in order of distance until a hit stops the bullet.
+    // hurt box of each other body within radius of the ray (not one the ray starts inside, as engine rays), taken in
+    // order of distance until a hit stops the bullet.
     public void Fire() {
         Vector3 dir = aimVector.normalized; var hits = new List<BulletHit>();
         int surfaces = hitMask & ~LayerIndex.entityPrecise.mask;
@@ -53,7 +54,7 @@ public partial class BulletAttack {
             hits.Add(new BulletHit { direction = dir, point = w.point, surfaceNormal = w.normal, distance = w.distance, collider = w.collider, entityObject = w.collider.gameObject });
         var nearest = new Dictionary<HealthComponent, BulletHit>();
         foreach (var hb in HurtBox.live) {
-            if (!hb.Usable(hitMask, out var c) || hb.healthComponent.gameObject == owner || !Enter(c.bounds, dir, out float t) || t > maxDistance) continue;
+            if (!hb.Usable(hitMask, out var c) || hb.healthComponent.gameObject == owner || !Enter(c.bounds, dir, out float t) || t <= 0f || t > maxDistance) continue;
             if (nearest.TryGetValue(hb.healthComponent, out var o) && o.distance <= t) continue;
             nearest[hb.healthComponent] = new BulletHit { direction = dir, point = origin + dir * t, surfaceNormal = -dir, distance = t, collider = c, hitHurtBox = hb, entityObject = hb.healthComponent.gameObject };
         }
