@@ -65,7 +65,9 @@ public sealed class Session : IDisposable {
         var forward = Player.inputBank.aimDirection; forward.y = 0; forward = forward.sqrMagnitude > 0 ? forward.normalized : Vector3.forward;
         var at = new Vector3(Player.transform.position.x, 0, Player.transform.position.z) + forward * distance + Vector3.up;
         var body = new MasterSummon { masterPrefab = prefab, position = at, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true }.Perform().GetBody();
-        if (kind == "elite") body.isElite = true; else if (kind == "boss") body.isBoss = true;
+        // Elites and bosses are the same enemy, marked and made tougher before its first stat recalculation.
+        if (kind == "elite") { body.isElite = true; body.baseMaxHealth *= 3; } else if (kind == "boss") { body.isBoss = true; body.baseMaxHealth *= 10; } else if (kind != "ordinary") throw new FormatException("unknown enemy " + kind);
+        body.MarkAllStatsDirty();
         body.name = $"{kind} {Enemies.Count + 1}"; Enemies.Add(body); return body;
     }
     public CharacterBody Nearest => Enemies.Where(e => e && e.healthComponent.alive).OrderBy(e => (e.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
