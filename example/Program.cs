@@ -65,9 +65,7 @@ public sealed class Session : IDisposable {
         var forward = Player.inputBank.aimDirection; forward.y = 0; forward = forward.sqrMagnitude > 0 ? forward.normalized : Vector3.forward;
         var at = new Vector3(Player.transform.position.x, 0, Player.transform.position.z) + forward * distance + Vector3.up;
         var body = new MasterSummon { masterPrefab = prefab, position = at, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true }.Perform().GetBody();
-        // Elites and bosses are the same enemy, marked and made tougher before its first stat recalculation.
-        if (kind == "elite") { body.isElite = true; body.baseMaxHealth *= 3; } else if (kind == "boss") { body.isBoss = true; body.baseMaxHealth *= 10; } else if (kind != "ordinary") throw new FormatException("unknown enemy " + kind);
-        body.MarkAllStatsDirty();
+        if (kind == "elite") body.isElite = true; else if (kind == "boss") body.isBoss = true;
         body.name = $"{kind} {Enemies.Count + 1}"; Enemies.Add(body); return body;
     }
     public CharacterBody Nearest => Enemies.Where(e => e && e.healthComponent.alive).OrderBy(e => (e.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
@@ -96,7 +94,7 @@ public sealed class Session : IDisposable {
                 if (!button) { output.WriteLine($"line {number}: no button labelled '{text}'"); return false; }
                 button.onClick.Invoke(); Step(1 / 60f); break;
             }
-            case "spawn": Spawn(words[1], F(2)); Step(1 / 60f); break;
+            case "spawn" when words[1] is "ordinary" or "elite" or "boss": Spawn(words[1], F(2)); Step(1 / 60f); break;
             case "hit": Hit(F(1)); Step(1 / 60f); break;
             case "item": Item(words[1], words[2]); Step(1 / 60f); break;
             case "set": Set(words[1], words[2], string.Join(' ', words.Skip(3))); Step(1 / 60f); break;

@@ -213,7 +213,7 @@ namespace IvoryBastion
             root.sizeDelta = new Vector2(placement.Right - placement.Left, 30f);
             shield.Fraction = owner.AbilityShield.Capacity > 0f ? owner.AbilityShield.Charge / owner.AbilityShield.Capacity : 0f;
             aegis.Fraction = owner.AegisBarrier.Capacity > 0f ? owner.AegisBarrier.Charge / owner.AegisBarrier.Capacity : 0f;
-            shieldText.text = $"SERAPH  {Mathf.CeilToInt(owner.AbilityShield.Charge)} / {Mathf.CeilToInt(owner.AbilityShield.Capacity)}";
+            shieldText.text = $"SERAPH  {Mathf.CeilToInt(owner.AbilityShield.Charge - .001f)} / {Mathf.RoundToInt(owner.AbilityShield.Capacity)}";
             // An empty barrier shows a dash at reduced alpha instead of zero.
             aegisText.text = owner.AegisBarrier.Charge > 0f ? $"AEGIS  {Mathf.CeilToInt(owner.AegisBarrier.Charge)}" : "AEGIS  —";
             aegisText.alpha = owner.AegisBarrier.Charge > 0f ? 1f : 0.45f;

@@ -48,7 +48,7 @@ public class JobsA {
     [Fact]
     public void NeedlefireDamagesAndEveryTwoHitsLoadAMissile() {
         using var s = Start(("Balance - Missile Battery", "MobileReload", "0"));
-        var c = C(s); var e = s.Spawn("lemurian", 10); int hits = 0;
+        var c = C(s); var e = s.Spawn("ordinary", 10); int hits = 0;
         Action<DamageReport> count = r => { if (r.attackerBody == s.Player && r.victimBody == e) hits++; };
         GlobalEventManager.onServerDamageDealt += count;
         try {
@@ -64,7 +64,7 @@ public class JobsA {
     [Fact]
     public void NeedlefireRicochetsOnlyAtSkirmisherRankThreeDuringBlueShift() {
         using var s = Harness.Start();
-        var c = C(s); var near = s.Spawn("lemurian", 10); var behind = s.Spawn("lemurian", 16);
+        var c = C(s); var near = s.Spawn("ordinary", 10); var behind = s.Spawn("ordinary", 16);
         s.Execute("hold special 0.05"); Assert.True(c.Bank.RedlineTime > 0);
         s.Execute("aim enemy 1"); s.Execute("hold primary 0.1"); s.Execute("wait 0.1");
         Assert.True(Health(near) < 80); Assert.Equal(80, Health(behind)); // rank 0: the shot stops at the first enemy
@@ -139,11 +139,11 @@ public class JobsA {
         using var s = Harness.Start();
         var c = C(s); var tracker = s.Player.GetComponent<BastionLaserTracker>();
         s.Execute("hold utility 0.05"); s.Execute("wait 1.2"); Assert.True(c.Sieged);
-        var hidden = s.Spawn("lemurian", 15); s.Box(new Vector3(0, 2, 8), new Vector3(10, 8, 1));
+        var hidden = s.Spawn("ordinary", 15); s.Box(new Vector3(0, 2, 8), new Vector3(10, 8, 1));
         s.Execute("aim enemy 1"); s.Execute("hold primary 0.05"); s.Execute("wait 0.2");
         Assert.Null(tracker.Target); Assert.Equal(80, Health(hidden)); Assert.Equal(0, c.Bank.Laser);
         Assert.Equal(1, s.Player.skillLocator.primary.stock);
-        s.Execute("aim -1 0 0"); var target = s.Spawn("lemurian", 15); var nearby = s.Spawn("lemurian", 15);
+        s.Execute("aim -1 0 0"); var target = s.Spawn("ordinary", 15); var nearby = s.Spawn("ordinary", 15);
         nearby.transform.position += Vector3.forward * 4; // out of the beam, inside the 8 m blast
         s.Execute("aim enemy 2"); s.Execute("wait 0.1"); Assert.Same(target, tracker.Target);
         s.Execute("hold primary 0.05"); s.Execute("wait 0.2");
