@@ -48,17 +48,15 @@ public partial class ConfigDescription {
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description ?? ""; AcceptableValues = acceptableValues; }
 }
 public abstract partial class AcceptableValueBase {
-    public Type ValueType { get; } protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-    public abstract object Clamp(object value); public abstract bool IsValid(object value);
+    public abstract object Clamp(object value);
 }
 public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable {
     public T MinValue { get; } public T MaxValue { get; }
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) {
+    public AcceptableValueRange(T minValue, T maxValue) {
         if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
         MinValue = minValue; MaxValue = maxValue;
     }
     public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     public override string ToString() => $"From {ConfigEntryBase.Write(MinValue)} to {ConfigEntryBase.Write(MaxValue)}";
 }
 public abstract partial class ConfigEntryBase {

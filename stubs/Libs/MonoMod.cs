@@ -19,9 +19,7 @@ public partial class ILCursor {
     int index; bool afterLabel, skipNext; // skipNext: the last match is Next, so the next search starts past it
     public ILCursor(ILContext context) { Context = context; }
     Mono.Collections.Generic.Collection<Instruction> Instrs => Context.Body.Instructions;
-    public int Index { get => index; set => Goto(value); }
     public Instruction Next => index < Instrs.Count ? Instrs[index] : null;
-    public Instruction Prev => index > 0 ? Instrs[index - 1] : null;
     public ILCursor Goto(int i, MoveType moveType = MoveType.Before) {
         if (i < 0) i += Instrs.Count;
         if (i < 0 || i > Instrs.Count) throw new ArgumentOutOfRangeException(nameof(i));
@@ -39,9 +37,6 @@ public partial class ILCursor {
         }
         return false;
     }
-    public ILCursor GotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates) =>
-        TryGotoNext(moveType, predicates) ? this : throw new KeyNotFoundException("No matching instruction sequence found.");
-    public ILCursor GotoNext(params Func<Instruction, bool>[] predicates) => GotoNext(MoveType.Before, predicates);
     // Inserts before Next. After a MoveType.AfterLabel move, jumps that targeted Next now land on the inserted code.
     ILCursor Insert(Instruction instr) {
         var next = Next; Instrs.Insert(index, instr); index++;

@@ -6,7 +6,7 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 namespace R2API.Networking {
-public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
 public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
 [Flags] public enum NetworkDestination : byte { Clients = 1, Server = 2 }
 public static partial class NetworkingAPI {

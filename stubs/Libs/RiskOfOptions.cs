@@ -25,8 +25,8 @@ public partial class KeyBindConfig : BaseOptionConfig { }
 namespace RiskOfOptions.Options {
 // Setting Value (as the menu's control would) writes the entry, which clamps it, raises SettingChanged and saves.
 public abstract partial class BaseOption {
-    public ConfigEntryBase Entry { get; } public BaseOptionConfig Config { get; } public string ModGuid { get; internal set; } public string ModName { get; internal set; }
-    protected BaseOption(ConfigEntryBase entry, BaseOptionConfig config) { Entry = entry; Config = config; }
+    public ConfigEntryBase Entry { get; } public string ModGuid { get; internal set; } public string ModName { get; internal set; }
+    protected BaseOption(ConfigEntryBase entry, BaseOptionConfig config) { Entry = entry; }
     public object Value { get => Entry.BoxedValue; set => Entry.BoxedValue = value; }
 }
 public partial class CheckBoxOption : BaseOption { public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config) : base(configEntry, config) { } }

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace RoR2 {
 public partial struct LayerIndex {
     public int intVal; public int mask => 1 << intVal;
-    public static readonly LayerIndex defaultLayer = new() { intVal = 0 }, world = new() { intVal = 11 }, entityPrecise = new() { intVal = 14 };
+    public static readonly LayerIndex world = new() { intVal = 11 }, entityPrecise = new() { intVal = 14 };
     public static class CommonMasks { public static readonly int bullet = world.mask | entityPrecise.mask; }
 }
 // A damageable collider (on LayerIndex.entityPrecise) that points back to its HealthComponent.

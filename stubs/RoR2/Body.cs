@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using R2API;
 namespace RoR2 {
-public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster }
 public partial class TeamComponent : MonoBehaviour {
     public TeamIndex teamIndex = TeamIndex.Neutral;
     public static TeamIndex GetObjectTeam(GameObject go) { var t = go ? go.GetComponent<TeamComponent>() : null; return t ? t.teamIndex : TeamIndex.None; }
@@ -76,7 +76,6 @@ public partial class CharacterBody : MonoBehaviour {
     public TeamComponent teamComponent => GetComponent<TeamComponent>();
     public SkillLocator skillLocator => GetComponent<SkillLocator>();
     public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
-    public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
     public InputBankTest inputBank => GetComponent<InputBankTest>();
     public ModelLocator modelLocator => GetComponent<ModelLocator>();
     public Rigidbody rigidbody => GetComponent<Rigidbody>();
@@ -219,7 +218,6 @@ public partial class HealthComponent : MonoBehaviour {
         if (!alive || amount <= 0f) return 0f;
         float before = health; Networkhealth = Mathf.Min(fullHealth, health + amount); return health - before;
     }
-    public void AddBarrier(float value) { if (alive) Networkbarrier = Mathf.Clamp(barrier + value, 0f, fullBarrier); }
 
     void FixedUpdate() {
         var b = body; if (!alive || !b) return; float dt = Time.fixedDeltaTime;

@@ -122,5 +122,5 @@ internal static class GameContent {
 }
 namespace UnityEngine.AddressableAssets {
 public static partial class Addressables { public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key) where T : Object => new AsyncOperationHandle<T>(RoR2.GameContent.Load<T>((string)key)); }
-public partial struct AsyncOperationHandle<T> { readonly T result; internal AsyncOperationHandle(T result) => this.result = result; public T Result => result; public T WaitForCompletion() => result; }
+public partial struct AsyncOperationHandle<T> { readonly T result; internal AsyncOperationHandle(T result) => this.result = result; public T WaitForCompletion() => result; }
 }

@@ -59,15 +59,14 @@ public partial class ModelLocator : MonoBehaviour {
 public partial class ChildLocator : MonoBehaviour {
     [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
     public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
-    public Transform FindChild(string childName) { foreach (var p in transformPairs) if (p.name == childName) return p.transform; return null; }
 }
 public partial class ModelSkinController : MonoBehaviour { public SkinDef[] skins = Array.Empty<SkinDef>(); }
 public partial class SkinDef : ScriptableObject {
     public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins; public SkinDefParams skinDefParams;
 }
 public partial class SkinDefParams : ScriptableObject {
-    public partial struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-    public partial struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
+    public partial struct GameObjectActivation { }
+    public partial struct MeshReplacement { }
     public CharacterModel.RendererInfo[] rendererInfos; public GameObjectActivation[] gameObjectActivations; public MeshReplacement[] meshReplacements;
 }
 // An effect that sits on a body for as long as its cause lasts; Exit removes it. (Its fields are in Body.cs for now.)
@@ -104,7 +103,7 @@ public partial struct CharacterCameraParamsData {
 public partial class CharacterCameraParams : ScriptableObject { public CharacterCameraParamsData data; }
 public partial class CameraTargetParams : MonoBehaviour {
     public partial struct CameraParamsOverrideRequest { public CharacterCameraParamsData cameraParamsData; public float priority; }
-    public partial struct CameraParamsOverrideHandle { internal Override target; public bool isValid => target != null; }
+    public partial struct CameraParamsOverrideHandle { internal Override target; }
     internal sealed class Override { public CharacterCameraParamsData data; public float priority, alpha, duration; public bool removing; }
     public CharacterCameraParams cameraParams; public CharacterCameraParamsData currentCameraParamsData;
     List<Override> overrides = new();

@@ -8,9 +8,8 @@ namespace RoR2 {
 // What the body wants to do: set by the host (the player's controls) and read by the main state.
 public partial class InputBankTest : MonoBehaviour {
     public struct ButtonState {
-        public bool down, wasDown, hasPressBeenClaimed;
-        public bool justPressed => down && !wasDown;
-        public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
+        public bool down, hasPressBeenClaimed;
+        public void PushState(bool newState) { hasPressBeenClaimed &= newState; down = newState; }
     }
     public Vector3 moveVector; Vector3 aim = Vector3.forward;
     public Vector3 aimDirection { get => aim; set => aim = value.normalized; }

@@ -6,23 +6,22 @@ using UnityEngine.Networking;
 using EntityStates;
 using RoR2.Skills;
 namespace RoR2 {
-public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
+public enum SkillSlot { None = -1, Primary }
 public static partial class ViewablesCatalog {
     public partial class Node { public readonly string name; public readonly bool isFolder; public readonly Node parent; public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; } }
 }
 public partial class SkillLocator : MonoBehaviour {
-    [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
+    [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
     public GenericSkill primary, secondary, utility, special; public PassiveSkill passiveSkill;
     public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 }
 // A skill slot: the family's default skill unless an override is set; stock and recharge run through the SkillDef.
 public partial class GenericSkill : MonoBehaviour {
-    public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
+    public enum SkillOverridePriority { Replacement = 3 }
     SkillFamily _skillFamily;
     public int stock, bonusStockFromBody;
     public float rechargeStopwatch, cooldownScale = 1f, flatCooldownReduction, temporaryCooldownPenalty, cooldownOverride;
     public int maxStock { get; private set; } = 1;
-    public SkillFamily skillFamily => _skillFamily;
     public SkillDef defaultSkillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
     public SkillDef baseSkill { get; private set; }
     public SkillDef skillDef { get; private set; }
@@ -124,11 +123,10 @@ public partial class SkillFamily : ScriptableObject {
 }
 namespace EntityStates {
 using RoR2;
-public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+public enum InterruptPriority { Any, Skill, PrioritySkill, Stun = 4, Frozen, Death = 7 }
 public partial struct SerializableEntityStateType {
     Type _stateType;
     public SerializableEntityStateType(Type stateType) { _stateType = stateType; }
-    public Type stateType { get => _stateType; set => _stateType = value; }
     internal EntityState Instantiate() => _stateType != null && _stateType.IsSubclassOf(typeof(EntityState)) ? (EntityState)Activator.CreateInstance(_stateType) : null;
 }
 public partial class EntityState {

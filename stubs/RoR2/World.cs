@@ -1,7 +1,6 @@
 // Stand-in for the game's (RoR2) run, masters, summons, local users, AI data and projectiles.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using UnityEngine;
 using UnityEngine.Networking;
 namespace RoR2 {
@@ -27,7 +26,6 @@ public partial class CharacterMaster : MonoBehaviour {
     public GameObject bodyPrefab; public TeamIndex teamIndex = TeamIndex.Neutral;
     GameObject bodyInstanceObject;
     void Awake() { if (!GetComponent<Inventory>()) gameObject.AddComponent<Inventory>(); }
-    public Inventory inventory => GetComponent<Inventory>();
     public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
     public GameObject GetBodyObject() => bodyInstanceObject;
     public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
@@ -62,7 +60,6 @@ public partial class LocalUser {
 }
 public static partial class LocalUserManager {
     static readonly List<LocalUser> users = new();
-    public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
     public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
     // Host entry: the local user for a master, with an event system and a camera rig that follows its body.
     public static LocalUser AddLocalUser(CharacterMaster master) {

@@ -19,10 +19,7 @@ public partial class Object {
     public static void Destroy(Object obj, float t = 0f) { if (obj) EngineLoop.doomed.Add((obj, Time.now + Math.Max(0f, t))); }
     public static void DestroyImmediate(Object obj) => EngineLoop.Kill(obj);
     public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, false, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, false, (position, rotation));
     // For PrefabAPI-like callers: a deep clone that is itself a prefab asset (no lifecycle calls, not in the scene).
     internal static T CloneAsset<T>(T original) where T : Object => Cloner.Clone(original, null, false, null, true);
     public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.all.Where(c => c is T && !c.destroyed && c.go.Live).Cast<T>().ToArray();
@@ -108,12 +105,12 @@ public partial class Transform : Component {
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public Vector3 position { get => par == null ? lp : par.TransformPoint(lp); set => lp = par == null ? value : par.InverseTransformPoint(value); }
     public Quaternion rotation { get => par == null ? lr : par.rotation * lr; set => lr = par == null ? value : Quaternion.Inverse(par.rotation) * value; }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => par == null ? ls : Vector3.Scale(par.lossyScale, ls);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
-    public Transform parent { get => par; set => SetParent(value, true); }
+    public Transform parent => par;
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
     public int GetSiblingIndex() => par == null ? 0 : par.kids.IndexOf(this);
@@ -121,7 +118,6 @@ public partial class Transform : Component {
     public Transform Find(string path) {
         var t = this; foreach (var part in path.Split('/')) { t = t.kids.FirstOrDefault(k => k.name == part); if (t == null) return null; } return t;
     }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays) {
         if (p != null && p.IsChildOf(this)) { Debug.LogError("SetParent would make a loop"); return; }
         Vector3 wp = position, ws = lossyScale; Quaternion wr = rotation;
@@ -281,11 +277,9 @@ public static partial class Time {
     public static float time => (float)(inFixed ? fixedNow : now);
     public static float deltaTime => inFixed ? fixedDeltaTime : dt;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime => (float)fixedNow;
     internal static double fixedTimeD => fixedNow;
     public static float unscaledTime => (float)unscaledNow;
     public static float unscaledDeltaTime => udt;
-    public static float realtimeSinceStartup => (float)unscaledNow;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
     internal static void BeginFrame(float step) { inFrame = true; frameCount++; udt = step; unscaledNow += step; dt = step * timeScale; now += dt; }

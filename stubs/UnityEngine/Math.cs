@@ -5,23 +5,15 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 namespace UnityEngine {
 public static partial class Mathf {
-    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
-    public static readonly float Epsilon = float.Epsilon;
-    public static float Sin(float f) => (float)Math.Sin(f); public static float Cos(float f) => (float)Math.Cos(f); public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f); public static float Acos(float f) => (float)Math.Acos(f); public static float Atan(float f) => (float)Math.Atan(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x); public static float Sqrt(float f) => (float)Math.Sqrt(f);
-    public static float Abs(float f) => Math.Abs(f); public static int Abs(int f) => Math.Abs(f);
+    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+    public static float Sin(float f) => (float)Math.Sin(f); public static float Cos(float f) => (float)Math.Cos(f);
+    public static float Asin(float f) => (float)Math.Asin(f); public static float Acos(float f) => (float)Math.Acos(f);
+    public static float Sqrt(float f) => (float)Math.Sqrt(f); public static float Abs(float f) => Math.Abs(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p); public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Log(float f) => (float)Math.Log(f); public static float Log(float f, float b) => (float)Math.Log(f, b); public static float Log10(float f) => (float)Math.Log10(f);
     public static float Min(float a, float b) => a < b ? a : b; public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b; public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
-    public static float Max(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
-    public static int Min(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
-    public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Floor(float f) => (float)Math.Floor(f); public static float Ceil(float f) => (float)Math.Ceiling(f); public static float Round(float f) => (float)Math.Round(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f); public static int CeilToInt(float f) => (int)Math.Ceiling(f); public static int RoundToInt(float f) => (int)Math.Round(f);
+    public static float Floor(float f) => (float)Math.Floor(f); public static int FloorToInt(float f) => (int)Math.Floor(f); public static int CeilToInt(float f) => (int)Math.Ceiling(f); public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
@@ -30,45 +22,17 @@ public static partial class Mathf {
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static float MoveTowards(float cur, float target, float maxDelta) => Math.Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     public static float DeltaAngle(float cur, float target) { float d = Repeat(target - cur, 360f); if (d > 180f) d -= 360f; return d; }
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-    public static float MoveTowardsAngle(float cur, float target, float maxDelta) { float d = DeltaAngle(cur, target); if (-maxDelta < d && d < maxDelta) return target; return MoveTowards(cur, cur + d, maxDelta); }
-    // Critically damped spring: exact for the exponential, a Pade approximation of exp(-omega*dt).
-    public static float SmoothDamp(float cur, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime) {
-        smoothTime = Max(0.0001f, smoothTime); float omega = 2f / smoothTime, x = omega * deltaTime, e = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-        float change = cur - target, original = target, maxChange = maxSpeed * smoothTime; change = Clamp(change, -maxChange, maxChange); target = cur - change;
-        float temp = (velocity + omega * change) * deltaTime; velocity = (velocity - omega * temp) * e; float output = target + (change + temp) * e;
-        if (original - cur > 0f == output > original) { output = original; velocity = (output - original) / deltaTime; }
-        return output; }
-    // Gradient noise on a hashed lattice; 0.5 at integer points, roughly within 0..1.
-    public static float PerlinNoise(float x, float y) {
-        int xi = FloorToInt(x), yi = FloorToInt(y); float fx = x - xi, fy = y - yi, u = fx * fx * fx * (fx * (fx * 6 - 15) + 10), v = fy * fy * fy * (fy * (fy * 6 - 15) + 10);
-        float G(int ix, int iy, float dx, float dy) { uint h = (uint)ix * 73856093u ^ (uint)iy * 19349663u; h ^= h >> 13; h *= 0x5bd1e995u; h ^= h >> 15; float a = (h & 1023) / 1024f * 2f * PI; return Cos(a) * dx + Sin(a) * dy; }
-        float n = LerpUnclamped(LerpUnclamped(G(xi, yi, fx, fy), G(xi + 1, yi, fx - 1, fy), u), LerpUnclamped(G(xi, yi + 1, fx, fy - 1), G(xi + 1, yi + 1, fx - 1, fy - 1), u), v);
-        return Clamp01(0.5f + n * 0.7071f); }
 }
 public partial struct Vector2 : IEquatable<Vector2> {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => new Vector2(0, 0); public static Vector2 one => new Vector2(1, 1); public static Vector2 up => new Vector2(0, 1);
-    public static Vector2 down => new Vector2(0, -1); public static Vector2 left => new Vector2(-1, 0); public static Vector2 right => new Vector2(1, 0);
-    public float this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
-    public float sqrMagnitude => x * x + y * y; public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+    public static Vector2 zero => new Vector2(0, 0); public static Vector2 one => new Vector2(1, 1); public static Vector2 right => new Vector2(1, 0);
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y); public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y); public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
     public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d); public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f; public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y); public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
     public bool Equals(Vector2 o) => x == o.x && y == o.y; public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y); public override string ToString() => $"({x:F2}, {y:F2})";
 }
@@ -77,11 +41,10 @@ public partial struct Vector3 : IEquatable<Vector3> {
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
     public static Vector3 zero => new Vector3(0, 0, 0); public static Vector3 one => new Vector3(1, 1, 1);
-    public static Vector3 up => new Vector3(0, 1, 0); public static Vector3 down => new Vector3(0, -1, 0); public static Vector3 left => new Vector3(-1, 0, 0);
+    public static Vector3 up => new Vector3(0, 1, 0); public static Vector3 down => new Vector3(0, -1, 0);
     public static Vector3 right => new Vector3(1, 0, 0); public static Vector3 forward => new Vector3(0, 0, 1); public static Vector3 back => new Vector3(0, 0, -1);
     public float this[int i] { get => i switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException() };
         set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException(); } } }
-    public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public float sqrMagnitude => x * x + y * y + z * z; public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this); public void Normalize() => this = Normalize(this);
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
@@ -91,24 +54,12 @@ public partial struct Vector3 : IEquatable<Vector3> {
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
     public static Vector3 MoveTowards(Vector3 cur, Vector3 target, float maxDelta) { var d = target - cur; float m = d.magnitude; return m <= maxDelta || m == 0f ? target : cur + d / m * maxDelta; }
-    public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
+    public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < 1e-15f ? zero : n * (Dot(v, n) / s); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static float Angle(Vector3 a, Vector3 b) { float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg; }
-    public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Mathf.Sign(Dot(axis, Cross(a, b)));
-    public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    // Direction turns along the great circle while the length is lerped.
-    public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t) {
-        float la = a.magnitude, lb = b.magnitude; if (la < 1e-6f || lb < 1e-6f) return LerpUnclamped(a, b, t);
-        float ang = Angle(a, b); Vector3 axis = Cross(a, b); if (axis.sqrMagnitude < 1e-12f) { if (Dot(a, b) > 0f) return LerpUnclamped(a, b, t); axis = Cross(a, Math.Abs(a.x) < 0.9f * la ? right : up); }
-        return Quaternion.AngleAxis(ang * t, axis) * (a / la) * (la + (lb - la) * t); }
-    public static Vector3 RotateTowards(Vector3 cur, Vector3 target, float maxRadians, float maxMagnitudeDelta) {
-        float lc = cur.magnitude, lt = target.magnitude, ang = Angle(cur, target) * Mathf.Deg2Rad; float len = Mathf.MoveTowards(lc, lt, maxMagnitudeDelta);
-        if (lc < 1e-6f || lt < 1e-6f || ang < 1e-6f) return MoveTowards(cur, target, maxMagnitudeDelta);
-        return SlerpUnclamped(cur / lc, target / lt, Math.Min(1f, maxRadians / ang)).normalized * len; }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d); public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
@@ -120,21 +71,9 @@ public partial struct Vector3 : IEquatable<Vector3> {
 public partial struct Vector4 : IEquatable<Vector4> {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) : this(x, y, z, 0f) { }
-    public static Vector4 zero => new Vector4(0, 0, 0, 0); public static Vector4 one => new Vector4(1, 1, 1, 1);
-    public float this[int i] { get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException() };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException(); } } }
-    public float sqrMagnitude => x * x + y * y + z * z + w * w; public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-    public Vector4 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w); public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d); public static Vector4 operator *(float d, Vector4 a) => a * d;
-    public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
+    public float sqrMagnitude => x * x + y * y + z * z + w * w;
+    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
     public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f; public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f); public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f); public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
     public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w; public override bool Equals(object o) => o is Vector4 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w); public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
 }
@@ -149,11 +88,9 @@ public partial struct Quaternion : IEquatable<Quaternion> {
         // v + 2w(u x v) + 2 u x (u x v), u = vector part
         float tx = 2f * (q.y * v.z - q.z * v.y), ty = 2f * (q.z * v.x - q.x * v.z), tz = 2f * (q.x * v.y - q.y * v.x);
         return new Vector3(v.x + q.w * tx + (q.y * tz - q.z * ty), v.y + q.w * ty + (q.z * tx - q.x * tz), v.z + q.w * tz + (q.x * ty - q.y * tx)); }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f; public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n < 1e-20f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
     public static Quaternion Normalize(Quaternion q) { float m = (float)Math.Sqrt(Dot(q, q)); return m < 1e-20f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
-    public Quaternion normalized => Normalize(this); public void Normalize() => this = Normalize(this);
     public static Quaternion AngleAxis(float degrees, Vector3 axis) {
         axis = axis.normalized; if (axis.sqrMagnitude == 0f) return identity; float h = degrees * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h)); }
@@ -164,8 +101,7 @@ public partial struct Quaternion : IEquatable<Quaternion> {
         get { var m = Matrix4x4.Rotate(Normalize(this)); float sx = -m.m12, x, y, z;
             if (Math.Abs(sx) < 0.99999f) { x = (float)Math.Asin(sx); y = (float)Math.Atan2(m.m02, m.m22); z = (float)Math.Atan2(m.m10, m.m11); }
             else { x = Math.Sign(sx) * Mathf.PI * 0.5f; y = (float)Math.Atan2(-m.m20, m.m00); z = 0f; }
-            return new Vector3(Wrap(x * Mathf.Rad2Deg), Wrap(y * Mathf.Rad2Deg), Wrap(z * Mathf.Rad2Deg)); }
-        set => this = Euler(value); }
+            return new Vector3(Wrap(x * Mathf.Rad2Deg), Wrap(y * Mathf.Rad2Deg), Wrap(z * Mathf.Rad2Deg)); } }
     static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 360f ? 0f : a; }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 up) {
@@ -191,10 +127,6 @@ public partial struct Quaternion : IEquatable<Quaternion> {
         float wa, wb; if (d > 0.9995f) { wa = 1f - t; wb = t; }
         else { float th = (float)Math.Acos(d), s = (float)Math.Sin(th); wa = (float)Math.Sin((1f - t) * th) / s; wb = (float)Math.Sin(t * th) / s; }
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb)); }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) {
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t)); }
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees) { float a = Angle(from, to); return a == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegrees / a)); }
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w; public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w); public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
@@ -202,9 +134,6 @@ public partial struct Quaternion : IEquatable<Quaternion> {
 public partial struct Matrix4x4 : IEquatable<Matrix4x4> {
     // m<row><column>; the single index runs down columns, as the engine's does.
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-    public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) {
-        m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w; m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-        m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w; m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w; }
     public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
     // Fields are declared in index order, so the index steps through them.
     public float this[int i] { get => Unsafe.Add(ref m00, Check(i)); set => Unsafe.Add(ref m00, Check(i)) = value; }
@@ -213,17 +142,11 @@ public partial struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
     public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-    public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) { var m = new Matrix4x4();
         for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c]; return m; }
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w, m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-    public Vector3 MultiplyPoint(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 1f); float w = v.w == 0f ? 1f : 1f / v.w; return new Vector3(v.x * w, v.y * w, v.z * w); }
+    public Vector3 MultiplyPoint(Vector3 p) { float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; w = w == 0f ? 1f : 1f / w; return MultiplyPoint3x4(p) * w; }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-    public static Matrix4x4 Translate(Vector3 t) { var m = identity; m.m03 = t.x; m.m13 = t.y; m.m23 = t.z; return m; }
-    public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1f };
     public static Matrix4x4 Rotate(Quaternion q) {
         float x = q.x, y = q.y, z = q.z, w = q.w; var m = identity;
         m.m00 = 1f - 2f * (y * y + z * z); m.m01 = 2f * (x * y - z * w); m.m02 = 2f * (x * z + y * w);
@@ -232,11 +155,6 @@ public partial struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s) { var m = Rotate(r);
         m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x; m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y; m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
         m.m03 = t.x; m.m13 = t.y; m.m23 = t.z; return m; }
-    public Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
-    public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose; public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-    public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-    public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
     public float determinant { get { float d = 0f; for (int c = 0; c < 4; c++) d += this[0, c] * Cofactor(0, c); return d; } }
     float Cofactor(int row, int col) {
         Span<float> s = stackalloc float[9]; int k = 0;
@@ -256,28 +174,12 @@ public partial struct Color : IEquatable<Color> {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
-    public static Color white => new Color(1, 1, 1, 1); public static Color black => new Color(0, 0, 0, 1); public static Color clear => new Color(0, 0, 0, 0);
-    public static Color red => new Color(1, 0, 0, 1); public static Color green => new Color(0, 1, 0, 1); public static Color blue => new Color(0, 0, 1, 1);
-    public static Color yellow => new Color(1, 0.92156863f, 0.015686275f, 1); public static Color cyan => new Color(0, 1, 1, 1); public static Color magenta => new Color(1, 0, 1, 1);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1); public static Color grey => gray;
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b; public float maxColorComponent => Math.Max(r, Math.Max(g, b));
+    public static Color white => new Color(1, 1, 1, 1);
     public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a); public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d); public static Color operator *(float d, Color x) => x * d;
-    public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
+    public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
     public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y; public static bool operator !=(Color x, Color y) => !(x == y);
-    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a); public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
-    public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
-    public static Color HSVToRGB(float h, float s, float v, bool hdr) {
-        if (s == 0f) return new Color(v, v, v); h = (h - (float)Math.Floor(h)) * 6f; int i = (int)h; float f = h - i, p = v * (1f - s), q = v * (1f - s * f), t = v * (1f - s * (1f - f));
-        var c = (i % 6) switch { 0 => new Color(v, t, p), 1 => new Color(q, v, p), 2 => new Color(p, v, t), 3 => new Color(p, q, v), 4 => new Color(t, p, v), _ => new Color(v, p, q) };
-        if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); } return c; }
-    public static void RGBToHSV(Color c, out float h, out float s, out float v) {
-        float max = c.maxColorComponent, min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min; v = max; s = max > 0f ? d / max : 0f;
-        if (d <= 0f) { h = 0f; return; }
-        h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2f + (c.b - c.r) / d : 4f + (c.r - c.g) / d; h /= 6f; if (h < 0f) h += 1f; }
+    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a; public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a); public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
@@ -293,20 +195,11 @@ public partial struct Color32 : IEquatable<Color32> {
 public partial struct Bounds : IEquatable<Bounds> {
     Vector3 m_Center, m_Extents;
     public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public Vector3 center => m_Center; public Vector3 size => m_Extents * 2f;
+    public Vector3 min => m_Center - m_Extents; public Vector3 max => m_Center + m_Extents;
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-    public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-    public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
-    public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents; public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents); public override bool Equals(object o) => o is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents); public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }
@@ -315,30 +208,13 @@ public partial struct Ray {
     public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
     public Vector3 origin { get => m_Origin; set => m_Origin = value; }
     public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
 }
 public partial struct Rect : IEquatable<Rect> {
     float m_XMin, m_YMin, m_Width, m_Height;
     public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public static Rect zero => new Rect(0, 0, 0, 0);
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-    public float x { get => m_XMin; set => m_XMin = value; } public float y { get => m_YMin; set => m_YMin = value; }
-    public float width { get => m_Width; set => m_Width = value; } public float height { get => m_Height; set => m_Height = value; }
-    public Vector2 position { get => new Vector2(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-    public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-    public Vector2 center { get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; } }
-    public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-    public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
-    public float xMin { get => m_XMin; set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; } }
-    public float yMin { get => m_YMin; set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; } }
-    public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
-    public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b); public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
+    public float x => m_XMin; public float y => m_YMin; public float width => m_Width; public float height => m_Height;
+    public float xMin => m_XMin; public float yMin => m_YMin; public float xMax => m_Width + m_XMin; public float yMax => m_Height + m_YMin;
     public bool Equals(Rect o) => m_XMin == o.m_XMin && m_YMin == o.m_YMin && m_Width == o.m_Width && m_Height == o.m_Height; public override bool Equals(object o) => o is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height); public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
 }
@@ -352,10 +228,6 @@ public partial struct Keyframe {
     readonly List<Keyframe> list = new List<Keyframe>();
     public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
     public Keyframe[] keys { get => list.ToArray(); set { list.Clear(); if (value != null) list.AddRange(value); list.Sort((p, q) => p.time.CompareTo(q.time)); } }
-    public int length => list.Count;
-    public Keyframe this[int i] => list[i];
-    public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-    public int AddKey(Keyframe k) { if (list.Exists(e => e.time == k.time)) return -1; int i = list.FindIndex(e => e.time > k.time); if (i < 0) i = list.Count; list.Insert(i, k); return i; }
     // Cubic Hermite between neighbouring keys using their out/in tangents; clamped outside the keys.
     public float Evaluate(float t) {
         int n = list.Count; if (n == 0) return 0f; if (t <= list[0].time) return list[0].value; if (t >= list[n - 1].time) return list[n - 1].value;
@@ -367,8 +239,6 @@ public partial struct Keyframe {
     public static AnimationCurve Linear(float t0, float v0, float t1, float v1) {
         if (t0 == t1) return new AnimationCurve(new Keyframe(t0, v0)); float slope = (v1 - v0) / (t1 - t0);
         return new AnimationCurve(new Keyframe(t0, v0, 0f, slope), new Keyframe(t1, v1, slope, 0f)); }
-    public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => t0 == t1 ? new AnimationCurve(new Keyframe(t0, v0)) : new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-    public static AnimationCurve Constant(float t0, float t1, float v) => Linear(t0, v, t1, v);
 }
 public partial struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
 public partial struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }

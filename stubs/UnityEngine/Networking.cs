@@ -30,7 +30,6 @@ public static partial class NetworkServer {
     public static GameObject FindLocalObject(NetworkInstanceId netId) => objects.TryGetValue(netId.Value, out var n) && n ? n.gameObject : null;
 }
 public static partial class NetworkClient { public static bool active => true; }
-public static partial class ClientScene { public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId); }
 // Little-endian binary; strings are a ushort byte count and UTF-8; ids are their uint value.
 public partial class NetworkWriter {
     readonly MemoryStream ms = new(); readonly BinaryWriter bw;

@@ -4,13 +4,13 @@ using System;
 using System.Collections.Generic;
 namespace UnityEngine {
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-public enum ParticleSystemSimulationSpace { Local, World, Custom }
-public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-public enum ParticleSystemGradientMode { Color, Gradient, TwoGradients, TwoColors, RandomColor }
+public enum ParticleSystemSimulationSpace { Local, World }
+public enum ParticleSystemScalingMode { Local = 1, Shape }
+public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate = 3 }
+public enum ParticleSystemRenderMode { Billboard, Stretch }
+public enum ParticleSystemAnimationType { WholeSheet }
+public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+public enum ParticleSystemGradientMode { Color, Gradient, TwoColors = 3 }
 public partial class ParticleSystemRenderer : Renderer {
     public ParticleSystemRenderMode renderMode; public float velocityScale, lengthScale = 2f, maxParticleSize = .5f, sortingFudge;
 }
@@ -29,7 +29,6 @@ public partial class ParticleSystem : Component {
         public ParticleSystemCurveMode mode; public float constant, constantMin, constantMax, curveMultiplier; public AnimationCurve curve;
         public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; this.constant = constant; }
         public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-        public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         // t is the normalised age; lerp picks between the two constants.
         public float Evaluate(float t, float lerp = .5f) => mode switch {
@@ -40,7 +39,6 @@ public partial class ParticleSystem : Component {
         public ParticleSystemGradientMode mode; public Color color, colorMin, colorMax; public Gradient gradient;
         public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
         public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
-        public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         public Color Evaluate(float t, float lerp = .5f) => mode switch {
@@ -64,7 +62,7 @@ public partial class ParticleSystem : Component {
         public float duration { get => s.duration; set => s.duration = value; } public float gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
         public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; } public int maxParticles { get => s.maxParticles; set => s.maxParticles = Math.Max(0, value); }
         public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; } public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-        public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; } public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
+        public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
         public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
         public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
         public ParticleSystemCullingMode cullingMode { get => s.cullingMode; set => s.cullingMode = value; } }
@@ -79,8 +77,6 @@ public partial class ParticleSystem : Component {
         public int numTilesY { get => s.numTilesY; set => s.numTilesY = value; } public int cycleCount { get => s.cycleCount; set => s.cycleCount = value; }
         public ParticleSystemAnimationType animation { get => s.sheetAnimation; set => s.sheetAnimation = value; }
         public MinMaxCurve frameOverTime { get => s.frameOverTime; set => s.frameOverTime = value; } }
-    public bool isPlaying { get { Advance(); return playing; } } public bool isEmitting => emitting; public bool isStopped => !isPlaying && live.Length == 0;
-    public int particleCount { get { Advance(); return live.Length; } }
     // The engine adds the system's renderer with it. Awake does not run on inactive objects, so the renderer is also
     // added on first use (src always calls Stop or main first); playOnAwake starts the system.
     void Awake() { Ensure(); if (playOnAwake) playing = emitting = true; }
@@ -90,7 +86,6 @@ public partial class ParticleSystem : Component {
     public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) {
         Ensure(); foreach (var p in Family(withChildren)) { p.emitting = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.live = new Particle[0]; p.playing = false; } else p.playing = p.live.Length > 0; } }
     public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.live = new Particle[0]; }
-    public void Emit(int count) => Emit(new EmitParams(), count);
     // Unset emit parameters take the main module's start values.
     public void Emit(EmitParams e, int count) {
         Advance(); var list = new List<Particle>(live); var at = simulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero;
@@ -99,8 +94,6 @@ public partial class ParticleSystem : Component {
                 startColor = e.col ?? (Color32)startColor.Evaluate(0f), startLifetime = life, remainingLifetime = life, randomSeed = (uint)list.Count + 1 }); }
         live = list.ToArray(); playing = true; }
     public void SetParticles(Particle[] particles, int size) { simulated = Time.time; live = new Particle[Math.Min(Math.Min(size, particles.Length), maxParticles)]; Array.Copy(particles, live, live.Length); }
-    public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
-    public int GetParticles(Particle[] particles) { Advance(); int n = Math.Min(particles.Length, live.Length); Array.Copy(live, particles, n); return n; }
     // Particles age by the time passed since the system was last looked at, since the engine has no pass for plain components.
     float simulated = -1f;
     void Advance() {

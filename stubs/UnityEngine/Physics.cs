@@ -4,16 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine {
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 public enum ForceMode { Force, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-public struct LayerMask {
-    int mask; public int value { get => mask; set => mask = value; }
-    public static implicit operator int(LayerMask m) => m.mask; public static implicit operator LayerMask(int v) => new LayerMask { mask = v };
-}
-public partial struct RaycastHit {
-    public Vector3 point, normal; public float distance; public Collider collider;
-    public Transform transform => collider ? collider.transform : null;
-}
+public partial struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; }
 public partial class Collider : Component {
     internal static readonly List<Collider> live = new();
     public Collider() { live.Add(this); }

@@ -5,13 +5,13 @@ using System.Collections.Generic;
 using UnityEngine.Rendering;
 namespace UnityEngine {
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
-public enum LightType { Spot, Directional, Point, Area }
-public enum LightShadows { None, Hard, Soft }
-public enum LODFadeMode { None, CrossFade, SpeedTree }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum SkinQuality { Auto, Bone2 = 2, Bone4 }
+public enum LightType { Point = 2 }
+public enum LightShadows { None }
+public enum LODFadeMode { None }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum FilterMode { Bilinear = 1, Trilinear }
+public enum TextureFormat { RGBA32 = 4 }
 public partial struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
 public partial class Mesh : Object {
     Vector3[] verts = new Vector3[0], norms = new Vector3[0]; Vector4[] tans = new Vector4[0]; Vector2[] uvs = new Vector2[0];
@@ -23,22 +23,13 @@ public partial class Mesh : Object {
     static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
     public Vector3[] vertices { get => Copy(verts); set => verts = Copy(value); }
     public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
-    public Vector4[] tangents { get => Copy(tans); set => tans = Copy(value); }
     public Vector2[] uv { get => Copy(uvs); set => uvs = Copy(value); }
     public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
     public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
     public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
-    public int vertexCount => verts.Length;
-    public int subMeshCount { get => subs.Count; set { while (subs.Count < value) subs.Add(new int[0]); if (value >= 1) subs.RemoveRange(value, subs.Count - value); } }
     // Setting triangles replaces every submesh with one, as the engine does.
     public int[] triangles { get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
         set { subs.Clear(); subs.Add(Copy(value)); RecalculateBounds(); } }
-    public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
-    public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subs[submesh] = Copy(tris); if (calculateBounds) RecalculateBounds(); }
-    public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
-    public void SetVertices(List<Vector3> v) => verts = v.ToArray();
-    public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uvs = v.ToArray(); }
-    public void SetColors(List<Color> v) => cols = v.ToArray();
     public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; uvs = new Vector2[0]; cols = new Color[0]; weights = new BoneWeight[0]; subs.Clear(); subs.Add(new int[0]); }
     public void MarkDynamic() => dynamic = true;
     public void RecalculateBounds() {
@@ -77,57 +68,46 @@ public partial class Material : Object {
     public Material(Material source) { shader = source.shader; name = source.name; queue = source.queue; foreach (var kv in source.values) values[kv.Key] = kv.Value; keywords.AddRange(source.keywords); }
     // -1 means the shader's queue (geometry, 2000).
     public int renderQueue { get => queue < 0 ? 2000 : queue; set => queue = value; }
-    public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); } public void DisableKeyword(string k) => keywords.Remove(k); public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); } public void DisableKeyword(string k) => keywords.Remove(k);
     // The stand-in shader has a slot for every property, so the mod's guarded settings all land.
     public bool HasProperty(string name) => true;
     T Get<T>(string n, T d) => values.TryGetValue(n, out var v) && v is T t ? t : d;
-    public void SetFloat(string n, float v) => values[n] = v; public float GetFloat(string n) => Get(n, 0f);
-    public void SetInt(string n, int v) => values[n] = (float)v; public int GetInt(string n) => (int)Get(n, 0f);
+    public void SetFloat(string n, float v) => values[n] = v;
     public void SetColor(string n, Color v) => values[n] = v; public Color GetColor(string n) => Get(n, new Color(0, 0, 0, 0));
-    public void SetTexture(string n, Texture v) => values[n] = v; public Texture GetTexture(string n) => Get<Texture>(n, null);
+    public void SetTexture(string n, Texture v) => values[n] = v;
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 }
 public sealed partial class MaterialPropertyBlock {
     internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-    public bool isEmpty => values.Count == 0;
-    public void Clear() => values.Clear();
-    public void SetFloat(string n, float v) => values[n] = v; public float GetFloat(string n) => values.TryGetValue(n, out var v) && v is float f ? f : 0f;
-    public void SetColor(string n, Color v) => values[n] = v; public Color GetColor(string n) => values.TryGetValue(n, out var v) && v is Color c ? c : new Color(0, 0, 0, 0);
-    public void SetTexture(string n, Texture v) => values[n] = v;
+    public void SetFloat(string n, float v) => values[n] = v;
+    public void SetColor(string n, Color v) => values[n] = v;
 }
 public partial class Renderer : Component {
-    Material[] shared = new Material[0]; Material[] owned;
+    Material[] shared = new Material[0];
     internal readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
     public bool enabled = true, receiveShadows = true;
     public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
     public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
     public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-    public int sortingOrder;
-    public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; owned = null; } }
-    public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value == null ? new Material[0] : (Material[])value.Clone(); owned = null; } }
-    // Reading material(s) gives this renderer its own copies, as the engine does.
-    public Material[] materials { get { if (owned == null) { owned = Array.ConvertAll(shared, m => m ? new Material(m) : null); shared = (Material[])owned.Clone(); } return (Material[])owned.Clone(); }
-        set => sharedMaterials = value; }
-    public Material material { get { var m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
+    public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set => shared = new[] { value }; }
     public void SetPropertyBlock(MaterialPropertyBlock p) { block.values.Clear(); foreach (var kv in p.values) block.values[kv.Key] = kv.Value; }
     public void GetPropertyBlock(MaterialPropertyBlock p) { p.values.Clear(); foreach (var kv in block.values) p.values[kv.Key] = kv.Value; }
 }
 public partial class MeshRenderer : Renderer { }
-public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+public partial class MeshFilter : Component { public Mesh sharedMesh; }
 public partial class SkinnedMeshRenderer : Renderer {
     public Mesh sharedMesh; public Transform[] bones = new Transform[0]; public Transform rootBone;
     public SkinQuality quality; public bool updateWhenOffscreen; public Bounds localBounds { get; set; }
 }
-public partial class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; }
+public partial class SpriteRenderer : Renderer { public Color color = Color.white; }
 public partial class LineRenderer : Renderer {
     Vector3[] points = new Vector3[0];
     public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
-    public void SetPosition(int i, Vector3 p) => points[i] = p; public Vector3 GetPosition(int i) => points[i];
+    public void SetPosition(int i, Vector3 p) => points[i] = p;
     public void SetPositions(Vector3[] p) { for (int i = 0; i < p.Length && i < points.Length; i++) points[i] = p[i]; }
     public Color startColor = Color.white, endColor = Color.white;
     public float widthMultiplier = 1f; public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
-    public bool useWorldSpace = true; public int numCapVertices, numCornerVertices;
+    public bool useWorldSpace = true; public int numCapVertices;
 }
 public partial class TrailRenderer : Renderer {
     public float time = 5f, minVertexDistance = .1f, widthMultiplier = 1f; public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
@@ -144,7 +124,7 @@ public partial struct LOD {
 public partial class LODGroup : Component {
     LOD[] lods = new LOD[0];
     public bool enabled = true, animateCrossFading; public LODFadeMode fadeMode; public Vector3 localReferencePoint; public float size = 1f;
-    public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone(); public LOD[] GetLODs() => (LOD[])lods.Clone();
+    public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
 }
 public partial class Texture : Object {
     public int width, height, anisoLevel = 1; public TextureWrapMode wrapMode; public FilterMode filterMode = FilterMode.Bilinear;
@@ -152,14 +132,10 @@ public partial class Texture : Object {
 public partial class Texture2D : Texture {
     Color[] pixels; static Texture2D white;
     public TextureFormat format; public bool isReadable = true; internal bool mipChain;
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.format = format; this.mipChain = mipChain; pixels = new Color[width * height]; }
     public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" }; Array.Fill(white.pixels, Color.white); } return white; } }
     internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
     public void SetPixels(Color[] c) { if (c.Length != width * height) throw new ArgumentException("Array size must be width*height"); pixels = (Color[])c.Clone(); }
-    public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-    public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-    public void Apply() => Apply(true, false);
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 }
 public static partial class ImageConversion {
@@ -178,10 +154,10 @@ public partial class Sprite : Object {
 }
 }
 namespace UnityEngine.Rendering {
-public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-public enum CullMode { Off, Front, Back }
+public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+public enum CullMode { Off, Back = 2 }
 public enum IndexFormat { UInt16, UInt32 }
 public enum LightProbeUsage { Off, BlendProbes }
 public enum ReflectionProbeUsage { Off, BlendProbes }
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
 }
