@@ -1,26 +1,17 @@
 // Jobs 2-8 of JOBS.md through the example host: the survivor, flight, the mobile kit, deploy/pack and the Ion Lance.
-using System;
-using System.IO;
 using System.Linq;
 using IvoryBastion.Example;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using static IvoryBastion.Tests.Harness;
 namespace IvoryBastion.Tests {
 public class JobsA {
-    static BastionController C(Session s) => s.Player.GetComponent<BastionController>();
-    static bool Shows(Session s, string text) => s.Screen().Values.Any(v => v.Contains(text));
     static float Health(CharacterBody b) => b.healthComponent.health;
-    // A session whose config file already holds the given host settings (read at load, applied at run start).
-    static Session Start(params (string section, string key, string value)[] settings) {
-        var folder = Path.Combine(Path.GetTempPath(), "bastion-tests", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, BastionPlugin.Guid + ".cfg"), string.Concat(settings.Select(x => $"[{x.section}]\n{x.key} = {x.value}\n")));
-        return new Session(folder);
-    }
 
     [Fact]
     public void RunSpawnsSurvivorWithControllerHudAndModel() {
-        using var s = Harness.Start();
+        using var s = Start();
         Assert.StartsWith("IvoryBastionBody", s.Player.name);
         Assert.Contains(C(s), BastionController.Instances);
         Assert.IsType<BastionMain>(EntityStateMachine.FindByCustomName(s.Player.gameObject, "Body").state);
@@ -35,7 +26,7 @@ public class JobsA {
 
     [Fact]
     public void FlightHoversAndFollowsSteeringWithoutJumping() {
-        using var s = Harness.Start();
+        using var s = Start();
         var motor = s.Player.characterMotor; Vector3 P() => s.Player.transform.position; var start = P();
         Assert.True(motor.isFlying && !motor.isGrounded);
         s.Execute("move 1 0 1");
@@ -48,22 +39,19 @@ public class JobsA {
     [Fact]
     public void NeedlefireDamagesAndEveryTwoHitsLoadAMissile() {
         using var s = Start(("Balance - Missile Battery", "MobileReload", "0"));
-        var c = C(s); var e = s.Spawn("ordinary", 10); int hits = 0;
-        Action<DamageReport> count = r => { if (r.attackerBody == s.Player && r.victimBody == e) hits++; };
-        GlobalEventManager.onServerDamageDealt += count;
-        try {
-            s.Execute("aim 1 0 0"); float ammo = c.Bank.Ammo; s.Execute("hold primary 0.4");
-            Assert.Equal(0, hits); Assert.Equal(ammo, c.Bank.Ammo); // misses load nothing
-            s.Execute("aim enemy 1"); s.Execute("hold primary 0.4"); s.Execute("wait 0.1");
-            Assert.True(hits >= 2 && Health(e) < 80, $"hits {hits}");
-            Assert.Equal(ammo + hits * 0.5f, c.Bank.Ammo, 3);
-            Assert.True(Shows(s, $"MISSILE STOCKPILE {(int)c.Bank.Ammo}/40"));
-        } finally { GlobalEventManager.onServerDamageDealt -= count; }
+        var c = C(s); var e = s.Spawn("ordinary", 10);
+        using var all = new Hits(); int Count() => all.All.Count(r => r.attackerBody == s.Player && r.victimBody == e);
+        s.Execute("aim 1 0 0"); float ammo = c.Bank.Ammo; s.Execute("hold primary 0.4");
+        Assert.Equal(0, Count()); Assert.Equal(ammo, c.Bank.Ammo); // misses load nothing
+        s.Execute("aim enemy 1"); s.Execute("hold primary 0.4"); s.Execute("wait 0.1"); int hits = Count();
+        Assert.True(hits >= 2 && Health(e) < 80, $"hits {hits}");
+        Assert.Equal(ammo + hits * 0.5f, c.Bank.Ammo, 3);
+        Assert.True(Shows(s, $"MISSILE STOCKPILE {(int)c.Bank.Ammo}/40"));
     }
 
     [Fact]
     public void NeedlefireRicochetsOnlyAtSkirmisherRankThreeDuringBlueShift() {
-        using var s = Harness.Start();
+        using var s = Start();
         var c = C(s); var near = s.Spawn("ordinary", 10); var behind = s.Spawn("ordinary", 16);
         s.Execute("hold special 0.05"); Assert.True(c.Bank.RedlineTime > 0);
         s.Execute("aim enemy 1"); s.Execute("hold primary 0.1"); s.Execute("wait 0.1");
@@ -88,7 +76,7 @@ public class JobsA {
 
     [Fact]
     public void DeployNearGroundEntersSiegeAndPackReturnsToFlight() {
-        using var s = Harness.Start();
+        using var s = Start();
         var c = C(s); var utility = s.Player.skillLocator.utility;
         s.Execute("hold utility 0.05"); s.Execute("wait 1.2");
         Assert.True(c.Sieged); Assert.Equal("BASTION_PACK_NAME", utility.skillDef.skillNameToken);
@@ -136,7 +124,7 @@ public class JobsA {
 
     [Fact]
     public void IonLanceLocksAVisibleEnemyAndNoTargetKeepsTheCooldown() {
-        using var s = Harness.Start();
+        using var s = Start();
         var c = C(s); var tracker = s.Player.GetComponent<BastionLaserTracker>();
         s.Execute("hold utility 0.05"); s.Execute("wait 1.2"); Assert.True(c.Sieged);
         var hidden = s.Spawn("ordinary", 15); s.Box(new Vector3(0, 2, 8), new Vector3(10, 8, 1));

@@ -1,6 +1,5 @@
 // Jobs 9-16 (siege weapons, shields, Fabrication, Engineering, units, HUD) through the example host.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using EntityStates;
 using IvoryBastion.Example;
@@ -10,20 +9,12 @@ using RoR2.Projectile;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static IvoryBastion.Tests.Harness;
 namespace IvoryBastion.Tests {
 public class JobsB {
-    static BastionController C(Session s) => s.Player.GetComponent<BastionController>();
-    // A press held for two frames: a one-frame "press" can fall between fixed steps and be lost.
-    static void Press(Session s, string skill) => s.Execute($"hold {skill} 0.033");
-    static void Deploy(Session s) { Press(s, "utility"); s.Step(1f); Assert.True(C(s).Sieged); }
+    static void Deploy(Session s) { s.Execute("press utility"); s.Step(1f); Assert.True(C(s).Sieged); }
     static CharacterBody Tough(CharacterBody e) { e.baseMaxHealth = 5000; e.RecalculateStats(); e.healthComponent.Networkhealth = e.maxHealth; return e; }
-    static bool Shows(Session s, string text) => s.Hud.GetComponentsInChildren<TMP_Text>().Any(t => t.text != null && t.text.Contains(text));
     static string All(Session s) => string.Join(" | ", s.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
-    sealed class Hits : IDisposable {
-        public readonly List<DamageReport> All = new();
-        public Hits() => GlobalEventManager.onServerDamageDealt += All.Add;
-        public void Dispose() => GlobalEventManager.onServerDamageDealt -= All.Add;
-    }
 
     [Fact] // 9: held siege primary launches homing missiles; every 8th is heavy; blasts damage the enemy.
     public void MissileBatteryFiresHomingMissilesWithEveryEighthHeavy() {
@@ -50,7 +41,7 @@ public class JobsB {
         using var s = Harness.Start(); var c = C(s); var hp = s.Player.healthComponent;
         Deploy(s);
         s.Hit(150); Assert.Equal(50, hp.health, 1); // siege shield took 100 at half cost, the rest reached health
-        Press(s, "secondary"); s.Step(.1f);
+        s.Execute("press secondary"); s.Step(.1f);
         Assert.Equal(0, c.Bank.ProtocolCharges);
         Assert.True(s.Player.HasBuff(BastionContent.Overcharged) && s.Player.HasBuff(BastionContent.AegisBarrier));
         Assert.InRange(c.AegisBarrier.Charge, 36, 40); // 40% of max health, decaying
@@ -67,12 +58,12 @@ public class JobsB {
     public void SkyfallBarrageTargetsClustersThenBossesThenElitesAndKeepsChargeWithoutEnemies() {
         using var s = Harness.Start(); var c = C(s);
         Deploy(s);
-        Press(s, "special"); s.Step(.2f);
+        s.Execute("press special"); s.Step(.2f);
         Assert.Equal("SKYFALL: NO TARGET / CHARGE SAVED", c.Notice);
         Assert.Equal(1, c.Bank.SaturationCharges);
         var groups = new[] { ("lemurian", 1, 0), ("elite", -1, 0), ("boss", 0, 1), ("lemurian", 0, -1) }
             .Select(g => { s.Execute($"aim {g.Item2} 0 {g.Item3}"); return Enumerable.Range(0, g.Item1 == "lemurian" && g.Item2 == 0 ? 3 : 1).Select(_ => s.Spawn(g.Item1, 40)).ToArray(); }).ToArray();
-        Press(s, "special"); s.Step(.6f);
+        s.Execute("press special"); s.Step(.6f);
         Assert.Equal(0, c.Bank.SaturationCharges);
         var first = UnityEngine.Object.FindObjectsOfType<BastionServerWarhead>().OrderBy(w => w.Id).Take(4).Select(w => w.To).ToArray();
         var order = new[] { groups[3][0], groups[2][0], groups[1][0], groups[0][0] };
@@ -110,7 +101,7 @@ public class JobsB {
         Assert.Equal(f, c.Bank.Fabrication);
         Run.instance.isRunStopwatchPaused = false;
         var elite = s.Spawn("elite", 30); s.Execute("aim enemy 1");
-        f = c.Bank.Fabrication; Press(s, "primary"); s.Step(1.2f);
+        f = c.Bank.Fabrication; s.Execute("press primary"); s.Step(1.2f);
         Assert.False(elite.healthComponent.alive);
         Assert.InRange(c.Bank.Fabrication - f, 1.35f, 1.55f); // elite reward .75 + 1.2 s at the 35/min combat rate
     }
@@ -158,7 +149,7 @@ public class JobsB {
         Assert.False(spit);
         Assert.Contains(hits.All, h => h.victimBody == e && h.attackerBody && h.attackerBody.GetComponent<BastionUnit>()?.Kind == BastionUnitKind.Gunner);
         Assert.InRange(hp.health - health, 4, 7); // two 2% repair pulses, plus 1/s regen
-        Press(s, "secondary"); s.Step(.1f);
+        s.Execute("press secondary"); s.Step(.1f);
         var guardian = c.Units.Single(u => u.Kind == BastionUnitKind.Guardian);
         Assert.Equal("Bulwark Sentinel", Language.GetString(guardian.GetComponent<CharacterBody>().baseNameToken));
         Assert.Equal(guardian.gameObject, e.master.GetComponent<BaseAI>().currentEnemy.gameObject);
@@ -177,8 +168,8 @@ public class JobsB {
         Assert.True(Shows(s, "LANCE LOCKED"), All(s));
         s.Execute("hold primary 0.7"); s.Step(.3f);
         Assert.True(Shows(s, "HEAVY IN 5"));
-        Press(s, "primary"); s.Step(.1f); Assert.True(Shows(s, "LANCE RECHARGE 4."));
-        s.Hit(40); Press(s, "secondary"); s.Step(.1f);
+        s.Execute("press primary"); s.Step(.1f); Assert.True(Shows(s, "LANCE RECHARGE 4."));
+        s.Hit(40); s.Execute("press secondary"); s.Step(.1f);
         Assert.True(Shows(s, "SERAPH  30 / 50") && Shows(s, "  /  AEGIS 5."), All(s));
         Assert.Contains(s.Hud.GetComponentsInChildren<TMP_Text>(), t => System.Text.RegularExpressions.Regex.IsMatch(t.text ?? "", "^AEGIS  (3[6-9]|40)$"));
     }

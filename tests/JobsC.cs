@@ -1,5 +1,5 @@
 // Jobs 17-24 through the example host: balance, requests and status, audio, visuals, death, item bridge, damage hook,
-// siege repair. Inputs are held for 0.1 s (a one-frame "press" can fall between two fixed steps).
+// siege repair. Inputs are held for 0.1 s.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +9,7 @@ using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using static IvoryBastion.Tests.Harness;
 namespace IvoryBastion.Tests {
 // Records the network messages the host receives (the stand-in delivers each sent message back to the host).
 static class Heard {
@@ -39,8 +40,6 @@ static class Audio {
     internal static float Level(BastionPcmMixer mixer) { var buffer = new float[2048]; mixer.Render(buffer, 1024); return buffer[0]; }
 }
 public class JobsC {
-    static BastionController C(Example.Session s) => s.Player.GetComponent<BastionController>();
-
     [Fact]
     public void BalanceAppliesAtNextRunStartAndIsBroadcast() {
         var h = Heard.Listen(typeof(BastionBalanceProfile));

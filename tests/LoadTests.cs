@@ -18,7 +18,7 @@ public class LoadTests {
     [Fact]
     public void AwakeCreatesContentAndOnDestroyUndoesIt() {
         var log = new StringWriter(); var console = Console.Out; Console.SetOut(log);
-        var folder = Path.Combine(Path.GetTempPath(), "bastion-tests", Guid.NewGuid().ToString("N"));
+        var folder = Harness.Folder();
         try {
             using (var s = new Example.Session(folder)) {
                 Assert.Contains("Ivory Bastion 0.32.0:", log.ToString());

@@ -154,7 +154,7 @@ public class RulesTests {
             b.Ranks[1] = 3; Assert.Equal(.95f, b.ShieldReduction(true), 4);
             B.Reset(); Assert.Equal(8, B.Int(S.HeavyEvery));
             // The host's captured profile (bools as 0/1) travels to clients whole.
-            var file = new ConfigFile(Path.Combine(Path.GetTempPath(), "bastion-tests", Guid.NewGuid().ToString("N"), "b.cfg"), false) { SaveOnConfigSet = false };
+            var file = new ConfigFile(Path.Combine(Harness.Folder(), "b.cfg"), false) { SaveOnConfigSet = false };
             BastionBalanceConfig.Bind(file);
             file.Bind(hp.Category, "BaseHealth", 0f).Value = 250;
             file.Bind(Spec(S.PackRefillsShield).Category, "PackRefillsShield", true).Value = false;

@@ -20,7 +20,6 @@ public partial class HurtBox : MonoBehaviour {
     internal bool Usable(int layerMask, out Collider c) {
         c = collider; return c && c.enabled && healthComponent && (layerMask & 1 << gameObject.layer) != 0;
     }
-    internal static Vector3 Closest(Bounds b, Vector3 p) { Vector3 min = b.min, max = b.max; return new Vector3(Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z)); }
 }
 public partial class HurtBoxGroup : MonoBehaviour { public HurtBox[] hurtBoxes = Array.Empty<HurtBox>(); public HurtBox mainHurtBox; }
 public enum AttackerFiltering { Default, NeverHitSelf, AlwaysHitSelf }
@@ -40,7 +39,7 @@ public partial class BulletAttack {
         if (hc && TeamComponent.GetObjectTeam(hc.gameObject) != TeamComponent.GetObjectTeam(b.owner)) {
             var info = new DamageInfo { attacker = b.owner, inflictor = b.weapon, damage = b.damage, crit = b.isCrit, position = hit.point,
                 force = hit.direction * b.force, procCoefficient = b.procCoefficient, procChainMask = b.procChainMask };
-            hc.TakeDamage(info); var events = GlobalEventManager.instance; events.OnHitEnemy(info, hc.gameObject); events.OnHitAll(info, hc.gameObject);
+            GlobalEventManager.ServerHit(hc, info);
         }
         return !hit.collider || (b.stopperMask & 1 << hit.collider.gameObject.layer) == 0;
     };
@@ -64,11 +63,10 @@ public partial class BulletAttack {
     // Distance along the ray at which it enters the box grown by the bullet radius (slab test).
     bool Enter(Bounds b, Vector3 dir, out float t) {
         Vector3 min = b.min - Vector3.one * radius, max = b.max + Vector3.one * radius;
-        float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z }, lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
         float near = 0f, far = float.MaxValue; t = 0f;
         for (int i = 0; i < 3; i++) {
-            if (Mathf.Abs(d[i]) < 1e-8f) { if (o[i] < lo[i] || o[i] > hi[i]) return false; continue; }
-            float a = (lo[i] - o[i]) / d[i], c = (hi[i] - o[i]) / d[i];
+            if (Mathf.Abs(dir[i]) < 1e-8f) { if (origin[i] < min[i] || origin[i] > max[i]) return false; continue; }
+            float a = (min[i] - origin[i]) / dir[i], c = (max[i] - origin[i]) / dir[i];
             near = Mathf.Max(near, Mathf.Min(a, c)); far = Mathf.Min(far, Mathf.Max(a, c)); if (near > far) return false;
         }
         t = near; return true;
@@ -87,7 +85,7 @@ public partial class BlastAttack {
         var nearest = new Dictionary<HealthComponent, BlastAttackFilterStruct>();
         foreach (var hb in HurtBox.live) {
             if (!hb.Usable(LayerIndex.entityPrecise.mask, out var c)) continue;
-            Vector3 p = HurtBox.Closest(c.bounds, position); float d = (p - position).magnitude;
+            Vector3 p = Closest(c.bounds, position); float d = (p - position).magnitude;
             if (d > radius || nearest.TryGetValue(hb.healthComponent, out var o) && o.distance <= d) continue;
             nearest[hb.healthComponent] = new BlastAttackFilterStruct { hurtBox = hb, healthComponent = hb.healthComponent, hitPosition = p, distance = d };
         }
@@ -99,8 +97,9 @@ public partial class BlastAttack {
             float scale = falloffModel == FalloffModel.Linear ? Mathf.Clamp01(1f - hit.distance / Mathf.Max(radius, 1e-4f)) : 1f;
             var info = new DamageInfo { attacker = attacker, inflictor = inflictor, damage = baseDamage * scale, crit = crit, position = hit.hitPosition,
                 force = (hit.hitPosition - position).normalized * baseForce * scale, procCoefficient = procCoefficient, procChainMask = procChainMask };
-            hc.TakeDamage(info); var events = GlobalEventManager.instance; events.OnHitEnemy(info, hc.gameObject); events.OnHitAll(info, hc.gameObject);
+            GlobalEventManager.ServerHit(hc, info);
         }
     }
+    static Vector3 Closest(Bounds b, Vector3 p) { Vector3 min = b.min, max = b.max; return new Vector3(Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z)); }
 }
 }

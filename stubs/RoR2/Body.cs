@@ -1,6 +1,7 @@
 // Stand-in for the game's (RoR2) bodies: CharacterBody, HealthComponent, damage, teams, buffs, global events.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -45,6 +46,8 @@ public partial class GlobalEventManager : MonoBehaviour {
         onServerDamageDealt?.Invoke(r);
         onClientDamageNotified?.Invoke(new DamageDealtMessage { victim = r.victim ? r.victim.gameObject : null, attacker = r.attacker, damage = r.damageDealt, position = r.damageInfo.position });
     }
+    // A server-side hit by an attack: the damage, then the item procs of the hit.
+    internal static void ServerHit(HealthComponent victim, DamageInfo info) { victim.TakeDamage(info); var events = instance; events.OnHitEnemy(info, victim.gameObject); events.OnHitAll(info, victim.gameObject); }
     internal static void CharacterDeath(DamageReport r) => onCharacterDeathServer?.Invoke(r);
 }
 public static partial class Util {
@@ -154,9 +157,7 @@ public partial class CharacterBody : MonoBehaviour {
         if (e) e.radius = r;
     }
     public void UpdateAllTemporaryVisualEffects() {
-        foreach (var p in new List<KeyValuePair<GameObject, (TemporaryVisualEffect effect, float radius, string child)>>(tempEffects)) {
-            var e = p.Value.effect; UpdateSingleTemporaryVisualEffect(ref e, p.Key, p.Value.radius, e, p.Value.child);
-        }
+        foreach (var (obj, (effect, r, child)) in tempEffects.ToArray()) { var e = effect; UpdateSingleTemporaryVisualEffect(ref e, obj, r, e, child); }
     }
 }
 
@@ -228,6 +229,4 @@ public partial class HealthComponent : MonoBehaviour {
         if (shield < fullShield && Time.time - lastHitTime >= 7f) Networkshield = Mathf.Min(fullShield, shield + fullShield * .5f * dt);
     }
 }
-// The effect a body keeps on itself while its cause lasts (its update is in the world stand-in, Model.cs).
-public partial class TemporaryVisualEffect : MonoBehaviour { public enum VisualState { Enter, Exit } public float radius = 1f; public Transform parentTransform; public VisualState visualState; }
 }

@@ -15,7 +15,7 @@ public partial class SurvivorDef : ScriptableObject {
     public string cachedName, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
     public GameObject bodyPrefab, displayPrefab; public Color primaryColor; public float desiredSortPosition;
 }
-// The token table; R2API's LanguageAPI.Add writes it through SetToken (held in Libs/Borrowed.cs until that goes).
+// The token table; R2API's LanguageAPI.Add (Libs/R2API.cs) writes it through SetToken.
 public partial class Language {
     internal static readonly Dictionary<string, string> tokens = new(); internal static void SetToken(string token, string text) => tokens[token] = text;
     public static string GetString(string token) => token != null && tokens.TryGetValue(token, out var text) ? text : token;
@@ -46,7 +46,7 @@ internal static class GameContent {
     }
     static GenericSkill Slot(GameObject go, string name) {
         var skill = ScriptableObject.CreateInstance<SkillDef>(); skill.skillName = name; skill.activationState = new SerializableEntityStateType(typeof(Idle));
-        skill.activationStateMachineName = "Weapon"; skill.baseRechargeInterval = 1f; skill.baseMaxStock = 1; skill.rechargeStock = 1; skill.stockToConsume = 1; skill.requiredStock = 1;
+        skill.activationStateMachineName = "Weapon"; // the SkillDef defaults: one stock, recharged each second
         var family = ScriptableObject.CreateInstance<SkillFamily>(); family.variants = new[] { new SkillFamily.Variant { skillDef = skill, viewableNode = new ViewablesCatalog.Node(name, false) } };
         var slot = go.AddComponent<GenericSkill>();
         typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(slot, family);
@@ -55,11 +55,11 @@ internal static class GameContent {
     // A body: stats, health, team, input, movement (walking or hovering), skills, state machines, death, camera params,
     // and a model with renderers and one hurt box on the hurt-box layer.
     static GameObject Body(string name, float health, float damage, float speed, bool walker) {
-        var root = Prefab(name); root.AddComponent<NetworkIdentity>();
+        var root = Prefab(name); root.AddComponent<NetworkIdentity>(); string shortName = name.Replace("Body", "");
         var capsule = root.AddComponent<CapsuleCollider>(); capsule.radius = walker ? .5f : .6f; capsule.height = walker ? 1.8f : 1.2f;
-        var body = root.AddComponent<CharacterBody>(); body.baseNameToken = name.Replace("Body", "").ToUpperInvariant() + "_BODY_NAME";
+        var body = root.AddComponent<CharacterBody>(); body.baseNameToken = shortName.ToUpperInvariant() + "_BODY_NAME";
         body.baseMaxHealth = health; body.levelMaxHealth = health * .3f; body.baseDamage = damage; body.levelDamage = damage * .2f; body.baseMoveSpeed = speed;
-        body.baseRegen = 1; body.baseArmor = 0; body.baseJumpCount = walker ? 1 : 0; body.baseJumpPower = walker ? 15 : 0; body.sprintingSpeedMultiplier = 1.45f; body.autoCalculateLevelStats = true;
+        body.baseRegen = 1; body.baseJumpCount = walker ? 1 : 0; body.baseJumpPower = walker ? 15 : 0; body.autoCalculateLevelStats = true;
         root.AddComponent<HealthComponent>(); root.AddComponent<TeamComponent>(); root.AddComponent<InputBankTest>();
         if (walker) { root.AddComponent<KinematicCharacterMotor>(); root.AddComponent<CharacterMotor>(); }
         else { root.AddComponent<Rigidbody>().useGravity = false; root.AddComponent<RigidbodyMotor>(); }
@@ -75,12 +75,9 @@ internal static class GameContent {
         if (name == "HuntressBody") root.AddComponent<HuntressTracker>();
         // Model: under a model base that the body turns, with its renderer, child locator, skins and hurt box.
         var modelBase = Child("ModelBase", root.transform); direction.targetTransform = modelBase.transform;
-        var model = Child("mdl" + name.Replace("Body", ""), modelBase.transform);
+        var model = Child("mdl" + shortName, modelBase.transform);
         var locator = root.AddComponent<ModelLocator>(); locator.modelTransform = model.transform; locator.modelBaseTransform = modelBase.transform;
-        var mesh = Child(name.Replace("Body", "") + "Mesh", model.transform); var renderer = mesh.AddComponent<SkinnedMeshRenderer>();
-        renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = "mat" + name.Replace("Body", "") };
-        var characterModel = model.AddComponent<CharacterModel>(); characterModel.body = body;
-        characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = renderer.sharedMaterial, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On } };
+        var characterModel = Model(model, shortName); characterModel.body = body;
         var chest = Child("Chest", model.transform); chest.transform.localPosition = new Vector3(0, walker ? 1.2f : .4f, 0);
         model.AddComponent<ChildLocator>().transformPairs = new[] { new ChildLocator.NameTransformPair { name = "Chest", transform = chest.transform } };
         Skins(model, characterModel);
@@ -92,6 +89,13 @@ internal static class GameContent {
         group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox;
         return root;
     }
+    // A model's mesh with its own material, and the CharacterModel that shows it.
+    static CharacterModel Model(GameObject model, string shortName) {
+        var renderer = Child(shortName + "Mesh", model.transform).AddComponent<SkinnedMeshRenderer>(); renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = "mat" + shortName };
+        var characterModel = model.AddComponent<CharacterModel>();
+        characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = renderer.sharedMaterial, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On } };
+        return characterModel;
+    }
     static void Skins(GameObject model, CharacterModel characterModel) {
         var skin = ScriptableObject.CreateInstance<SkinDef>(); skin.name = "skin" + model.name + "Default"; skin.rootObject = model; skin.baseSkins = Array.Empty<SkinDef>();
         skin.skinDefParams = ScriptableObject.CreateInstance<SkinDefParams>(); skin.skinDefParams.rendererInfos = characterModel.baseRendererInfos;
@@ -101,10 +105,7 @@ internal static class GameContent {
     // The character-select display: the model alone.
     static GameObject Display() {
         var root = Prefab("HuntressDisplay"); var model = Child("mdlHuntress", root.transform);
-        var renderer = Child("HuntressMesh", model.transform).AddComponent<SkinnedMeshRenderer>(); renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = "matHuntress" };
-        var characterModel = model.AddComponent<CharacterModel>();
-        characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = renderer.sharedMaterial, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On } };
-        Skins(model, characterModel); return root;
+        Skins(model, Model(model, "Huntress")); return root;
     }
     // A master: its body prefab, team, inventory, and AI data (a skill driver per use).
     static GameObject Master(string name, string bodyKey, TeamIndex team) {

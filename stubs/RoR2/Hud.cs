@@ -72,7 +72,7 @@ public partial class HealthBar : MonoBehaviour {
     void UpdateHealthbar(float deltaTime) => On.RoR2.UI.HealthBar.RunUpdateHealthbar(this, deltaTime, (self, dt) => self.Plain());
     void Plain() {
         if (!barContainer) return;
-        float width = barContainer.rect.width, full = source ? Mathf.Max(1f, source.fullHealth + source.fullShield) : 1f;
+        float width = barContainer.rect.width, full = source ? Mathf.Max(1f, source.fullCombinedHealth) : 1f;
         float health = source ? Mathf.Max(0, source.health) / full : 0, shield = source ? Mathf.Max(0, source.shield) / full : 0, barrier = source ? Mathf.Clamp01(source.barrier / full) : 0;
         Place(healthFill, 0, health * width); Place(shieldFill, health * width, shield * width); Place(barrierFill, 0, barrier * width);
         if (label) label.text = source ? Mathf.CeilToInt(source.health + source.shield) + "/" + Mathf.CeilToInt(full) : "";

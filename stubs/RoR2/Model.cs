@@ -42,6 +42,7 @@ public partial class CharacterModel : MonoBehaviour {
         currentOverlays.Clear();
         var health = body ? body.healthComponent : null;
         if (!health) return;
+        // Shield is read twice, each as `shield > 0f` kept in a bool: the IL hooks expect that shape (see STANDINS.md).
         bool shielded = health.shield > 0f;
         if (shielded) currentOverlays.Add(shieldOverlay ??= new Material((Shader)null) { name = "matEnergyShield" });
         bool up = health.shield > 0f;
@@ -69,8 +70,9 @@ public partial class SkinDefParams : ScriptableObject {
     public partial struct MeshReplacement { }
     public CharacterModel.RendererInfo[] rendererInfos; public GameObjectActivation[] gameObjectActivations; public MeshReplacement[] meshReplacements;
 }
-// An effect that sits on a body for as long as its cause lasts; Exit removes it. (Its fields are in Body.cs for now.)
+// An effect that sits on a body (CharacterBody.UpdateSingleTemporaryVisualEffect) for as long as its cause lasts; Exit removes it.
 public partial class TemporaryVisualEffect : MonoBehaviour {
+    public enum VisualState { Enter, Exit } public float radius = 1f; public Transform parentTransform; public VisualState visualState;
     void LateUpdate() {
         if (visualState == VisualState.Exit || !parentTransform) { Destroy(gameObject); return; }
         transform.position = parentTransform.position; transform.localScale = Vector3.one * radius;
@@ -95,6 +97,8 @@ public partial class Indicator {
 // Camera placement a body asks for; overrides blend in and out over their transition time.
 public partial struct CharacterCameraParamsData {
     public BlendableVector3 idealLocalCameraPos; public BlendableFloat pivotVerticalOffset;
+    // For a target without params of its own.
+    internal static readonly CharacterCameraParamsData fallback = new() { idealLocalCameraPos = new Vector3(0, 0, -10), pivotVerticalOffset = 1f };
     internal static void Blend(in CharacterCameraParamsData src, ref CharacterCameraParamsData dest, float alpha) {
         if (src.idealLocalCameraPos.alpha > 0) dest.idealLocalCameraPos.value = Vector3.Lerp(dest.idealLocalCameraPos.value, src.idealLocalCameraPos.value, alpha * src.idealLocalCameraPos.alpha);
         if (src.pivotVerticalOffset.alpha > 0) dest.pivotVerticalOffset.value = Mathf.Lerp(dest.pivotVerticalOffset.value, src.pivotVerticalOffset.value, alpha * src.pivotVerticalOffset.alpha);
@@ -122,7 +126,7 @@ public partial class CameraTargetParams : MonoBehaviour {
     }
     // Base params, then each override in rising priority, weighted by how far it has blended in.
     void Blend() {
-        var data = cameraParams ? cameraParams.data : new CharacterCameraParamsData { idealLocalCameraPos = new Vector3(0, 0, -10), pivotVerticalOffset = 1f };
+        var data = cameraParams ? cameraParams.data : CharacterCameraParamsData.fallback;
         foreach (var o in overrides) CharacterCameraParamsData.Blend(o.data, ref data, o.alpha);
         currentCameraParamsData = data;
     }
@@ -139,7 +143,7 @@ public partial class CameraRigController : MonoBehaviour {
         if (localUserViewer != null) target = localUserViewer.cachedBodyObject;
         if (target) {
             var body = targetBody; var p = target.GetComponent<CameraTargetParams>();
-            var data = p ? p.currentCameraParamsData : new CharacterCameraParamsData { idealLocalCameraPos = new Vector3(0, 0, -10), pivotVerticalOffset = 1f };
+            var data = p ? p.currentCameraParamsData : CharacterCameraParamsData.fallback;
             var aim = body && body.inputBank ? body.inputBank.aimDirection : target.transform.forward;
             var rotation = Quaternion.LookRotation(aim.sqrMagnitude > 0 ? aim : Vector3.forward);
             var pivot = (body ? body.corePosition : target.transform.position) + Vector3.up * data.pivotVerticalOffset.value;

@@ -44,6 +44,7 @@ public sealed partial class GameObject : Object {
     // Live objects get lifecycle calls and take part in physics and Find.
     internal bool Live { get { for (var t = tf; t != null; t = t.par) if (!t.go.self || t.go.destroyed || t.go.dying || t.go.prefab) return false; return true; } }
     public void SetActive(bool value) { if (self == value) return; self = value; EngineLoop.SyncTree(this); }
+    internal void SetActiveRaw(bool value) => self = value;
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type) {
         if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
@@ -144,7 +145,7 @@ public static partial class EngineLoop {
     static long seq; static readonly Dictionary<Type, MethodInfo[]> methods = new(); static readonly Dictionary<Type, int> orders = new();
     public static void Frame() {
         Time.BeginFrame(1f / 60f);
-        while (Time.fixedTimeD + Time.fixedDeltaTime <= Time.now + 1e-6) { Time.BeginFixed(); Starts(); Pass(Msg.FixedUpdate); Time.inFixed = false; }
+        while (Time.fixedNow + Time.fixedDeltaTime <= Time.now + 1e-6) { Time.BeginFixed(); Starts(); Pass(Msg.FixedUpdate); Time.inFixed = false; }
         Starts(); Pass(Msg.Update); Pass(Msg.LateUpdate); Canvas.RaiseWillRender(); Reap(false); Time.inFrame = false;
     }
     public static void Reset() {
@@ -181,9 +182,10 @@ public static partial class EngineLoop {
     static void Pass(Msg m) { foreach (var c in all.ToArray()) if (c.enabledState && c.started && !c.destroyed) c.Call(m); }
     // End of frame: destroys whose time has come (and those their OnDestroy asks for).
     static void Reap(bool everything) {
+        Predicate<(Object obj, double at)> ripe = d => everything || d.at <= Time.now;
         for (int round = 0; round < 8 && doomed.Count > 0; round++) {
-            var due = doomed.Where(d => everything || d.at <= Time.now).ToList(); if (due.Count == 0) break;
-            doomed.RemoveAll(d => everything || d.at <= Time.now); foreach (var d in due) Kill(d.obj);
+            var due = doomed.FindAll(ripe); if (due.Count == 0) break;
+            doomed.RemoveAll(ripe); foreach (var d in due) Kill(d.obj);
         }
     }
     internal static void Kill(Object o) {
@@ -270,14 +272,12 @@ internal static class Cloner {
         keep = true; return v;
     }
 }
-public sealed partial class GameObject { internal void SetActiveRaw(bool value) => self = value; }
 
 public static partial class Time {
     internal static double now, fixedNow; static double unscaledNow; internal static bool inFixed, inFrame; static float dt = 1f / 60f, udt = 1f / 60f;
     public static float time => (float)(inFixed ? fixedNow : now);
     public static float deltaTime => inFixed ? fixedDeltaTime : dt;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    internal static double fixedTimeD => fixedNow;
     public static float unscaledTime => (float)unscaledNow;
     public static float unscaledDeltaTime => udt;
     public static float timeScale { get; set; } = 1f;

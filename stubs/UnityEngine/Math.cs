@@ -253,12 +253,11 @@ public enum GradientMode { Blend, Fixed }
     // Blend lerps between the keys either side of t; Fixed holds the first key at or after t.
     public Color Evaluate(float t) {
         t = Mathf.Clamp01(t); var c = Color.white; var a = 1f;
-        if (colors.Length > 0) { int i = 0; while (i < colors.Length && colors[i].time < t) i++;
-            c = i == 0 ? colors[0].color : i == colors.Length ? colors[i - 1].color : mode == GradientMode.Fixed ? colors[i].color
-                : Color.LerpUnclamped(colors[i - 1].color, colors[i].color, Mathf.InverseLerp(colors[i - 1].time, colors[i].time, t)); }
-        if (alphas.Length > 0) { int i = 0; while (i < alphas.Length && alphas[i].time < t) i++;
-            a = i == 0 ? alphas[0].alpha : i == alphas.Length ? alphas[i - 1].alpha : mode == GradientMode.Fixed ? alphas[i].alpha
-                : Mathf.LerpUnclamped(alphas[i - 1].alpha, alphas[i].alpha, Mathf.InverseLerp(alphas[i - 1].time, alphas[i].time, t)); }
+        if (colors.Length > 0) { var (i, j, f) = Between(colors.Length, k => colors[k].time, t); c = Color.LerpUnclamped(colors[i].color, colors[j].color, f); }
+        if (alphas.Length > 0) { var (i, j, f) = Between(alphas.Length, k => alphas[k].time, t); a = Mathf.LerpUnclamped(alphas[i].alpha, alphas[j].alpha, f); }
         c.a = a; return c; }
+    // The keys either side of t and how far t lies between them; one key twice past either end, and for Fixed.
+    (int, int, float) Between(int n, Func<int, float> time, float t) { int i = 0; while (i < n && time(i) < t) i++;
+        return i == 0 ? (0, 0, 0f) : i == n ? (n - 1, n - 1, 0f) : mode == GradientMode.Fixed ? (i, i, 0f) : (i - 1, i, Mathf.InverseLerp(time(i - 1), time(i), t)); }
 }
 }

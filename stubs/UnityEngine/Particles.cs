@@ -17,7 +17,7 @@ public partial class ParticleSystemRenderer : Renderer {
 public partial class ParticleSystem : Component {
     public partial struct Particle {
         public Vector3 position, velocity; public float startSize, rotation, startLifetime, remainingLifetime; public uint randomSeed;
-        Color32 color; public Color32 startColor { get => color; set => color = value; }
+        public Color32 startColor { get; set; }
     }
     public partial struct EmitParams {
         internal Vector3? pos, vel; internal float? size, life, rot; internal Color32? col;

@@ -18,7 +18,7 @@ public partial class Collider : Component {
         Shape(out var c, out var q, out var h, out var r); var b = new Bounds(c, Vector3.zero);
         for (int i = 0; i < 8; i++) b.Encapsulate(c + q * new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z));
         b.Expand(2 * r); return b; } }
-    // Distance from a point to the shape's surface (negative inside), and the local direction of the nearest face.
+    // Distance from a point to the shape grown by `extra` (negative inside).
     internal float Distance(Vector3 p, float extra) { Shape(out var c, out var q, out var h, out var r); return BoxDistance(Quaternion.Inverse(q) * (p - c), h) - r - extra; }
     static float BoxDistance(Vector3 l, Vector3 h) {
         var d = new Vector3(Math.Abs(l.x) - h.x, Math.Abs(l.y) - h.y, Math.Abs(l.z) - h.z);
@@ -50,7 +50,7 @@ public partial class Collider : Component {
 }
 public partial class BoxCollider : Collider {
     public Vector3 center, size = Vector3.one;
-    internal override void Shape(out Vector3 c, out Quaternion q, out Vector3 h, out float r) { c = transform.TransformPoint(center); q = transform.rotation; h = Vector3.Scale(Abs(transform.lossyScale), size) * .5f; h = Abs(h); r = 0; }
+    internal override void Shape(out Vector3 c, out Quaternion q, out Vector3 h, out float r) { c = transform.TransformPoint(center); q = transform.rotation; h = Abs(Vector3.Scale(transform.lossyScale, size)) * .5f; r = 0; }
 }
 public partial class SphereCollider : Collider {
     public Vector3 center; public float radius = .5f;
@@ -76,22 +76,22 @@ public static partial class Physics {
     public const int DefaultRaycastLayers = -5;
     static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) {
         Collider.live.RemoveAll(c => c.destroyed);
-        return Collider.live.Where(c => c.enabled && c.go.Live && (mask & (1 << c.go.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)).ToArray();
+        return Collider.live.Where(c => c.enabled && c.go.Live && (mask & (1 << c.go.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
     }
-    static RaycastHit[] Sweep(Vector3 o, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q) {
-        var d = dir.normalized; var hits = new List<RaycastHit>(); if (d == Vector3.zero) return hits.ToArray();
-        foreach (var c in Candidates(mask, q)) if (c.Cast(o, d, max, radius, out var h)) hits.Add(h);
-        return hits.OrderBy(h => h.distance).ToArray();
+    // The nearest hit of a ray (radius 0) or a sphere swept along the direction; on a tie the earlier collider.
+    static bool Sweep(Vector3 o, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q, out RaycastHit hit) {
+        hit = default; bool any = false; var d = dir.normalized; if (d == Vector3.zero) return false;
+        foreach (var c in Candidates(mask, q)) if (c.Cast(o, d, max, radius, out var h) && (!any || h.distance < hit.distance)) { hit = h; any = true; }
+        return any;
     }
-    static bool First(RaycastHit[] hits, out RaycastHit hit) { hit = hits.FirstOrDefault(); return hits.Length > 0; }
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => First(Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        => Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => First(Sweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        => Sweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
     public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Candidates(layerMask, queryTriggerInteraction).Any(c => c.Distance(position, radius) <= 0f);
     // The distance to a convex shape along a segment is convex in the segment parameter, so a ternary search finds its minimum.
@@ -104,9 +104,9 @@ public static partial class Physics {
 // Camera: projection from its transform (no drawing). main is the first live camera tagged MainCamera, else the first live one.
 public partial class Camera : Behaviour {
     public float fieldOfView = 60f, aspect = 16f / 9f, nearClipPlane = .3f;
-    public static Camera main { get {
-        var cams = EngineLoop.all.OfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        return cams.FirstOrDefault(c => c.go.tag == "MainCamera") ?? cams.FirstOrDefault(); } }
+    public static Camera main { get { Camera first = null;
+        foreach (var c in EngineLoop.all) if (c is Camera cam && cam.isActiveAndEnabled) { if (cam.go.tag == "MainCamera") return cam; first ??= cam; }
+        return first; } }
     public Ray ViewportPointToRay(Vector3 p) {
         float ty = (float)Math.Tan(fieldOfView * Math.PI / 360.0); var local = new Vector3((2 * p.x - 1) * ty * aspect, (2 * p.y - 1) * ty, 1f);
         var dir = transform.rotation * local; return new Ray(transform.position + dir * nearClipPlane, dir);

@@ -44,7 +44,7 @@ public partial class RectTransform : Transform {
   void Edit(Action change,Vector2? moveTo=null) {
     var nodes=new List<(RectTransform t,Vector2 pos,Rect r)>(); Collect(this,nodes); change();
     foreach(var n in nodes){ n.t.anchoredPosition=n.t==this&&moveTo.HasValue?moveTo.Value:n.pos; var r=n.t.rect;
-      if(r.x!=n.r.x||r.y!=n.r.y||r.width!=n.r.width||r.height!=n.r.height)foreach(var g in n.t.GetComponents<Graphic>())g.SetVerticesDirty(); } }
+      if(!r.Equals(n.r))foreach(var g in n.t.GetComponents<Graphic>())g.SetVerticesDirty(); } }
   static void Collect(RectTransform t,List<(RectTransform,Vector2,Rect)> into) {
     into.Add((t,t.anchoredPosition,t.rect)); for(int i=0;i<t.childCount;i++)if(t.GetChild(i) is RectTransform c)Collect(c,into); }
 }
@@ -147,7 +147,6 @@ public partial class VertexHelper {
   public void AddVert(Vector3 position,Color32 color,Vector2 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
   public void AddTriangle(int a,int b,int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
   public void FillMesh(Mesh mesh) {
-    var cs=new Color[colors.Count]; for(int i=0;i<cs.Length;i++){var c=colors[i];cs[i]=new Color(c.r/255f,c.g/255f,c.b/255f,c.a/255f);}
-    mesh.Clear(); mesh.vertices=positions.ToArray(); mesh.colors=cs; mesh.uv=uvs.ToArray(); mesh.triangles=indices.ToArray(); mesh.RecalculateBounds(); }
+    mesh.Clear(); mesh.vertices=positions.ToArray(); mesh.colors=colors.ConvertAll(c=>(Color)c).ToArray(); mesh.uv=uvs.ToArray(); mesh.triangles=indices.ToArray(); }
 }
 }

@@ -31,15 +31,11 @@ typedef uint32_t MMRESULT;
 #define MMSYSERR_NOMEM 7u
 #define MMSYSERR_INVALPARAM 11u
 #define WAVERR_BADFORMAT 32u
-#define WAVERR_STILLPLAYING 33u
 #define WAVERR_UNPREPARED 34u
 
 /* dwFlags bits, as in the Windows headers. BastionWaveOut tests (Flags & WHDR_DONE). */
 #define WHDR_DONE 0x00000001u
 #define WHDR_PREPARED 0x00000002u
-#define WHDR_BEGINLOOP 0x00000004u
-#define WHDR_ENDLOOP 0x00000008u
-#define WHDR_INQUEUE 0x00000010u
 
 #define WAVE_FORMAT_PCM 1u
 #define WAVE_FORMAT_QUERY 0x0001u
@@ -145,7 +141,6 @@ EXPORT MMRESULT waveOutPrepareHeader(HWAVEOUT d, WAVEHDR *header, uint32_t size)
 EXPORT MMRESULT waveOutUnprepareHeader(HWAVEOUT d, WAVEHDR *header, uint32_t size) {
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!header || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
-    if (header->dwFlags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
     header->dwFlags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
@@ -157,7 +152,6 @@ EXPORT MMRESULT waveOutWrite(HWAVEOUT d, WAVEHDR *header, uint32_t size) {
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!header || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
     if (!(header->dwFlags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
-    if (header->dwFlags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
     double seconds = (double)header->dwBufferLength / d->format.nAvgBytesPerSec, t = now();
     if (d->playedUntil < t) d->playedUntil = t;
     /* Real-time pace: no more than two buffers ahead of the playback clock. */
@@ -165,8 +159,6 @@ EXPORT MMRESULT waveOutWrite(HWAVEOUT d, WAVEHDR *header, uint32_t size) {
     if (wait > 0) { struct timespec w = { (time_t)wait, (long)((wait - (time_t)wait) * 1e9) }; nanosleep(&w, NULL); }
     d->playedUntil += seconds;
     pthread_mutex_lock(&d->lock);
-    header->dwFlags &= ~WHDR_DONE;
-    header->dwFlags |= WHDR_INQUEUE;
     if (d->file && header->lpData && header->dwBufferLength) {
         /* Only whole frames are kept, so the data chunk stays block aligned. */
         uint32_t bytes = header->dwBufferLength - header->dwBufferLength % d->format.nBlockAlign;
@@ -176,7 +168,6 @@ EXPORT MMRESULT waveOutWrite(HWAVEOUT d, WAVEHDR *header, uint32_t size) {
         write_header(d);
         fflush(d->file);
     }
-    header->dwFlags &= ~WHDR_INQUEUE;
     header->dwFlags |= WHDR_DONE;
     pthread_mutex_unlock(&d->lock);
     return MMSYSERR_NOERROR;
