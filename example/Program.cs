@@ -27,7 +27,7 @@ public sealed class Session : IDisposable {
 
     // Loader: plug-in list and config folder, then the plug-in object (Awake runs). Game: ground, run, local player, HUD.
     public Session(string configFolder, TextWriter output = null) {
-        this.output = output ?? TextWriter.Null; if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BASTION_WAV"))) realTime = System.Diagnostics.Stopwatch.StartNew();
+        this.output = output ?? TextWriter.Null; if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BASTION_WAV"))) realTime = new System.Diagnostics.Stopwatch();
         Paths.ConfigPath = configFolder; Directory.CreateDirectory(configFolder);
         Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo { Metadata = new BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "2.8.2") };
         Loader = new GameObject("BepInEx_Manager"); Plugin = Loader.AddComponent<BastionPlugin>();
@@ -56,6 +56,7 @@ public sealed class Session : IDisposable {
             foreach (var k in held.Keys.ToList()) held[k] -= 1 / 60f;
             EngineLoop.Frame();
             // With audio written to a file, frames keep to the wall clock so the file follows the session's time.
+            if (realTime != null && !realTime.IsRunning) realTime.Start(); // the clock starts with the first frame, after loading
             if (realTime != null && ++frames * 1000 / 60 > realTime.ElapsedMilliseconds) System.Threading.Thread.Sleep((int)(frames * 1000 / 60 - realTime.ElapsedMilliseconds));
         }
     }
