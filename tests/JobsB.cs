@@ -145,6 +145,8 @@ public class JobsB {
         for (int i = 0; i < 3; i++) { c.Bank.Construction = 0; s.Step(.05f); }
         Assert.Equal(new[] { BastionUnitKind.Gunner, BastionUnitKind.Interceptor, BastionUnitKind.Repair }, c.Units.OrderBy(u => u.Slot).Select(u => u.Kind));
         Assert.Equal("Needle Gunner", Language.GetString(c.Units[0].GetComponent<CharacterBody>().baseNameToken));
+        c.Units[0].transform.position = s.Player.corePosition - (e.corePosition - s.Player.corePosition).normalized * 3; // the survivor between Gunner and enemy
+        hits.All.Clear();
         s.Step(1.1f);
         Assert.False(spit);
         Assert.Contains(hits.All, h => h.victimBody == e && h.attackerBody && h.attackerBody.GetComponent<BastionUnit>()?.Kind == BastionUnitKind.Gunner);

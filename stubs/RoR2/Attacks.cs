@@ -33,10 +33,12 @@ public partial class BulletAttack {
     public bool isCrit, smartCollision; public int hitMask = LayerIndex.CommonMasks.bullet, stopperMask = LayerIndex.CommonMasks.bullet;
     public FalloffModel falloffModel = FalloffModel.DefaultBullet; public ProcChainMask procChainMask;
     public HitCallback hitCallback = defaultHitCallback;
-    // Damages another team's hurt box; returns whether the bullet goes on (it stops on anything in stopperMask).
+    // Damages another team's hurt box; returns whether the bullet goes on: past the shooter's own team, else it stops on
+    // anything in stopperMask.
     public static readonly HitCallback defaultHitCallback = (BulletAttack b, ref BulletHit hit) => {
         var hc = hit.hitHurtBox ? hit.hitHurtBox.healthComponent : null;
-        if (hc && TeamComponent.GetObjectTeam(hc.gameObject) != TeamComponent.GetObjectTeam(b.owner)) {
+        if (hc && TeamComponent.GetObjectTeam(hc.gameObject) == TeamComponent.GetObjectTeam(b.owner)) return true;
+        if (hc) {
             var info = new DamageInfo { attacker = b.owner, inflictor = b.weapon, damage = b.damage, crit = b.isCrit, position = hit.point,
                 force = hit.direction * b.force, procCoefficient = b.procCoefficient, procChainMask = b.procChainMask };
             GlobalEventManager.ServerHit(hc, info);
