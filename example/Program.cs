@@ -22,7 +22,7 @@ public sealed class Session : IDisposable {
     public CharacterBody Player => User.cachedBody;
     readonly TextWriter output; readonly System.Diagnostics.Stopwatch realTime; long frames;
     readonly Dictionary<string, float> held = new(); Vector3 move; float moveFor; Func<Vector3> aim;
-    Dictionary<string, string> shown = new(); readonly HashSet<GameObject> seen = new();
+    Dictionary<string, string> shown = new(); readonly HashSet<GameObject> seen = new(); readonly List<EnemyShot> shots = new();
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
     // Loader: plug-in list and config folder, then the plug-in object (Awake runs). Game: ground, run, local player, HUD.
@@ -70,8 +70,8 @@ public sealed class Session : IDisposable {
         body.name = $"{kind} {Enemies.Count + 1}"; Enemies.Add(body); return body;
     }
     public CharacterBody Nearest => Enemies.Where(e => e && e.healthComponent.alive).OrderBy(e => (e.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
-    public void Hit(float damage) {
-        var from = Nearest;
+    public void Hit(float damage) => Hit(damage, Nearest);
+    internal void Hit(float damage, CharacterBody from) {
         Player.healthComponent.TakeDamage(new DamageInfo { damage = damage, attacker = from ? from.gameObject : null, inflictor = from ? from.gameObject : null, position = Player.corePosition, procCoefficient = 1, force = Vector3.back * 300 });
     }
     // One script line; false (and a message) when it cannot be read.
@@ -91,12 +91,15 @@ public sealed class Session : IDisposable {
             case "key": { var k = Enum.Parse<KeyCode>(words[1], true); Input.SetKey(k, true); Step(1 / 60f); Input.SetKey(k, false); Step(1 / 60f); break; }
             case "click": {
                 var text = string.Join(' ', words.Skip(1));
-                var button = Hud.GetComponentsInChildren<Button>().FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text != null && t.text.Contains(text, StringComparison.OrdinalIgnoreCase)));
-                if (!button) { output.WriteLine($"line {number}: no button labelled '{text}'"); return false; }
+                var labelled = Hud.GetComponentsInChildren<Button>().Where(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text != null && t.text.Contains(text, StringComparison.OrdinalIgnoreCase))).ToList();
+                // A player cannot press a button that the HUD has made not interactable.
+                var button = labelled.FirstOrDefault(b => b.interactable);
+                if (!button) { output.WriteLine(labelled.Count == 0 ? $"line {number}: no button labelled '{text}'" : $"line {number}: '{text}' is not available; skipped"); return false; }
                 button.onClick.Invoke(); Step(1 / 60f); break;
             }
             case "spawn" when words[1] is "ordinary" or "elite" or "boss": Spawn(words[1], F(2)); Step(1 / 60f); break;
             case "hit": Hit(F(1)); Step(1 / 60f); break;
+            case "shoot": Shoot(F(1)); Step(1 / 60f); break;
             case "item": Item(words[1], words[2]); Step(1 / 60f); break;
             case "set": Set(words[1], words[2], string.Join(' ', words.Skip(3))); Step(1 / 60f); break;
             case "box": Box(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
@@ -108,6 +111,13 @@ public sealed class Session : IDisposable {
             output.WriteLine($"line {number}: cannot read '{line.Trim()}' ({e.Message}); skipped"); return false;
         }
         return true;
+    }
+    // The nearest living enemy fires one projectile at the player.
+    void Shoot(float damage) {
+        var from = Nearest ?? throw new ArgumentException("no living enemy");
+        var shot = new GameObject(from.name + " shot"); shot.transform.position = from.corePosition;
+        shot.AddComponent<TeamFilter>().teamIndex = from.teamComponent.teamIndex; shot.AddComponent<RoR2.Projectile.ProjectileController>();
+        var flight = shot.AddComponent<EnemyShot>(); flight.Session = this; flight.From = from; flight.Damage = damage; shots.Add(flight);
     }
     static void Skill(string name) { if (name is not ("primary" or "secondary" or "utility" or "special" or "jump")) throw new FormatException("unknown skill " + name); }
     GenericSkill Slot(string name) => name switch { "primary" => Player.skillLocator.primary, "secondary" => Player.skillLocator.secondary, "utility" => Player.skillLocator.utility, "special" => Player.skillLocator.special, _ => throw new FormatException("unknown skill " + name) };
@@ -148,16 +158,36 @@ public sealed class Session : IDisposable {
     public void Changes() {
         var now = Screen();
         foreach (var (k, v) in now) if (!shown.TryGetValue(k, out var old) || old != v) output.WriteLine($"  {k.Split('#')[0]}: {v}");
+        foreach (var k in shown.Keys) if (k.EndsWith(" health") && !now.ContainsKey(k)) output.WriteLine($"  {k[..^" health".Length]}: removed");
+        // A shot that lands shows as the player's damage; one that something removed first is said once.
+        foreach (var shot in shots) if (!shot && !shot.Landed) output.WriteLine($"  {shot.name}: removed");
+        shots.RemoveAll(shot => !shot);
         var fresh = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => !g.transform.parent && seen.Add(g)).Select(g => g.name).ToList();
         if (fresh.Count > 0) output.WriteLine("  new objects: " + string.Join(", ", fresh.GroupBy(n => n).Select(g => g.Count() > 1 ? $"{g.Key} x{g.Count()}" : g.Key)));
         shown = now;
     }
     public void Dispose() { UnityEngine.Object.Destroy(Loader); EngineLoop.Frame(); EngineLoop.Reset(); }
 }
+// An enemy's projectile: flies at the player at a fixed speed and deals its damage on arrival, unless something removes
+// it first (the Arc Interceptor destroys enemy projectiles).
+sealed class EnemyShot : MonoBehaviour {
+    const float Speed = 10; internal Session Session; internal CharacterBody From; internal float Damage; internal bool Landed;
+    void FixedUpdate() {
+        if (!Session.Player) { Destroy(gameObject); return; }
+        var to = Session.Player.corePosition - transform.position; float step = Speed * Time.fixedDeltaTime;
+        if (to.magnitude > step) { transform.position += to.normalized * step; return; }
+        Session.Hit(Damage, From); Landed = true; Destroy(gameObject);
+    }
+}
 public static class Program {
     public static int Main(string[] args) {
         var script = args.Length > 0 && args[0] != "-" ? File.ReadAllLines(args[0]) : Console.In.ReadToEnd().Split('\n');
         var config = args.Length > 1 ? args[1] : Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+        // A config file instead of a folder: the session starts from a copy of it in a fresh config folder.
+        if (File.Exists(config)) {
+            var folder = Path.Combine(Path.GetTempPath(), "bastion-session-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
+            File.Copy(config, Path.Combine(folder, BastionPlugin.Guid + ".cfg")); config = folder;
+        }
         using (var session = new Session(config, Console.Out)) {
             for (int i = 0; i < script.Length; i++) {
                 if (script[i].Split('#')[0].Trim().Length == 0) continue;

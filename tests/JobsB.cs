@@ -112,8 +112,8 @@ public class JobsB {
         c.Bank.Fabrication = 1000;
         s.Execute("key V");
         Assert.True(Shows(s, "FLIGHT / Deploy within 6m of solid ground to purchase."));
-        s.Execute("click UPGRADE / 60 FAB"); s.Step(.1f);
-        Assert.Equal(0, c.Bank.Ranks.Sum()); // no purchases in flight
+        Assert.False(s.Execute("click UPGRADE / 60 FAB")); s.Step(.1f); // not interactable in flight
+        Assert.Equal(0, c.Bank.Ranks.Sum());
         s.Execute("key V"); Assert.False(Shows(s, "ENGINEERING   "));
         Deploy(s); s.Execute("key V");
         Assert.True(Shows(s, "1000 FABRICATION"));
