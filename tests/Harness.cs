@@ -19,6 +19,11 @@ public static class Harness {
         File.WriteAllText(Path.Combine(folder, BastionPlugin.Guid + ".cfg"), string.Concat(settings.Select(x => $"[{x.section}]\n{x.key} = {x.value}\n")));
         return new Session(folder);
     }
+    // Fabrication at 10/s idle and 20/s in combat, ranks at 5, 10 and 20: the balance example/session.cfg gives a session.
+    public static readonly (string, string, string)[] Workshop = { ("Balance - Fabrication", "IdleFabrication", "600"),
+        ("Balance - Fabrication", "CombatFabrication", "1200"), ("Balance - Upgrades", "CostOne", "5"), ("Balance - Upgrades", "CostTwo", "10"), ("Balance - Upgrades", "CostThree", "20") };
+    // Clicks each label on the open Engineering panel and lets it show the new state, as a player would.
+    public static void Click(Session s, params string[] labels) { foreach (var l in labels) { Assert.True(s.Execute("click " + l), l); s.Step(.1f); } }
     public static BastionController C(Session s) => s.Player.GetComponent<BastionController>();
     public static bool Shows(Session s, string text) => s.Hud.GetComponentsInChildren<TMP_Text>().Any(t => t.text != null && t.text.Contains(text));
 }

@@ -1,4 +1,4 @@
-// Jobs 2-8 of JOBS.md through the example host: the survivor, flight, the mobile kit, deploy/pack and the Ion Lance.
+// The survivor, flight, the mobile kit, deploy/pack and the Ion Lance through the example host.
 using System.Linq;
 using IvoryBastion.Example;
 using RoR2;
@@ -51,13 +51,19 @@ public class JobsA {
 
     [Fact]
     public void NeedlefireRicochetsOnlyAtSkirmisherRankThreeDuringBlueShift() {
-        using var s = Start();
+        using var s = Start(Workshop.Append(("Balance - Blue Shift", "ShiftCooldown", "1")).ToArray());
         var c = C(s); var near = s.Spawn("ordinary", 10); var behind = s.Spawn("ordinary", 16);
+        void Fire() { s.Execute("aim enemy 1"); s.Execute("hold primary 0.1"); s.Execute("wait 0.1"); }
         s.Execute("hold special 0.05"); Assert.True(c.Bank.RedlineTime > 0);
-        s.Execute("aim enemy 1"); s.Execute("hold primary 0.1"); s.Execute("wait 0.1");
-        Assert.True(Health(near) < 80); Assert.Equal(80, Health(behind)); // rank 0: the shot stops at the first enemy
-        c.Bank.Ranks[3] = 3; // what buying the fourth track's third rank leaves in the bank
-        s.Execute("hold primary 0.1"); s.Execute("wait 0.1");
+        Fire(); Assert.True(Health(near) < 80); Assert.Equal(80, Health(behind)); // rank 0: the shot stops at the first enemy
+        // The fourth track's rank III, bought on the panel while sieged; back in flight once Blue Shift is over.
+        s.Execute("press utility"); s.Execute("wait 6"); s.Execute("key V");
+        Click(s, "UPGRADE / 5", "UPGRADE / 5", "UPGRADE / 5", "UPGRADE / 5", "UPGRADE / 10", "UPGRADE / 10", "UPGRADE / 10", "UPGRADE / 10", "UPGRADE / 20", "UPGRADE / 20");
+        Assert.Equal(3, c.Bank.Ranks[3]);
+        s.Execute("key V"); s.Execute("item reset utility"); s.Execute("press utility"); s.Execute("wait 3");
+        Assert.False(c.Sieged); Assert.Equal(0, c.Bank.RedlineTime);
+        Fire(); Assert.Equal(80, Health(behind));
+        s.Execute("hold special 0.05"); Fire();
         Assert.True(Health(behind) < 80);
     }
 

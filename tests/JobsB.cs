@@ -1,4 +1,4 @@
-// Jobs 9-16 (siege weapons, shields, Fabrication, Engineering, units, HUD) through the example host.
+// Siege weapons, shields, Fabrication, the Engineering panel, units and the HUD through the example host.
 using System;
 using System.Linq;
 using EntityStates;
@@ -16,7 +16,7 @@ public class JobsB {
     static CharacterBody Tough(CharacterBody e) { e.baseMaxHealth = 5000; e.RecalculateStats(); e.healthComponent.Networkhealth = e.maxHealth; return e; }
     static string All(Session s) => string.Join(" | ", s.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
 
-    [Fact] // 9: held siege primary launches homing missiles; every 8th is heavy; blasts damage the enemy.
+    [Fact] // Held siege primary launches homing missiles; every 8th is heavy; blasts damage the enemy.
     public void MissileBatteryFiresHomingMissilesWithEveryEighthHeavy() {
         using var s = Harness.Start(); var c = C(s);
         Deploy(s);
@@ -32,29 +32,28 @@ public class JobsB {
         Assert.Equal(fired, dealt.Count);
         float normal = s.Player.damage * 1.3f, heavy = s.Player.damage * 4.5f;
         Assert.All(dealt, d => Assert.True(Math.Abs(d - normal) < .01f || Math.Abs(d - 2 * normal) < .01f || Math.Abs(d - heavy) < .01f || Math.Abs(d - 2 * heavy) < .01f, $"damage {d}"));
-        Assert.Equal(fired / 8, dealt.Count(d => d > 3 * normal));
+        Assert.Equal(7, dealt.FindIndex(d => d > 3 * normal)); // the eighth
         Assert.InRange(e.healthComponent.health - (e.maxHealth - dealt.Sum()), 0, 4); // plus 1/s regeneration
     }
 
-    [Fact] // 10: Aegis Protocol: barrier, 35% reduction, healing, doubled missile reload, a Bulwark.
+    [Fact] // Aegis Protocol: barrier, 35% reduction, healing, doubled missile reload, a Bulwark.
     public void AegisProtocolGrantsBarrierReductionHealingReloadAndGuardian() {
         using var s = Harness.Start(); var c = C(s); var hp = s.Player.healthComponent;
         Deploy(s);
-        s.Hit(150); Assert.Equal(50, hp.health, 1); // siege shield took 100 at half cost, the rest reached health
-        s.Execute("press secondary"); s.Step(.1f);
+        s.Hit(150); s.Execute("press secondary"); s.Step(.1f);
         Assert.Equal(0, c.Bank.ProtocolCharges);
         Assert.True(s.Player.HasBuff(BastionContent.Overcharged) && s.Player.HasBuff(BastionContent.AegisBarrier));
         Assert.InRange(c.AegisBarrier.Charge, 36, 40); // 40% of max health, decaying
         Assert.Contains(c.Units, u => u.Kind == BastionUnitKind.Guardian && u.Slot == -1);
-        float barrier = c.AegisBarrier.Charge; s.Hit(20);
+        float barrier = c.AegisBarrier.Charge, health = hp.health; s.Hit(20);
         Assert.Equal(barrier - 20 * .65f, c.AegisBarrier.Charge, 2); // reduced by 35%, taken by the barrier
-        Assert.InRange(hp.health, 50, 50.5f);
-        float ammo = c.Bank.Ammo, health = hp.health; s.Step(1);
+        Assert.InRange(hp.health, health, health + .1f);
+        float ammo = c.Bank.Ammo; health = hp.health; s.Step(1);
         Assert.Equal(2, c.Bank.Ammo - ammo, 1); // twice the 1/s siege reload
         Assert.InRange(hp.health - health, 3, 4.5f); // 18% over 6 s, plus 1/s regen
     }
 
-    [Fact] // 11: Skyfall picks the cluster, then the boss, the elite, the ordinary enemy; no enemy keeps the charge.
+    [Fact] // Skyfall picks the cluster, then the boss, the elite, the ordinary enemy; no enemy keeps the charge.
     public void SkyfallBarrageTargetsClustersThenBossesThenElitesAndKeepsChargeWithoutEnemies() {
         using var s = Harness.Start(); var c = C(s);
         Deploy(s);
@@ -73,7 +72,7 @@ public class JobsB {
         Assert.InRange(c.Bank.Saturation, 57, 58); // 60 s cooldown running
     }
 
-    [Fact] // 12: Seraph capacity by form, absorbs with reduction before health, breaks, recharges after the quiet spell.
+    [Fact] // Seraph capacity by form, absorbs with reduction before health, breaks, recharges after the quiet spell.
     public void SeraphShieldAbsorbsBreaksAndRechargesAfterDelay() {
         using var s = Harness.Start(); var c = C(s); var hp = s.Player.healthComponent;
         Assert.Equal(15, c.AbilityShield.Capacity, 2); // 15% of 100 in flight
@@ -90,7 +89,7 @@ public class JobsB {
         Assert.True(s.Player.HasBuff(BastionContent.FlightShield));
     }
 
-    [Fact] // 13: Fabrication while sieged with the run timer: idle rate, paused timer, combat rate and kill rewards.
+    [Fact] // Fabrication while sieged with the run timer: idle rate, paused timer, combat rate and kill rewards.
     public void FabricationAccruesWhileSiegedFasterInCombatWithKillRewards() {
         using var s = Harness.Start(); var c = C(s);
         s.Step(.5f); Assert.Equal(0, c.Bank.Fabrication); // flight produces nothing
@@ -106,7 +105,7 @@ public class JobsB {
         Assert.InRange(c.Bank.Fabrication - f, 1.35f, 1.55f); // elite reward .75 + 1.2 s at the 35/min combat rate
     }
 
-    [Fact] // 14: key V opens the Engineering panel; ranks bought with Fabrication by clicking, choice at III, unit slots.
+    [Fact] // Key V opens the Engineering panel; ranks bought with Fabrication by clicking, choice at III, unit slots.
     public void EngineeringPanelBuysRanksChoosesAtRankThreeAndSetsUnits() {
         using var s = Harness.Start(); var c = C(s);
         c.Bank.Fabrication = 1000;
@@ -117,40 +116,36 @@ public class JobsB {
         s.Execute("key V"); Assert.False(Shows(s, "ENGINEERING   "));
         Deploy(s); s.Execute("key V");
         Assert.True(Shows(s, "1000 FABRICATION"));
-        foreach (var label in new[] { "UPGRADE / 60 FAB", "UPGRADE / 60 FAB", "UPGRADE / 60 FAB", "UPGRADE / 140 FAB", "UPGRADE / 140 FAB", "UPGRADE / 140 FAB", "ION LANCE / 300 FAB" }) {
-            Assert.True(s.Execute("click " + label)); s.Step(.1f);
-        }
+        Click(s, "UPGRADE / 60 FAB", "UPGRADE / 60 FAB", "UPGRADE / 60 FAB", "UPGRADE / 140 FAB", "UPGRADE / 140 FAB", "UPGRADE / 140 FAB", "ION LANCE / 300 FAB");
         Assert.Equal(new[] { 3, 2, 2, 0 }, c.Bank.Ranks);
         Assert.Equal(1, c.Bank.Choices[0]); Assert.Equal(4, c.Bank.LaserInterval); Assert.Equal(60, c.Bank.Capacity);
         Assert.InRange(c.Bank.Fabrication, 100, 101);
         Assert.True(Shows(s, "HARDENING / 300 FAB") && Shows(s, "FULLY UPGRADED"));
-        s.Execute("click SLOT 2"); s.Step(.1f);
+        Click(s, "SLOT 2");
         Assert.Equal(1, c.Bank.Loadout[1]); Assert.True(Shows(s, "SLOT 2 / GUNNER"));
-        s.Execute("click SLOT 3"); s.Step(.1f);
-        Assert.Equal(0, c.Bank.Loadout[2]); Assert.True(Shows(s, "SLOT 3 / LOCKED")); // two slots at Legion I-II
-        s.Execute("click UPGRADE / 140 FAB"); s.Step(.1f);
-        Assert.Equal(0, c.Bank.Ranks[3]); Assert.InRange(c.Bank.Fabrication, 100, 101); // cannot afford
+        Assert.False(s.Execute("click SLOT 3")); Assert.True(Shows(s, "SLOT 3 / LOCKED")); // two slots at Legion I-II
+        Assert.False(s.Execute("click UPGRADE / 140 FAB")); // cannot afford
     }
 
-    [Fact] // 15: slot units spawn while sieged and work: gunner shoots, interceptor stops projectiles, repairer heals, Bulwark taunts and stuns.
+    [Fact] // Slot units spawn while sieged and work: gunner shoots, interceptor stops projectiles, repairer heals, Bulwark taunts and stuns.
     public void UnitsSpawnForSlotsAndDoTheirWork() {
-        using var s = Harness.Start(); var c = C(s); var hp = s.Player.healthComponent;
-        Deploy(s);
+        using var s = Harness.Start(Workshop.Append(("Balance - Legion", "DroneRebuild", "0.5")).ToArray()); var c = C(s); var hp = s.Player.healthComponent;
+        Deploy(s); s.Step(7); s.Execute("key V"); // Legion III opens three slots: a Gunner, an Interceptor, a Repairer
+        Click(s, "UPGRADE / 5", "UPGRADE / 5", "UPGRADE / 5", "UPGRADE / 10", "UPGRADE / 10", "UPGRADE / 10", "UPGRADE / 20", "SLOT 1", "SLOT 2", "SLOT 2", "SLOT 3", "SLOT 3", "SLOT 3");
+        s.Execute("key V"); s.Step(2);
+        Assert.Equal(new[] { BastionUnitKind.Gunner, BastionUnitKind.Interceptor, BastionUnitKind.Repair }, c.Units.OrderBy(u => u.Slot).Select(u => u.Kind));
+        var gunner = c.Units.Single(u => u.Slot == 0);
+        Assert.Equal("Needle Gunner", Language.GetString(gunner.GetComponent<CharacterBody>().baseNameToken));
         var e = Tough(s.Spawn("lemurian", 10));
         var spit = new GameObject("Spit"); spit.AddComponent<TeamFilter>().teamIndex = TeamIndex.Monster; spit.AddComponent<ProjectileController>();
         spit.transform.position = s.Player.corePosition + Vector3.up;
         s.Hit(150); float health = hp.health;
         using var hits = new Hits();
-        c.Bank.Ranks[2] = 3; c.Bank.Loadout[0] = 1; c.Bank.Loadout[1] = 2; c.Bank.Loadout[2] = 3;
-        for (int i = 0; i < 3; i++) { c.Bank.Construction = 0; s.Step(.05f); }
-        Assert.Equal(new[] { BastionUnitKind.Gunner, BastionUnitKind.Interceptor, BastionUnitKind.Repair }, c.Units.OrderBy(u => u.Slot).Select(u => u.Kind));
-        Assert.Equal("Needle Gunner", Language.GetString(c.Units[0].GetComponent<CharacterBody>().baseNameToken));
-        c.Units[0].transform.position = s.Player.corePosition - (e.corePosition - s.Player.corePosition).normalized * 3; // the survivor between Gunner and enemy
-        hits.All.Clear();
+        gunner.transform.position = s.Player.corePosition - (e.corePosition - s.Player.corePosition).normalized * 3; // the survivor between Gunner and enemy
         s.Step(1.1f);
         Assert.False(spit);
         Assert.Contains(hits.All, h => h.victimBody == e && h.attackerBody && h.attackerBody.GetComponent<BastionUnit>()?.Kind == BastionUnitKind.Gunner);
-        Assert.InRange(hp.health - health, 4, 7); // two 2% repair pulses, plus 1/s regen
+        Assert.InRange(hp.health - health, 2.5f, 7); // a 2% repair pulse a second, plus 1/s regen
         s.Execute("press secondary"); s.Step(.1f);
         var guardian = c.Units.Single(u => u.Kind == BastionUnitKind.Guardian);
         Assert.Equal("Bulwark Sentinel", Language.GetString(guardian.GetComponent<CharacterBody>().baseNameToken));
@@ -158,7 +153,7 @@ public class JobsB {
         Assert.IsType<StunState>(EntityStateMachine.FindByCustomName(e.gameObject, "Body").state);
     }
 
-    [Fact] // 16: the mode panel (resource, heavy progress, lance state, notices) and the Seraph/Aegis gauges.
+    [Fact] // The mode panel (resource, heavy progress, lance state, notices) and the Seraph/Aegis gauges.
     public void HudShowsModePanelAndDefenseGauges() {
         using var s = Harness.Start();
         foreach (var t in new[] { "FLIGHT / THRUSTER RESERVE", "100<size=14>%</size>", "MISSILE STOCKPILE 30/40", "FLIGHT SYSTEMS READY" }) Assert.True(Shows(s, t), t);

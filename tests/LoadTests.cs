@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using R2API;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RiskOfOptions;
 using Xunit;
 namespace IvoryBastion.Tests {
@@ -16,27 +18,27 @@ public class LoadTests {
                 .Where(d => d.Method.DeclaringType?.Assembly == mod).Select(d => $"{x.t.FullName}.{x.f.Name}: {d.Method.DeclaringType.Name}.{d.Method.Name}")).ToArray();
     }
     [Fact]
-    public void AwakeCreatesContentAndOnDestroyUndoesIt() {
-        var log = new StringWriter(); var console = Console.Out; Console.SetOut(log);
-        var folder = Harness.Folder();
-        try {
-            using (var s = new Example.Session(folder)) {
-                Assert.Contains("Ivory Bastion 0.32.0:", log.ToString());
-                Assert.True(File.Exists(s.Plugin.Config.ConfigFilePath));
-                Assert.Contains(ContentAddition.SurvivorDefs, d => d.cachedName == "IvoryBastion");
-                Assert.Equal(8, BastionContent.Mobile.Concat(BastionContent.Siege).Distinct().Count());
-                Assert.True(ModSettingsManager.Options.Count > 137);
-                Assert.Contains(ModHandlers(), h => h.Contains("HealthComponent.takeDamage"));
-                s.Set("Audio", "Volume", "0.3"); s.Set("Balance - Needlefire", "NeedleAmmo", "1");
-            }
-            Assert.Empty(ModHandlers());
-            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Transpilers.Count > 0);
-            // The next start reads the saved values back, and the run applies the balance one.
-            using (var s = new Example.Session(folder)) {
-                Assert.Equal(0.3f, BastionPlugin.AudioVolume.Value);
-                Assert.Equal(1f, BastionBank.NeedleAmmoPerHit);
-            }
-        } finally { Console.SetOut(console); }
+    public void AwakeJoinsTheModAndOnDestroyUndoesIt() {
+        const BindingFlags F = BindingFlags.Static | BindingFlags.NonPublic;
+        var registered = (List<Type>)typeof(NetworkingAPI).GetField("types", F).GetValue(null); var audio = typeof(BastionAudio).GetField("output", F);
+        var folder = Harness.Folder(); int survivors = ContentAddition.SurvivorDefs.Count, options = ModSettingsManager.Options.Count;
+        using (var s = new Example.Session(folder)) {
+            Assert.Contains(ContentAddition.SurvivorDefs.Skip(survivors), d => d.cachedName == "IvoryBastion");
+            Assert.Equal(8, BastionContent.Mobile.Concat(BastionContent.Siege).Distinct().Count());
+            Assert.True(ModSettingsManager.Options.Count - options > 137);
+            Assert.All(typeof(BastionPlugin).Assembly.GetTypes().Where(typeof(INetMessage).IsAssignableFrom), t => Assert.Contains(t, registered));
+            Assert.Contains(ModHandlers(), h => h.Contains("HealthComponent.takeDamage"));
+            s.Execute("press special"); Assert.NotNull(audio.GetValue(null)); // the first cue opens the audio device
+            s.Set("Audio", "Volume", "0.3"); s.Set("Balance - Needlefire", "NeedleAmmo", "1");
+        }
+        Assert.Null(audio.GetValue(null));
+        Assert.Empty(ModHandlers());
+        Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Transpilers.Count > 0);
+        // The next start reads the saved values back, and the run applies the balance one.
+        using (var s = new Example.Session(folder)) {
+            Assert.Equal(0.3f, BastionPlugin.AudioVolume.Value);
+            Assert.Equal(1f, BastionBank.NeedleAmmoPerHit);
+        }
     }
 }
 }

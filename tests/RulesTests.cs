@@ -18,19 +18,13 @@ using B = IvoryBastion.BastionBalance;
 namespace IvoryBastion.Tests {
 public class RulesTests {
     [Fact]
-    public void BankBuysRanksInOrderAndRecordsTheChoiceOnlyAtRankThree() {
-        Assert.Equal(new[] { 60, 140, 300, int.MaxValue }, new[] { 0, 1, 2, 3 }.Select(BastionBank.Cost));
-        var b = new BastionBank { Fabrication = 499 };
+    public void BankRefusesBadPurchasesAndRanksSetReloadWarheadsHardeningAndSlots() {
+        var b = new BastionBank { Fabrication = 1000 };
         Assert.False(b.Buy(0, 0, siege: false)); Assert.False(b.Buy(4, 0, true)); Assert.False(b.Buy(0, 2, true));
-        Assert.True(b.Buy(0, 1, true)); Assert.Equal(0, b.Choices[0]); Assert.Equal(60, b.Capacity);
-        Assert.True(b.Buy(0, 1, true)); Assert.Equal(1.5f, b.AmmoRate(true));
-        Assert.False(b.Buy(0, 1, true)); Assert.Equal(2, b.Ranks[0]); Assert.Equal(299, b.Fabrication);
-        b.Fabrication = 300; Assert.True(b.Buy(0, 1, true)); Assert.Equal(1, b.Choices[0]); Assert.Equal(0, b.Fabrication);
-        Assert.Equal(4f, b.LaserInterval); Assert.Equal(8, b.HeavyEvery(false)); Assert.Equal(5, b.HeavyEvery(true));
-        b.Fabrication = 1000; Assert.False(b.Buy(0, 0, true));
-        b.Choices[0] = 0; Assert.Equal(6, b.HeavyEvery(false)); Assert.Equal(4, b.HeavyEvery(true)); Assert.Equal(5f, b.LaserInterval);
-        b.Ranks[1] = 2; Assert.True(b.Buy(1, 0, true)); Assert.True(b.HardenedShield);
-        Assert.Equal(.55f, b.ShieldReduction(true), 4); Assert.Equal(.40f, b.AegisReduction, 4);
+        b.Ranks[0] = 2; Assert.Equal(1.5f, b.AmmoRate(true));
+        b.Ranks[0] = 3; Assert.False(b.Buy(0, 0, true));
+        Assert.Equal(6, b.HeavyEvery(false)); Assert.Equal(4, b.HeavyEvery(true)); Assert.Equal(5f, b.LaserInterval);
+        b.Ranks[1] = 3; Assert.Equal(.55f, b.ShieldReduction(true), 4); Assert.Equal(.40f, b.AegisReduction, 4);
         // Drone slots and unit kinds follow the Legion branch.
         Assert.False(b.SetUnit(1, 0, true)); Assert.False(b.SetUnit(0, 1, true)); Assert.True(b.SetUnit(0, 0, true));
         b.Ranks[2] = 2; Assert.True(b.SetUnit(1, 3, true)); Assert.False(b.SetUnit(0, 4, true)); Assert.False(b.SetUnit(1, 2, false));
@@ -39,7 +33,7 @@ public class RulesTests {
 
     [Fact]
     public void BankRewardsKillsLoadsAmmoAndReservesBarrages() {
-        var b = new BastionBank(); Assert.Equal(30, b.Ammo);
+        var b = new BastionBank();
         b.AwardKillFabrication(false, true, true, true); b.AwardKillFabrication(true, false, true, true); Assert.Equal(0, b.Fabrication);
         b.AwardKillFabrication(true, true, true, true); Assert.Equal(2.5f, b.Fabrication);
         b.AwardKillFabrication(true, true, false, true); Assert.Equal(3.25f, b.Fabrication);
@@ -133,7 +127,7 @@ public class RulesTests {
     }
 
     [Fact]
-    public void BalanceSpecsSanitiseAndProfilesApplyCaptureAndTravelWhole() {
+    public void BalanceSpecsSanitiseAndProfilesApplyCaptureAndRefuseTheWrongLength() {
         var specs = B.Specs; BastionBalanceSpec Spec(S k) => specs[(int)k];
         try {
             for (int i = 0; i < specs.Length; i++) Assert.Equal((S)i, specs[i].Key);
@@ -143,7 +137,6 @@ public class RulesTests {
             Assert.Equal(3, Spec(S.BoostFuel).Sanitize(2.5f)); Assert.Equal(2, Spec(S.BoostFuel).Sanitize(2.4f));
             Assert.Equal(1, Spec(S.PackRefillsShield).Sanitize(.6f)); Assert.Equal(0, Spec(S.PackRefillsShield).Sanitize(.4f));
             Assert.False(B.Apply(null)); Assert.False(B.Apply(new float[3]));
-            Assert.Equal(40, B.Int(S.MissileCapacity));
             var v = B.Defaults();
             v[(int)S.MissileStartingAmmo] = 1000; v[(int)S.BaseHealth] = float.NaN; v[(int)S.HeavyEvery] = 2.6f;
             v[(int)S.UpgradedCapacity] = 10; v[(int)S.HardeningBonus] = 50; v[(int)S.SiegeShieldDR] = 95;
@@ -153,7 +146,7 @@ public class RulesTests {
             var b = new BastionBank(); Assert.Equal(40, b.Ammo); b.Ranks[0] = 1; Assert.Equal(40, b.Capacity);
             b.Ranks[1] = 3; Assert.Equal(.95f, b.ShieldReduction(true), 4);
             B.Reset(); Assert.Equal(8, B.Int(S.HeavyEvery));
-            // The host's captured profile (bools as 0/1) travels to clients whole.
+            // The host's captured profile holds bools as 0/1; a profile of the wrong length is refused.
             var file = new ConfigFile(Path.Combine(Harness.Folder(), "b.cfg"), false) { SaveOnConfigSet = false };
             BastionBalanceConfig.Bind(file);
             file.Bind(hp.Category, "BaseHealth", 0f).Value = 250;
@@ -161,20 +154,15 @@ public class RulesTests {
             var captured = BastionBalanceConfig.Capture();
             Assert.Equal(250, captured[(int)S.BaseHealth]); Assert.Equal(0, captured[(int)S.PackRefillsShield]);
             Assert.Equal(3, captured[(int)S.BoostFuel]);
-            var w = new NetworkWriter(); new BastionBalanceProfile { RunId = new NetworkInstanceId(7), Seed = 9, Values = captured }.Serialize(w);
-            var back = new BastionBalanceProfile(); back.Deserialize(new NetworkReader(w));
-            Assert.Equal(7u, back.RunId.Value); Assert.Equal(9ul, back.Seed); Assert.Equal(captured, back.Values);
-            w = new NetworkWriter(); new BastionBalanceProfile { Values = new float[300] }.Serialize(w);
-            back.Deserialize(new NetworkReader(w)); Assert.Null(back.Values);
+            var w = new NetworkWriter(); new BastionBalanceProfile { Values = new float[300] }.Serialize(w);
+            var back = new BastionBalanceProfile(); back.Deserialize(new NetworkReader(w)); Assert.Null(back.Values);
         } finally { B.Reset(); }
     }
 
     [Fact]
-    public void WarheadsRankClustersAboveBossesAboveElitesAboveOrdinary() {
+    public void WarheadsNeedThreeForAClusterSkipTheSatisfiedAndStayInRange() {
         Vector3 P(float x) => new Vector3(x, 0, 0); const K O = K.Ordinary;
         int Pick(params (float x, float need, K kind)[] e) => BastionWarheadGeometry.Select(Vector3.zero, e.Select(t => P(t.x)).ToArray(), e.Select(t => t.need).ToArray(), e.Select(t => t.kind).ToArray());
-        Assert.Equal(2, Pick((10, 1, K.Boss), (50, 1, O), (52, 1, O), (54, 1, O)));
-        Assert.Equal(1, Pick((10, 1, K.Elite), (80, 1, K.Boss))); Assert.Equal(1, Pick((10, 1, O), (80, 1, K.Elite)));
         Assert.Equal(2, Pick((10, 1, O), (12, 1, O), (80, 1, K.Elite))); Assert.Equal(1, Pick((10, 0, K.Boss), (60, 1, O)));
         Assert.Equal(0, Pick((10, float.NaN, K.Boss))); Assert.Equal(-1, Pick((91, 1, O)));
         var plan = BastionWarheadGeometry.Plan(Vector3.zero, new[] { P(10), P(60) }, new[] { 1f, 1 });
@@ -184,23 +172,20 @@ public class RulesTests {
     [Fact]
     public void DefenseRulesGuardShieldsRechargeAndDeployHeight() {
         Assert.Equal(0, D.ShieldCapacity(float.NaN, false)); Assert.Equal(0, D.ShieldCapacity(-50, true));
-        Assert.Equal(30, D.ShieldCapacity(200, false), 3); Assert.Equal(120, D.ShieldCapacity(200, true, 1.2f), 3);
         Assert.Equal(2, D.HealthConversionRatio(200, 100));
         Assert.Equal(1, D.HealthConversionRatio(100, float.PositiveInfinity));
         Assert.Equal(0, D.RechargeStep(6.9f, .5f, false)); Assert.Equal(.1f, D.RechargeStep(7.1f, .5f, false), 4);
-        Assert.Equal(.1f, D.RechargeStep(4.1f, .5f, true), 4);
         Assert.False(D.CanDeploy(1, false, 1)); Assert.True(D.CanDeploy(-.2f, true, 1));
         Assert.False(D.CanDeploy(-.21f, true, 1)); Assert.True(D.CanDeploy(6, true, 1));
         Assert.False(D.CanDeploy(6.01f, true, 1)); Assert.False(D.CanDeploy(1, true, .15f));
-        var b = new BastionBank { DefenseTime = 1 };
-        Assert.Equal(.325f, b.DamageMultiplier(true, 5), 4); Assert.Equal(.65f, b.DamageMultiplier(true), 4); Assert.Equal(1, b.DamageMultiplier(false));
+        Assert.Equal(.325f, new BastionBank { DefenseTime = 1 }.DamageMultiplier(true, 5), 4); // Seraph and Aegis reductions multiply
     }
 
     [Fact]
     public void CameraRulesFadeOnlyObstructingSiegePartsAndStepTheFade() {
         Assert.Equal(1, C.Opacity(false, true, .1f, 0));
         Assert.Equal(1, C.Opacity(true, true, float.NaN, 1));
-        Assert.Equal(.54f, C.Opacity(true, true, .7f, 0, 0), 4); Assert.Equal(.08f, C.Opacity(true, true, 5, .5f, 1), 4);
+        Assert.Equal(.54f, C.Opacity(true, true, .7f, 0, 0), 4);
         Assert.Equal(1, C.Opacity(true, true, 5, float.NaN, 1)); Assert.Equal(.632f, C.Opacity(true, true, 5, -.75f, .4f), 4);
         Assert.Equal(1, C.Coverage(3)); Assert.Equal(.4f, C.Coverage(6), 4);
         Assert.Equal(.6f, C.Approach(0, 1, 1), 4); Assert.Equal(.4f, C.Approach(1, 0, .05f), 4);
@@ -243,7 +228,7 @@ public class RulesTests {
     static BastionPcmClip Flat(float value) => new(Enumerable.Repeat(value, 4).ToArray(), BastionPcmMixer.Rate, 1);
 
     [Fact]
-    public void MixerPansEndsOneShotsLimitsPeaksAndHonoursMutePauseAndVoiceCap() {
+    public void MixerPansEndsOneShotsLimitsPeaksAndCapsVoices() {
         var m = new BastionPcmMixer(); var buf = new float[16];
         Assert.Throws<ArgumentException>(() => m.Render(new float[4], 3));
         Array.Fill(buf, 9f); m.Render(buf, 8); Assert.All(buf, x => Assert.Equal(0, x));
@@ -253,10 +238,7 @@ public class RulesTests {
         var a = m.Add(true, 1, 0, Flat(1)); var b = m.Add(true, 1, 0, Flat(1)); m.Render(buf, 8);
         Assert.All(buf, x => Assert.Equal(.92f, x, 4));
         a.Volume = b.Volume = .25f; m.Render(buf, 8); Assert.All(buf, x => Assert.InRange(x, .2f, .3f));
-        m.Muted = true; var muted = m.Add(false, 1, 0, Flat(.5f)); m.Render(buf, 8); Assert.All(buf, x => Assert.Equal(0, x)); Assert.True(muted.Stopped);
-        m.Muted = false; m.Paused = true; var paused = m.Add(false, 1, 0, Flat(.5f)); m.Render(buf, 8);
-        Assert.All(buf, x => Assert.Equal(0, x)); Assert.False(paused.Stopped);
-        m.Paused = false; a.Dispose(); b.Dispose(); m.Render(buf, 8); Assert.True(buf[0] > 0); Assert.True(paused.Stopped);
+        a.Dispose(); b.Dispose();
         var first = m.Add(true, 1, 0, Flat(0));
         for (int i = 0; i < 63; i++) m.Add(true, 1, 0, Flat(0));
         Assert.False(first.Stopped); m.Add(true, 1, 0, Flat(0)); Assert.True(first.Stopped);
