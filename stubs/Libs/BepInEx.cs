@@ -18,12 +18,11 @@ public abstract partial class BaseUnityPlugin : MonoBehaviour {
     public ManualLogSource Logger => logger ??= new ManualLogSource(Info.Name);
     public ConfigFile Config => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true);
 }
-[AttributeUsage(AttributeTargets.Class)] public sealed partial class BepInPlugin : Attribute { public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; } public string GUID, Name, Version; }
+[AttributeUsage(AttributeTargets.Class)] public sealed partial class BepInPlugin : Attribute { public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; } public string GUID, Name; }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed partial class BepInDependency : Attribute {
     [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-    public string DependencyGUID; public DependencyFlags Flags; public string MinimumVersion;
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { MinimumVersion = MinimumDependencyVersion; }
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
+    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
 }
 // Filled by the host for each loaded plug-in.
 public partial class PluginInfo { public BepInPlugin Metadata; public BaseUnityPlugin Instance; }

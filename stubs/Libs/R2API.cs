@@ -36,8 +36,7 @@ public static partial class NetMessageExtensions {
 }
 namespace R2API.Utils {
 [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)] public sealed class NetworkCompatibility : Attribute {
-    public R2API.Networking.CompatibilityLevel CompatibilityLevel; public R2API.Networking.VersionStrictness VersionStrictness;
-    public NetworkCompatibility(R2API.Networking.CompatibilityLevel compatibility = R2API.Networking.CompatibilityLevel.EveryoneMustHaveMod, R2API.Networking.VersionStrictness versionStrictness = R2API.Networking.VersionStrictness.DifferentModVersionsAreOk) { CompatibilityLevel = compatibility; VersionStrictness = versionStrictness; }
+    public NetworkCompatibility(R2API.Networking.CompatibilityLevel compatibility = R2API.Networking.CompatibilityLevel.EveryoneMustHaveMod, R2API.Networking.VersionStrictness versionStrictness = R2API.Networking.VersionStrictness.DifferentModVersionsAreOk) { }
 }
 }
 namespace R2API {
@@ -47,23 +46,20 @@ public static partial class PrefabAPI {
         var clone = UnityEngine.Object.CloneAsset(g); clone.name = nameToSet; return clone;
     }
 }
-// Content the plug-in adds; the host reads these lists (e.g. the survivor to spawn).
+// Content the plug-in adds; the host reads these lists (e.g. the survivor to spawn). Nothing reads bodies, masters,
+// skills or entity states back, so those are taken and not kept.
 public static partial class ContentAddition {
-    public static readonly List<GameObject> Bodies = new(), Masters = new();
     public static readonly List<SurvivorDef> SurvivorDefs = new();
-    public static readonly List<SkillDef> SkillDefs = new();
-    public static readonly List<SkillFamily> SkillFamilies = new();
     public static readonly List<BuffDef> BuffDefs = new();
-    public static readonly List<Type> EntityStates = new();
     static bool Add<T>(List<T> list, T item) { if (item == null || list.Contains(item)) return false; list.Add(item); return true; }
-    public static bool AddBody(GameObject bodyPrefab) => Add(Bodies, bodyPrefab);
-    public static bool AddMaster(GameObject masterPrefab) => Add(Masters, masterPrefab);
+    public static bool AddBody(GameObject bodyPrefab) => true;
+    public static bool AddMaster(GameObject masterPrefab) => true;
     public static bool AddSurvivorDef(SurvivorDef survivorDef) => Add(SurvivorDefs, survivorDef);
-    public static bool AddSkillDef(SkillDef skillDef) => Add(SkillDefs, skillDef);
-    public static bool AddSkillFamily(SkillFamily skillFamily) => Add(SkillFamilies, skillFamily);
+    public static bool AddSkillDef(SkillDef skillDef) => true;
+    public static bool AddSkillFamily(SkillFamily skillFamily) => true;
     // Buffs get their index here, in the order they are added, as the game's buff catalog would give them.
     public static bool AddBuffDef(BuffDef buffDef) { if (!Add(BuffDefs, buffDef)) return false; buffDef.buffIndex = (BuffIndex)(BuffDefs.Count - 1); return true; }
-    public static void AddEntityState<T>(out bool wasAdded) where T : EntityStates.EntityState => wasAdded = Add(EntityStates, typeof(T));
+    public static void AddEntityState<T>(out bool wasAdded) where T : EntityStates.EntityState => wasAdded = true;
 }
 public static partial class LanguageAPI { public static void Add(string key, string value) => Language.SetToken(key, value); }
 public static partial class RecalculateStatsAPI {

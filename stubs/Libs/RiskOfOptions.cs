@@ -5,14 +5,12 @@ using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;
 using UnityEngine;
 namespace RiskOfOptions {
-// What the menu would show; the host reads these.
+// The options the menu would show; the host reads these. Nothing reads the mod's description or icon back.
 public static partial class ModSettingsManager {
     public static readonly List<BaseOption> Options = new();
-    public static readonly Dictionary<string, string> Descriptions = new();
-    public static readonly Dictionary<string, Sprite> Icons = new();
-    public static void SetModDescription(string description, string modGuid, string modName) => Descriptions[modGuid] = description;
-    public static void SetModIcon(Sprite iconSprite, string modGuid, string modName) => Icons[modGuid] = iconSprite;
-    public static void AddOption(BaseOption option, string modGuid, string modName) { option.ModGuid = modGuid; option.ModName = modName; Options.Add(option); }
+    public static void SetModDescription(string description, string modGuid, string modName) { }
+    public static void SetModIcon(Sprite iconSprite, string modGuid, string modName) { }
+    public static void AddOption(BaseOption option, string modGuid, string modName) => Options.Add(option);
 }
 }
 namespace RiskOfOptions.OptionConfigs {
@@ -25,7 +23,7 @@ public partial class KeyBindConfig : BaseOptionConfig { }
 namespace RiskOfOptions.Options {
 // Setting Value (as the menu's control would) writes the entry, which clamps it, raises SettingChanged and saves.
 public abstract partial class BaseOption {
-    public ConfigEntryBase Entry { get; } public string ModGuid { get; internal set; } public string ModName { get; internal set; }
+    public ConfigEntryBase Entry { get; }
     protected BaseOption(ConfigEntryBase entry, BaseOptionConfig config) { Entry = entry; }
     public object Value { get => Entry.BoxedValue; set => Entry.BoxedValue = value; }
 }

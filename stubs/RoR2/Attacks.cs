@@ -12,7 +12,7 @@ public partial struct LayerIndex {
 // A damageable collider (on LayerIndex.entityPrecise) that points back to its HealthComponent.
 public partial class HurtBox : MonoBehaviour {
     internal static readonly List<HurtBox> live = new();
-    public HealthComponent healthComponent; public HurtBoxGroup hurtBoxGroup; public bool isBullseye;
+    public HealthComponent healthComponent;
     public Collider collider { get { Collider first = null; foreach (var c in GetComponents<Collider>()) { if (c.enabled) return c; first ??= c; } return first; } }
     void Awake() { for (var t = transform; t && !healthComponent; t = t.parent) healthComponent = t.GetComponent<HealthComponent>(); }
     void OnEnable() => live.Add(this);
@@ -21,12 +21,12 @@ public partial class HurtBox : MonoBehaviour {
         c = collider; return c && c.enabled && healthComponent && (layerMask & 1 << gameObject.layer) != 0;
     }
 }
-public partial class HurtBoxGroup : MonoBehaviour { public HurtBox[] hurtBoxes = Array.Empty<HurtBox>(); public HurtBox mainHurtBox; }
+public partial class HurtBoxGroup : MonoBehaviour { public HurtBox mainHurtBox; }
 public enum AttackerFiltering { Default, NeverHitSelf, AlwaysHitSelf }
 
 public partial class BulletAttack {
     public enum FalloffModel { None, DefaultBullet }
-    public struct BulletHit { public Vector3 direction, point, surfaceNormal; public float distance; public Collider collider; public HurtBox hitHurtBox; public GameObject entityObject; }
+    public struct BulletHit { public Vector3 direction, point; public float distance; public Collider collider; public HurtBox hitHurtBox; }
     public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
     public GameObject owner, weapon; public Vector3 origin, aimVector; public uint bulletCount = 1;
     public float damage = 1, force, maxDistance = 200, minSpread, maxSpread, radius, procCoefficient = 1;
@@ -52,12 +52,12 @@ public partial class BulletAttack {
         Vector3 dir = aimVector.normalized; var hits = new List<BulletHit>();
         int surfaces = hitMask & ~LayerIndex.entityPrecise.mask;
         if (surfaces != 0 && Physics.Raycast(origin, dir, out RaycastHit w, maxDistance, surfaces, QueryTriggerInteraction.Ignore))
-            hits.Add(new BulletHit { direction = dir, point = w.point, surfaceNormal = w.normal, distance = w.distance, collider = w.collider, entityObject = w.collider.gameObject });
+            hits.Add(new BulletHit { direction = dir, point = w.point, distance = w.distance, collider = w.collider });
         var nearest = new Dictionary<HealthComponent, BulletHit>();
         foreach (var hb in HurtBox.live) {
             if (!hb.Usable(hitMask, out var c) || hb.healthComponent.gameObject == owner || !Enter(c.bounds, dir, out float t) || t <= 0f || t > maxDistance) continue;
             if (nearest.TryGetValue(hb.healthComponent, out var o) && o.distance <= t) continue;
-            nearest[hb.healthComponent] = new BulletHit { direction = dir, point = origin + dir * t, surfaceNormal = -dir, distance = t, collider = c, hitHurtBox = hb, entityObject = hb.healthComponent.gameObject };
+            nearest[hb.healthComponent] = new BulletHit { direction = dir, point = origin + dir * t, distance = t, collider = c, hitHurtBox = hb };
         }
         hits.AddRange(nearest.Values); hits.Sort((a, b) => a.distance.CompareTo(b.distance));
         for (int i = 0; i < hits.Count; i++) { var h = hits[i]; if (!hitCallback(this, ref h)) break; }
@@ -77,7 +77,7 @@ public partial class BulletAttack {
 
 public partial class BlastAttack {
     public enum FalloffModel { None, Linear }
-    public struct BlastAttackFilterStruct { public HurtBox hurtBox; public HealthComponent healthComponent; public Vector3 hitPosition; public float distance; }
+    public struct BlastAttackFilterStruct { public HealthComponent healthComponent; public Vector3 hitPosition; public float distance; }
     public GameObject attacker, inflictor; public TeamIndex teamIndex; public Vector3 position;
     public float radius, baseDamage, baseForce, procCoefficient = 1; public bool crit; public ProcChainMask procChainMask;
     public FalloffModel falloffModel = FalloffModel.Linear; public AttackerFiltering attackerFiltering;
@@ -89,7 +89,7 @@ public partial class BlastAttack {
             if (!hb.Usable(LayerIndex.entityPrecise.mask, out var c)) continue;
             Vector3 p = Closest(c.bounds, position); float d = (p - position).magnitude;
             if (d > radius || nearest.TryGetValue(hb.healthComponent, out var o) && o.distance <= d) continue;
-            nearest[hb.healthComponent] = new BlastAttackFilterStruct { hurtBox = hb, healthComponent = hb.healthComponent, hitPosition = p, distance = d };
+            nearest[hb.healthComponent] = new BlastAttackFilterStruct { healthComponent = hb.healthComponent, hitPosition = p, distance = d };
         }
         foreach (var hit in nearest.Values) {
             var hc = hit.healthComponent; bool self = attacker && hc.gameObject == attacker;

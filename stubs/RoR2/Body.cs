@@ -91,9 +91,9 @@ public partial class CharacterBody : MonoBehaviour {
     // The body's position is its capsule centre; the feet are half the capsule height below.
     public Vector3 footPosition { get { var m = characterMotor; return transform.position - Vector3.up * (m && m.Motor ? m.Motor.CapsuleHeight * .5f : radius); } }
     public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
-    float baseRadius { get; set; } = .5f; float baseHeight { get; set; } = 1.8f;
-    public float radius { get; private set; } = .5f; public float height { get; private set; } = 1.8f; public float currentScale { get; private set; } = 1f;
-    void UpdateSizeProperties() { currentScale = transform.localScale.y; radius = baseRadius * currentScale; height = baseHeight * currentScale; }
+    float baseRadius { get; set; } = .5f; float baseHeight { get; set; } = 1.8f; // src sets both by reflection
+    public float radius { get; private set; } = .5f; public float currentScale { get; private set; } = 1f;
+    void UpdateSizeProperties() { currentScale = transform.localScale.y; radius = baseRadius * currentScale; }
 
     void Awake() {
         // Auto level stats derive the per-level growth from the base values once.
@@ -182,8 +182,9 @@ public partial class HealthComponent : MonoBehaviour {
 
     public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.RunTakeDamage(this, damageInfo, (s, i) => s.TakeDamageProcess(i));
 
-    // Armour, then barrier, then shield, then health. IL hooks read this method's shape (see STANDINS.md);
-    // NoInlining keeps a patched body in use.
+    // Armour, then barrier, then shield, then health. The mod's IL hook (BastionShieldDamageSite) needs exactly two
+    // `call set_Networkbarrier` before the first `call set_Networkshield`: the first right after `ldloc <float damage local>; sub`,
+    // the second followed by `ldloc` of that same local, after which it inserts its shield layer. NoInlining keeps a patched body in use.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamageProcess(DamageInfo damageInfo) {
         if (!alive || godMode || damageInfo.rejected) { damageInfo.rejected = true; return; }

@@ -73,20 +73,17 @@ internal static class GameContent {
         var camera = root.AddComponent<CameraTargetParams>(); camera.cameraParams = ScriptableObject.CreateInstance<CharacterCameraParams>();
         camera.cameraParams.data = new CharacterCameraParamsData { idealLocalCameraPos = new Vector3(0, 0, -10), pivotVerticalOffset = 1.2f };
         if (name == "HuntressBody") root.AddComponent<HuntressTracker>();
-        // Model: under a model base that the body turns, with its renderer, child locator, skins and hurt box.
+        // Model: under a model base that the body turns, with its renderer, skins and hurt box.
         var modelBase = Child("ModelBase", root.transform); direction.targetTransform = modelBase.transform;
         var model = Child("mdl" + shortName, modelBase.transform);
         var locator = root.AddComponent<ModelLocator>(); locator.modelTransform = model.transform; locator.modelBaseTransform = modelBase.transform;
         var characterModel = Model(model, shortName); characterModel.body = body;
-        var chest = Child("Chest", model.transform); chest.transform.localPosition = new Vector3(0, walker ? 1.2f : .4f, 0);
-        model.AddComponent<ChildLocator>().transformPairs = new[] { new ChildLocator.NameTransformPair { name = "Chest", transform = chest.transform } };
         Skins(model, characterModel);
         if (walker) model.AddComponent<FootstepHandler>();
         var hurtObject = Child("HurtBox", model.transform, LayerIndex.entityPrecise.intVal); hurtObject.transform.localPosition = new Vector3(0, walker ? .9f : .2f, 0);
         var box = hurtObject.AddComponent<CapsuleCollider>(); box.radius = capsule.radius; box.height = capsule.height;
         var hurtBox = hurtObject.AddComponent<HurtBox>(); var group = model.AddComponent<HurtBoxGroup>();
-        hurtBox.healthComponent = root.GetComponent<HealthComponent>(); hurtBox.hurtBoxGroup = group; hurtBox.isBullseye = true;
-        group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox;
+        hurtBox.healthComponent = root.GetComponent<HealthComponent>(); group.mainHurtBox = hurtBox;
         return root;
     }
     // A model's mesh with its own material, and the CharacterModel that shows it.

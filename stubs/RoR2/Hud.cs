@@ -12,13 +12,12 @@ public partial class HUD : MonoBehaviour {
     public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instances.AsReadOnly();
     public static event Action<HUD> onHudTargetChangedGlobal;
     public LocalUser localUserViewer; public CameraRigController cameraRigController;
-    public GameObject targetBodyObject; public CharacterMaster targetMaster;
-    public GameObject mainContainer, mainUIPanel; public HealthBar healthBar; public ExpBar expBar; public LevelText levelText; public BuffDisplay buffDisplay;
+    public GameObject targetBodyObject;
+    public GameObject mainContainer; public HealthBar healthBar; public ExpBar expBar; public LevelText levelText; public BuffDisplay buffDisplay;
     public SkillIcon[] skillIcons; public EquipmentIcon[] equipmentIcons;
     void OnEnable() => instances.Add(this);
     void OnDisable() => instances.Remove(this);
     void Update() {
-        targetMaster = localUserViewer?.cachedMaster;
         var target = cameraRigController && cameraRigController.target ? cameraRigController.target : localUserViewer?.cachedBodyObject;
         if (target != targetBodyObject) { targetBodyObject = target; onHudTargetChangedGlobal?.Invoke(this); }
         var body = target ? target.GetComponent<CharacterBody>() : null;
@@ -41,7 +40,7 @@ public partial class HUD : MonoBehaviour {
         var buffs = Rect("BuffDisplayRoot", left, new Vector2(.5f, .5f), new Vector2(440, 30), new Vector2(0, 35));
         var right = Rect("BottomRightCluster", area, new Vector2(1, 0), new Vector2(420, 120), new Vector2(-230, 70));
         var hud = root.gameObject.AddComponent<HUD>(); hud.localUserViewer = user; hud.cameraRigController = user?.cameraRigController;
-        hud.mainContainer = main.gameObject; hud.mainUIPanel = area.gameObject;
+        hud.mainContainer = main.gameObject;
         hud.expBar = exp.gameObject.AddComponent<ExpBar>(); hud.buffDisplay = buffs.gameObject.AddComponent<BuffDisplay>();
         hud.levelText = lvl.gameObject.AddComponent<LevelText>(); Text("Level", lvl, "Lv. 1");
         var bar = barRoot.gameObject.AddComponent<HealthBar>(); bar.barContainer = container; hud.healthBar = bar;

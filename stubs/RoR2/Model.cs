@@ -42,7 +42,8 @@ public partial class CharacterModel : MonoBehaviour {
         currentOverlays.Clear();
         var health = body ? body.healthComponent : null;
         if (!health) return;
-        // Shield is read twice, each as `shield > 0f` kept in a bool: the IL hooks expect that shape (see STANDINS.md).
+        // Shield is read twice, each as `shield > 0f` kept in a bool: the mod's IL hook (BastionShieldOverlay) needs exactly
+        // two `ldfld HealthComponent::shield` here, each followed by `ldc.r4 0; cgt`, and passes each loaded value through its delegate.
         bool shielded = health.shield > 0f;
         if (shielded) currentOverlays.Add(shieldOverlay ??= new Material((Shader)null) { name = "matEnergyShield" });
         bool up = health.shield > 0f;
@@ -56,10 +57,6 @@ public partial class ItemDisplay : MonoBehaviour { }
 public partial class ItemDisplayRuleSet : ScriptableObject { }
 public partial class ModelLocator : MonoBehaviour {
     public Transform modelTransform, modelBaseTransform; public bool dontReleaseModelOnDeath, preserveModel, noCorpse;
-}
-public partial class ChildLocator : MonoBehaviour {
-    [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
-    public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
 }
 public partial class ModelSkinController : MonoBehaviour { public SkinDef[] skins = Array.Empty<SkinDef>(); }
 public partial class SkinDef : ScriptableObject {
@@ -80,8 +77,8 @@ public partial class TemporaryVisualEffect : MonoBehaviour {
 }
 // A marker drawn on a target (e.g. the tracking reticle): the visualizer exists while active and sits on the target.
 public partial class Indicator {
-    public readonly GameObject owner; public GameObject visualizerPrefab, visualizerInstance; Transform target; bool shown;
-    public Indicator(GameObject owner, GameObject visualizerPrefab) { this.owner = owner; this.visualizerPrefab = visualizerPrefab; }
+    public GameObject visualizerPrefab, visualizerInstance; Transform target; bool shown;
+    public Indicator(GameObject owner, GameObject visualizerPrefab) => this.visualizerPrefab = visualizerPrefab;
     public Transform targetTransform { get => target; set { target = value; Place(); } }
     public bool active {
         get => shown;

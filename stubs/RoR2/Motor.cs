@@ -76,16 +76,16 @@ public partial class SetStateOnHurt : MonoBehaviour {
 }
 namespace KinematicCharacterController {
 using RoR2;
-public struct CharacterGroundingReport { public bool FoundAnyGround, IsStableOnGround; public Vector3 GroundNormal; }
+public struct CharacterGroundingReport { public bool IsStableOnGround; }
 // The body's position is its capsule centre. Moves stop short of world walls and never sink into the world floor;
 // with ground solving on (no flight) the body sticks to a floor within a short snap distance.
 public partial class KinematicCharacterMotor : MonoBehaviour {
     const float snap = .1f;
-    public float CapsuleRadius = .5f, CapsuleHeight = 1.8f, CapsuleYOffset;
+    public float CapsuleRadius = .5f, CapsuleHeight = 1.8f;
     public CharacterGroundingReport GroundingStatus, LastGroundingStatus;
     bool groundSolving = true; float ungroundTime;
     void Awake() { var c = GetComponent<CapsuleCollider>(); if (c) { CapsuleRadius = c.radius; CapsuleHeight = c.height; } }
-    public void SetCapsuleDimensions(float radius, float height, float yOffset) { CapsuleRadius = radius; CapsuleHeight = height; CapsuleYOffset = yOffset; }
+    public void SetCapsuleDimensions(float radius, float height, float yOffset) { CapsuleRadius = radius; CapsuleHeight = height; }
     public void SetGroundSolvingActivation(bool stabilitySolvingActive) { groundSolving = stabilitySolvingActive; if (!groundSolving) GroundingStatus = default; }
     public void ForceUnground(float time = .1f) { ungroundTime = time; GroundingStatus = default; }
     public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
@@ -103,7 +103,7 @@ public partial class KinematicCharacterMotor : MonoBehaviour {
             bool stick = groundSolving && ungroundTime <= 0f && velocity.y <= 0f;
             if (feet <= floor.point.y + (stick ? snap : 0f)) {
                 feet = floor.point.y; if (velocity.y < 0f) velocity.y = 0f;
-                if (stick) report = new CharacterGroundingReport { FoundAnyGround = true, IsStableOnGround = true, GroundNormal = floor.normal };
+                if (stick) report = new CharacterGroundingReport { IsStableOnGround = true };
             }
         }
         p.y = feet + half; transform.position = p; GroundingStatus = report;

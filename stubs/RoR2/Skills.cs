@@ -153,10 +153,10 @@ public partial class EntityState {
 public partial class Idle : EntityState { }
 // Stats of the body as the state begins.
 public partial class BaseState : EntityState {
-    public float attackSpeedStat = 1f, damageStat, critStat, moveSpeedStat;
+    public float attackSpeedStat = 1f;
     public override void OnEnter() {
         base.OnEnter(); var b = characterBody;
-        if (b) { attackSpeedStat = b.attackSpeed; damageStat = b.damage; critStat = b.crit; moveSpeedStat = b.moveSpeed; }
+        if (b) attackSpeedStat = b.attackSpeed;
     }
 }
 public partial class BaseCharacterMain : BaseState { }

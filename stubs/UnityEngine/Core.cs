@@ -73,7 +73,7 @@ public sealed partial class GameObject : Object {
     }
 }
 public partial class Component : Object {
-    [NonSerialized] internal GameObject go; [NonSerialized] internal bool awoken, enabledState, started, dying; [NonSerialized] internal long seq; [NonSerialized] internal int order;
+    [NonSerialized] internal GameObject go; [NonSerialized] internal bool awoken, enabledState, started, dying; [NonSerialized] internal int order;
     [NonSerialized] Action[] calls;
     public GameObject gameObject => go;
     public Transform transform => go?.tf;
@@ -142,7 +142,7 @@ internal enum Msg { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnD
 public static partial class EngineLoop {
     internal static readonly List<Component> all = new(); internal static readonly List<GameObject> gameObjects = new();
     internal static readonly List<(Object obj, double at)> doomed = new();
-    static long seq; static readonly Dictionary<Type, MethodInfo[]> methods = new(); static readonly Dictionary<Type, int> orders = new();
+    static readonly Dictionary<Type, MethodInfo[]> methods = new(); static readonly Dictionary<Type, int> orders = new();
     public static void Frame() {
         Time.BeginFrame(1f / 60f);
         while (Time.fixedNow + Time.fixedDeltaTime <= Time.now + 1e-6) { Time.BeginFixed(); Starts(); Pass(Msg.FixedUpdate); Time.inFixed = false; }
@@ -154,7 +154,7 @@ public static partial class EngineLoop {
     }
     // Registers a component for the passes, sorted by DefaultExecutionOrder, then by creation.
     internal static void Register(Component c) {
-        c.seq = ++seq; var t = c.GetType();
+        var t = c.GetType();
         if (!orders.TryGetValue(t, out c.order)) orders[t] = c.order = t.GetCustomAttribute<DefaultExecutionOrderAttribute>(true)?.order ?? 0;
         int i = all.Count; while (i > 0 && all[i - 1].order > c.order) i--; all.Insert(i, c);
     }

@@ -144,7 +144,6 @@ public partial struct Matrix4x4 : IEquatable<Matrix4x4> {
     public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) { var m = new Matrix4x4();
         for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c]; return m; }
-    public Vector3 MultiplyPoint(Vector3 p) { float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; w = w == 0f ? 1f : 1f / w; return MultiplyPoint3x4(p) * w; }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public static Matrix4x4 Rotate(Quaternion q) {
@@ -228,36 +227,17 @@ public partial struct Keyframe {
     readonly List<Keyframe> list = new List<Keyframe>();
     public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
     public Keyframe[] keys { get => list.ToArray(); set { list.Clear(); if (value != null) list.AddRange(value); list.Sort((p, q) => p.time.CompareTo(q.time)); } }
-    // Cubic Hermite between neighbouring keys using their out/in tangents; clamped outside the keys.
-    public float Evaluate(float t) {
-        int n = list.Count; if (n == 0) return 0f; if (t <= list[0].time) return list[0].value; if (t >= list[n - 1].time) return list[n - 1].value;
-        int i = 0; while (i < n - 2 && t >= list[i + 1].time) i++;
-        Keyframe k0 = list[i], k1 = list[i + 1]; float dt = k1.time - k0.time; if (dt <= 0f) return k1.value;
-        if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;
-        float s = (t - k0.time) / dt, s2 = s * s, s3 = s2 * s;
-        return (2f * s3 - 3f * s2 + 1f) * k0.value + (s3 - 2f * s2 + s) * dt * k0.outTangent + (-2f * s3 + 3f * s2) * k1.value + (s3 - s2) * dt * k1.inTangent; }
     public static AnimationCurve Linear(float t0, float v0, float t1, float v1) {
         if (t0 == t1) return new AnimationCurve(new Keyframe(t0, v0)); float slope = (v1 - v0) / (t1 - t0);
         return new AnimationCurve(new Keyframe(t0, v0, 0f, slope), new Keyframe(t1, v1, slope, 0f)); }
 }
 public partial struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
 public partial struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
-public enum GradientMode { Blend, Fixed }
 [Serializable] public partial class Gradient {
     GradientColorKey[] colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
     GradientAlphaKey[] alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-    public GradientMode mode;
     public GradientColorKey[] colorKeys { get => (GradientColorKey[])colors.Clone(); set { colors = (GradientColorKey[])value.Clone(); Array.Sort(colors, (p, q) => p.time.CompareTo(q.time)); } }
     public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])alphas.Clone(); set { alphas = (GradientAlphaKey[])value.Clone(); Array.Sort(alphas, (p, q) => p.time.CompareTo(q.time)); } }
     public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-    // Blend lerps between the keys either side of t; Fixed holds the first key at or after t.
-    public Color Evaluate(float t) {
-        t = Mathf.Clamp01(t); var c = Color.white; var a = 1f;
-        if (colors.Length > 0) { var (i, j, f) = Between(colors.Length, k => colors[k].time, t); c = Color.LerpUnclamped(colors[i].color, colors[j].color, f); }
-        if (alphas.Length > 0) { var (i, j, f) = Between(alphas.Length, k => alphas[k].time, t); a = Mathf.LerpUnclamped(alphas[i].alpha, alphas[j].alpha, f); }
-        c.a = a; return c; }
-    // The keys either side of t and how far t lies between them; one key twice past either end, and for Fixed.
-    (int, int, float) Between(int n, Func<int, float> time, float t) { int i = 0; while (i < n && time(i) < t) i++;
-        return i == 0 ? (0, 0, 0f) : i == n ? (n - 1, n - 1, 0f) : mode == GradientMode.Fixed ? (i, i, 0f) : (i - 1, i, Mathf.InverseLerp(time(i - 1), time(i), t)); }
 }
 }

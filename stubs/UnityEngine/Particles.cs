@@ -1,7 +1,6 @@
 // Stand-in for the engine's (UnityEngine) particle systems: modules, curves, gradients, emitted and set particles.
-// Nothing is drawn. Particles age and move by their velocity as game time passes; modules are views that write through to the system.
+// Nothing is drawn, and no caller reads particles back, so emitted and set particles are not kept; modules are views that write through to the system.
 using System;
-using System.Collections.Generic;
 namespace UnityEngine {
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 public enum ParticleSystemSimulationSpace { Local, World }
@@ -9,8 +8,8 @@ public enum ParticleSystemScalingMode { Local = 1, Shape }
 public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate = 3 }
 public enum ParticleSystemRenderMode { Billboard, Stretch }
 public enum ParticleSystemAnimationType { WholeSheet }
-public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
-public enum ParticleSystemGradientMode { Color, Gradient, TwoColors = 3 }
+public enum ParticleSystemCurveMode { Constant, Curve }
+public enum ParticleSystemGradientMode { Color, Gradient }
 public partial class ParticleSystemRenderer : Renderer {
     public ParticleSystemRenderMode renderMode; public float velocityScale, lengthScale = 2f, maxParticleSize = .5f, sortingFudge;
 }
@@ -19,40 +18,27 @@ public partial class ParticleSystem : Component {
         public Vector3 position, velocity; public float startSize, rotation, startLifetime, remainingLifetime; public uint randomSeed;
         public Color32 startColor { get; set; }
     }
-    public partial struct EmitParams {
-        internal Vector3? pos, vel; internal float? size, life, rot; internal Color32? col;
-        public Vector3 position { get => pos ?? default; set => pos = value; } public Vector3 velocity { get => vel ?? default; set => vel = value; }
-        public float startSize { get => size ?? 0f; set => size = value; } public float startLifetime { get => life ?? 0f; set => life = value; }
-        public float rotation { get => rot ?? 0f; set => rot = value; } public Color32 startColor { get => col ?? default; set => col = value; }
-    }
+    public partial struct EmitParams { public Vector3 position, velocity; public float startSize, startLifetime, rotation; public Color32 startColor; }
     public partial struct MinMaxCurve {
-        public ParticleSystemCurveMode mode; public float constant, constantMin, constantMax, curveMultiplier; public AnimationCurve curve;
+        public ParticleSystemCurveMode mode; public float constant, curveMultiplier; public AnimationCurve curve;
         public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; this.constant = constant; }
         public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        // t is the normalised age; lerp picks between the two constants.
-        public float Evaluate(float t, float lerp = .5f) => mode switch {
-            ParticleSystemCurveMode.Constant => constant, ParticleSystemCurveMode.TwoConstants => Mathf.Lerp(constantMin, constantMax, lerp),
-            _ => curve != null ? curve.Evaluate(t) * curveMultiplier : curveMultiplier };
     }
     public partial struct MinMaxGradient {
-        public ParticleSystemGradientMode mode; public Color color, colorMin, colorMax; public Gradient gradient;
+        public ParticleSystemGradientMode mode; public Color color; public Gradient gradient;
         public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
         public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-        public Color Evaluate(float t, float lerp = .5f) => mode switch {
-            ParticleSystemGradientMode.Color => color, ParticleSystemGradientMode.TwoColors => Color.Lerp(colorMin, colorMax, lerp),
-            _ => gradient != null ? gradient.Evaluate(t) : Color.white };
     }
     // Module state lives in plain fields on the system so a cloned system copies it.
-    internal bool playOnAwake = true, loop = true, emissionOn = true, shapeOn = true, colorOn, sizeOn, sheetOn, playing, emitting;
+    internal bool playOnAwake = true, loop = true, emissionOn = true, shapeOn = true, colorOn, sizeOn, sheetOn;
     internal float duration = 5f, gravityModifier, simulationSpeed = 1f; internal int maxParticles = 1000, numTilesX = 1, numTilesY = 1, cycleCount = 1;
     internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, sizeCurve = 1f, frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
     internal MinMaxGradient startColor = Color.white, colorGradient = Color.white;
     internal ParticleSystemSimulationSpace simulationSpace; internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
     internal ParticleSystemCullingMode cullingMode; internal ParticleSystemAnimationType sheetAnimation;
-    Particle[] live = new Particle[0];
     public bool useAutoRandomSeed = true; public uint randomSeed;
     public MainModule main { get { Ensure(); return new MainModule(this); } } public EmissionModule emission => new EmissionModule(this); public ShapeModule shape => new ShapeModule(this);
     public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this); public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
@@ -78,28 +64,13 @@ public partial class ParticleSystem : Component {
         public ParticleSystemAnimationType animation { get => s.sheetAnimation; set => s.sheetAnimation = value; }
         public MinMaxCurve frameOverTime { get => s.frameOverTime; set => s.frameOverTime = value; } }
     // The engine adds the system's renderer with it. Awake does not run on inactive objects, so the renderer is also
-    // added on first use (src always calls Stop or main first); playOnAwake starts the system.
-    void Awake() { Ensure(); if (playOnAwake) playing = emitting = true; }
+    // added on first use (src always calls Stop or main first).
+    void Awake() => Ensure();
     void Ensure() { if (gameObject && !GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
-    IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-    public void Play(bool withChildren = true) { Ensure(); foreach (var p in Family(withChildren)) p.playing = p.emitting = true; }
-    public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) {
-        Ensure(); foreach (var p in Family(withChildren)) { p.emitting = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.live = new Particle[0]; p.playing = false; } else p.playing = p.live.Length > 0; } }
-    public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.live = new Particle[0]; }
-    // Unset emit parameters take the main module's start values.
-    public void Emit(EmitParams e, int count) {
-        Advance(); var list = new List<Particle>(live); var at = simulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero;
-        for (int i = 0; i < count && list.Count < maxParticles; i++) { float life = e.life ?? startLifetime.Evaluate(0f);
-            list.Add(new Particle { position = e.pos ?? at, velocity = e.vel ?? Vector3.zero, startSize = e.size ?? startSize.Evaluate(0f), rotation = e.rot ?? 0f,
-                startColor = e.col ?? (Color32)startColor.Evaluate(0f), startLifetime = life, remainingLifetime = life, randomSeed = (uint)list.Count + 1 }); }
-        live = list.ToArray(); playing = true; }
-    public void SetParticles(Particle[] particles, int size) { simulated = Time.time; live = new Particle[Math.Min(Math.Min(size, particles.Length), maxParticles)]; Array.Copy(particles, live, live.Length); }
-    // Particles age by the time passed since the system was last looked at, since the engine has no pass for plain components.
-    float simulated = -1f;
-    void Advance() {
-        float now = Time.time, dt = simulated < 0f ? 0f : (now - simulated) * simulationSpeed; simulated = now; if (dt <= 0f || live.Length == 0) return;
-        var list = new List<Particle>(live.Length);
-        foreach (var p0 in live) { var p = p0; p.remainingLifetime -= dt; if (p.remainingLifetime <= 0f) continue; p.velocity += Vector3.down * (9.81f * gravityModifier * dt); p.position += p.velocity * dt; list.Add(p); }
-        live = list.ToArray(); if (live.Length == 0 && !emitting) playing = false; }
+    public void Play(bool withChildren = true) => Ensure();
+    public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => Ensure();
+    public void Clear(bool withChildren = true) { }
+    public void Emit(EmitParams e, int count) { }
+    public void SetParticles(Particle[] particles, int size) { }
 }
 }

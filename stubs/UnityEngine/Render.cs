@@ -1,5 +1,5 @@
 // Stand-in for the engine's (UnityEngine) rendering data: meshes, materials, shaders, renderers, lights, textures, sprites, LODs.
-// Nothing is drawn; each type only holds what is set on it (meshes also compute bounds, normals and tangents).
+// Nothing is drawn; each type only holds what is set on it (meshes also compute bounds and normals).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -14,7 +14,7 @@ public enum FilterMode { Bilinear = 1, Trilinear }
 public enum TextureFormat { RGBA32 = 4 }
 public partial struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
 public partial class Mesh : Object {
-    Vector3[] verts = new Vector3[0], norms = new Vector3[0]; Vector4[] tans = new Vector4[0]; Vector2[] uvs = new Vector2[0];
+    Vector3[] verts = new Vector3[0], norms = new Vector3[0]; Vector2[] uvs = new Vector2[0];
     Color[] cols = new Color[0]; BoneWeight[] weights = new BoneWeight[0]; Matrix4x4[] binds = new Matrix4x4[0];
     readonly List<int[]> subs = new List<int[]> { new int[0] };
     internal bool dynamic;
@@ -30,7 +30,7 @@ public partial class Mesh : Object {
     // Setting triangles replaces every submesh with one, as the engine does.
     public int[] triangles { get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
         set { subs.Clear(); subs.Add(Copy(value)); RecalculateBounds(); } }
-    public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; uvs = new Vector2[0]; cols = new Color[0]; weights = new BoneWeight[0]; subs.Clear(); subs.Add(new int[0]); }
+    public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; cols = new Color[0]; weights = new BoneWeight[0]; subs.Clear(); subs.Add(new int[0]); }
     public void MarkDynamic() => dynamic = true;
     public void RecalculateBounds() {
         if (verts.Length == 0) { bounds = new Bounds(); return; }
@@ -41,18 +41,7 @@ public partial class Mesh : Object {
         var n = new Vector3[verts.Length]; var t = triangles;
         for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]); n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f; }
         for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; norms = n; }
-    // Per-triangle UV tangents summed per vertex, made orthogonal to the normal; w holds the bitangent's handedness.
-    public void RecalculateTangents() {
-        int c = verts.Length; var tan = new Vector3[c]; var bit = new Vector3[c]; var t = triangles; if (uvs.Length != c || norms.Length != c) { tans = new Vector4[c]; return; }
-        for (int i = 0; i + 2 < t.Length; i += 3) {
-            int a = t[i], b = t[i + 1], d = t[i + 2]; Vector3 e1 = verts[b] - verts[a], e2 = verts[d] - verts[a]; Vector2 u1 = uvs[b] - uvs[a], u2 = uvs[d] - uvs[a];
-            float det = u1.x * u2.y - u2.x * u1.y; float r = Math.Abs(det) < 1e-12f ? 0f : 1f / det;
-            var sd = (e1 * u2.y - e2 * u1.y) * r; var td = (e2 * u1.x - e1 * u2.x) * r;
-            tan[a] += sd; tan[b] += sd; tan[d] += sd; bit[a] += td; bit[b] += td; bit[d] += td; }
-        tans = new Vector4[c];
-        for (int i = 0; i < c; i++) { var n = norms[i]; var o = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized; if (o.sqrMagnitude == 0f) o = Vector3.Cross(n, Mathf.Abs(n.x) < .9f ? Vector3.right : Vector3.up).normalized;
-            tans[i] = new Vector4(o.x, o.y, o.z, Vector3.Dot(Vector3.Cross(n, o), bit[i]) < 0f ? -1f : 1f); }
-    }
+    public void RecalculateTangents() { } // no caller reads tangents back
 }
 public partial class Shader : Object {
     static readonly Dictionary<string, Shader> named = new Dictionary<string, Shader>();
@@ -71,11 +60,10 @@ public partial class Material : Object {
     public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); } public void DisableKeyword(string k) => keywords.Remove(k);
     // The stand-in shader has a slot for every property, so the mod's guarded settings all land.
     public bool HasProperty(string name) => true;
-    T Get<T>(string n, T d) => values.TryGetValue(n, out var v) && v is T t ? t : d;
     public void SetFloat(string n, float v) => values[n] = v;
-    public void SetColor(string n, Color v) => values[n] = v; public Color GetColor(string n) => Get(n, new Color(0, 0, 0, 0));
+    public void SetColor(string n, Color v) => values[n] = v;
     public void SetTexture(string n, Texture v) => values[n] = v;
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+    public Color color { set => SetColor("_Color", value); } // src only sets it
 }
 public sealed partial class MaterialPropertyBlock {
     internal readonly Dictionary<string, object> values = new Dictionary<string, object>();

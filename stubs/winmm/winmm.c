@@ -38,7 +38,6 @@ typedef uint32_t MMRESULT;
 #define WHDR_PREPARED 0x00000002u
 
 #define WAVE_FORMAT_PCM 1u
-#define WAVE_FORMAT_QUERY 0x0001u
 
 /* WAVEFORMATEX: BastionWaveOut marshals it with Pack = 2 (18 bytes). */
 #pragma pack(push, 2)
@@ -109,13 +108,13 @@ static void write_header(Device *d) {
 
 EXPORT MMRESULT waveOutOpen(HWAVEOUT *handle, uint32_t device, const WAVEFORMATEX *format,
                             uintptr_t callback, uintptr_t instance, uint32_t flags) {
-    (void)device; (void)callback; (void)instance;
+    /* BastionWaveOut opens with flags 0 and no callback, so every call opens the device. */
+    (void)device; (void)callback; (void)instance; (void)flags;
     if (!format) return MMSYSERR_INVALPARAM;
     if (format->wFormatTag != WAVE_FORMAT_PCM || format->nChannels < 1 || format->nChannels > 2 ||
         format->nSamplesPerSec == 0 || (format->wBitsPerSample != 8 && format->wBitsPerSample != 16) ||
         format->nBlockAlign != format->nChannels * format->wBitsPerSample / 8)
         return WAVERR_BADFORMAT;
-    if (flags & WAVE_FORMAT_QUERY) return MMSYSERR_NOERROR;
     if (!handle) return MMSYSERR_INVALPARAM;
     *handle = NULL;
     Device *d = (Device *)calloc(1, sizeof(Device));
