@@ -83,15 +83,17 @@ static class BastionModel {
       int nbones=r.ReadInt32();bones=new Transform[nbones];
       var pos=new Vector3[nbones];var names=new string[nbones];
       // The trailing integer of each bone record is read only to keep the stream aligned.
-      for(int i=0;i<nbones;i++){names[i]=r.ReadString();pos[i]=V(r);r.ReadInt32();}
-      // Parents are resolved by name, and a bone whose parent name is absent hangs from the rig
-      // root; a parent later in the list still attaches, since every transform is reparented only
-      // after bones[p] exists.
+      // Each bone starts under the rig at its rest pose, so a parent later in the list exists
+      // before any bone is moved under it.
+      for(int i=0;i<nbones;i++){names[i]=r.ReadString();pos[i]=V(r);r.ReadInt32();
+        bones[i]=new GameObject(names[i]).transform;bones[i].SetParent(rig,false);
+        bones[i].position=rig.TransformPoint(pos[i]);bones[i].rotation=rig.rotation;}
+      // Parents are resolved by name, and a bone whose parent name is absent stays on the rig
+      // root; reparenting keeps the world pose set above.
       for(int b=0;b<nbones;b++){
         string name=names[b],parent=BastionChoreography.Parent(name);
         int p=System.Array.IndexOf(names,parent);
-        bones[b]=new GameObject(name).transform;bones[b].SetParent(p<0?rig:bones[p],false);
-        bones[b].position=rig.TransformPoint(pos[b]);bones[b].rotation=rig.rotation;
+        if(p>=0)bones[b].SetParent(bones[p],true);
       }
       // Bind poses map rig space to each bone's rest space, taken before any animation moves the
       // bones.

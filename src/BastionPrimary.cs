@@ -23,7 +23,7 @@ public class BastionPrimary : BaseState
     public override void FixedUpdate()
     {
         base.FixedUpdate();
-        if (!isAuthority || !c) return;
+        if (!isAuthority || !c || !c.Sieged) return;
         // Releasing the button before .2 s counts as a tap and fires the laser; holding to .2 s
         // starts missiles.
         if (!inputBank.skill1.down) { Shoot(BastionAction.Laser); return; }

@@ -32,7 +32,7 @@ namespace IvoryBastion
             c.TransformTargetSiege = deploying; c.Deploying = true;
             // A zero return means the request was not submitted, so the state resolves itself at
             // once as Unavailable instead of waiting for a reply that will never come.
-            if (c.Requests?.Submit(BastionRequestKind.Transform, Vector3.zero, deploying, request, 0, 0) == 0)
+            if ((c.Requests?.Submit(BastionRequestKind.Transform, Vector3.zero, deploying, request, 0, 0) ?? 0) == 0)
             { c.Deploying = false; c.TransformSync.ReceiveReply(request, BastionTransformResult.Unavailable); }
         }
 

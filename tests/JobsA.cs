@@ -21,6 +21,9 @@ public class JobsA {
         Assert.Same(rig, C(s).Model);
         Assert.Contains(rig.MobileBones, b => b.name == "muzzle_l");
         Assert.Contains(rig.SiegeBones, b => b.name == "cannon_muzzle");
+        // The mobile asset lists hand_l before its parent fore_l: it must still hang from it, in the model.
+        var hand = rig.MobileBones.First(b => b.name == "hand_l");
+        Assert.Equal("fore_l", hand.parent.name); Assert.True(hand.IsChildOf(rig.Mobile));
         Assert.True(rig.Mobile.gameObject.activeSelf && !rig.Siege.gameObject.activeSelf);
     }
 
