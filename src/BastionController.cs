@@ -81,8 +81,8 @@ namespace IvoryBastion {
         internal bool Ready(BastionAction a) => Alive && !Deploying && (a == BastionAction.Pistol ? !Sieged : a == BastionAction.Laser || a == BastionAction.Missile ? Sieged && (Bank.Laser <= 0 || Bank.Ammo >= 1 && Bank.Reserved == 0) : a == BastionAction.Transform ? Bank.Toggle <= 0 : a == BastionAction.Boost ? (!Sieged && Bank.Thruster.CanStart) : a == BastionAction.Protocol ? Sieged && Bank.ProtocolCharges > 0 : a == BastionAction.Redline ? !Sieged && Bank.RedlineCharges > 0 : a == BastionAction.Saturation && Sieged && Bank.SaturationCharges > 0 && Bank.Reserved == 0);
         /// <summary>
         /// Boost has no single timer. Its remaining time is the empty part of the thruster times
-        /// the full refill time as the secondary slot scales it, plus any recovery delay. Example: fraction 0.25 with a refill of 8
-        /// s and recovery 1 s gives 0.75 * 8 + 1 = 7 s.
+        /// the full refill time as the secondary slot scales it, plus any recovery delay. Example:
+        /// fraction 0.25 with a refill of 8 s and recovery 1 s gives 0.75 * 8 + 1 = 7 s.
         /// </summary>
         internal float Cooldown(BastionAction a) => a == BastionAction.Saturation ? Bank.Saturation : a == BastionAction.Redline ? Bank.Redline : a == BastionAction.Transform ? Bank.Toggle : a == BastionAction.Protocol ? Bank.Protocol : a == BastionAction.Boost ? (1f - Bank.Thruster.Fraction) * Recharge(BastionBalance.Get(BastionSetting.BoostRefill), Body.skillLocator.secondary) + Bank.Thruster.Recovery : a == BastionAction.Laser ? Bank.Laser : 0;
         internal float Interval(BastionAction a) => a == BastionAction.Saturation ? BastionBalance.Get(BastionSetting.SkyfallCooldown) : a == BastionAction.Redline ? BastionBalance.Get(BastionSetting.ShiftCooldown) : a == BastionAction.Transform ? BastionDefenseRules.ModeSwitchCooldown : a == BastionAction.Protocol ? BastionBalance.Get(BastionSetting.AegisCooldown) : a == BastionAction.Boost ? BastionBalance.Get(BastionSetting.BoostRefill) : a == BastionAction.Laser ? Bank.LaserInterval : 0;
