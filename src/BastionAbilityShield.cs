@@ -95,9 +95,9 @@ internal static class BastionAbilityShield {
     /// so later code in TakeDamageProcess sees only the damage that got through the shields.
     /// </summary>
     static void DamageLayer(ILContext context) {
-        BastionShieldDamageSite.Locate(context.Method, out Instruction finalDamageStore, out VariableDefinition damageLocal);
+        BastionShieldDamageSite.Locate(context.Method, out Instruction damageLoad, out VariableDefinition damageLocal);
         var c = new ILCursor(context);
-        c.Goto(finalDamageStore, MoveType.After);
+        c.Goto(damageLoad, MoveType.After);
         c.Emit(OpCodes.Ldarg_0);
         c.Emit(OpCodes.Ldarg_1);
         c.EmitDelegate<Func<float, HealthComponent, DamageInfo, float>>(Absorb);

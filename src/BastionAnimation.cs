@@ -18,7 +18,7 @@ public sealed class BastionAnimation : MonoBehaviour
     public Transform[] MobileBones,SiegeBones;
     public Renderer[] Original;
     public CharacterModel.RendererInfo[] MobileRenderers,SiegeRenderers;
-    private Vector3[] mr,sr;Quaternion[] mp,sp;Light[] lights;Renderer[] emissive;
+    private Vector3[] mobileRest,siegeRest;Quaternion[] mobilePose,siegePose;Light[] lights;Renderer[] emissive;
     float shootUntil,leftKick,rightKick,laserKick,missileKick,deathAge,transformTime=-99,transformSpan;
     float powerStarted=-99,salvoUntil,leftSkyfallKick,rightSkyfallKick;
     float aim,boost,forward,strafe,vertical,brake,turn,pitch,lastSpeed,lastYaw,defense,overdrive,nextDisplays,haloPhase;
@@ -29,8 +29,8 @@ public sealed class BastionAnimation : MonoBehaviour
     private void Start()
     {
         // Rest poses are captured once here; LateUpdate does nothing until this has run, since it
-        // checks mr for null first.
-        mr=MobileBones.Select(b=>b.localPosition).ToArray();sr=SiegeBones.Select(b=>b.localPosition).ToArray();mp=MobileBones.Select(b=>b.localRotation).ToArray();sp=SiegeBones.Select(b=>b.localRotation).ToArray();lights=GetComponentsInChildren<Light>(true);emissive=MobileRenderers.Concat(SiegeRenderers).Where(i=>i.renderer.name.EndsWith("_Blue")||i.renderer.name.EndsWith("_Core")||i.renderer.name.EndsWith("_Reconstructed")).Select(i=>i.renderer).ToArray();lastYaw=transform.eulerAngles.y;
+        // checks mobileRest for null first.
+        mobileRest=MobileBones.Select(b=>b.localPosition).ToArray();siegeRest=SiegeBones.Select(b=>b.localPosition).ToArray();mobilePose=MobileBones.Select(b=>b.localRotation).ToArray();siegePose=SiegeBones.Select(b=>b.localRotation).ToArray();lights=GetComponentsInChildren<Light>(true);emissive=MobileRenderers.Concat(SiegeRenderers).Where(i=>i.renderer.name.EndsWith("_Blue")||i.renderer.name.EndsWith("_Core")||i.renderer.name.EndsWith("_Reconstructed")).Select(i=>i.renderer).ToArray();lastYaw=transform.eulerAngles.y;
     }
     internal Vector3 Muzzle(bool laser,int sequence)
     {
@@ -144,7 +144,7 @@ public sealed class BastionAnimation : MonoBehaviour
     private void LateUpdate()
     {
         // dt is capped at 0.05 so a long stall does not make the smoothing jump in one step.
-        if(mr is null)return;float dt=Mathf.Min(.05f,Time.deltaTime);
+        if(mobileRest is null)return;float dt=Mathf.Min(.05f,Time.deltaTime);
         foreach(var r in Original)if(r)r.enabled=false;
         // Item displays are turned off every half second rather than every frame, because the game
         // can turn them back on.
@@ -195,8 +195,8 @@ public sealed class BastionAnimation : MonoBehaviour
         // Hatch times default to -100, so hatches that have never fired read as long past their
         // animation.
         for(int i=0;i<hatchTimes.Length;i++)hatchAges[i]=now-hatchTimes[i];input.HatchAges=hatchAges;
-        if(Mobile.gameObject.activeSelf){BastionChoreography.Mobile(input,mobileFrame);float k=1-Mathf.Exp(-12*dt);Mobile.localPosition=Vector3.Lerp(Mobile.localPosition,U(mobileFrame.Offset),k);Mobile.localRotation=Quaternion.Slerp(Mobile.localRotation,Quaternion.Euler(U(mobileFrame.Rotation)),k);Mobile.localScale=Vector3.one*.78f*mobileFrame.Scale;Apply(MobileBones,mr,mp,mobileFrame,dt);}
-        if(Siege.gameObject.activeSelf){BastionChoreography.Siege(input,siegeFrame);Siege.localPosition=U(siegeFrame.Offset);Siege.localRotation=Quaternion.identity;Siege.localScale=Vector3.one*1.45f*siegeFrame.Scale;Apply(SiegeBones,sr,sp,siegeFrame,dt);}
+        if(Mobile.gameObject.activeSelf){BastionChoreography.Mobile(input,mobileFrame);float k=1-Mathf.Exp(-12*dt);Mobile.localPosition=Vector3.Lerp(Mobile.localPosition,U(mobileFrame.Offset),k);Mobile.localRotation=Quaternion.Slerp(Mobile.localRotation,Quaternion.Euler(U(mobileFrame.Rotation)),k);Mobile.localScale=Vector3.one*.78f*mobileFrame.Scale;Apply(MobileBones,mobileRest,mobilePose,mobileFrame,dt);}
+        if(Siege.gameObject.activeSelf){BastionChoreography.Siege(input,siegeFrame);Siege.localPosition=U(siegeFrame.Offset);Siege.localRotation=Quaternion.identity;Siege.localScale=Vector3.one*1.45f*siegeFrame.Scale;Apply(SiegeBones,siegeRest,siegePose,siegeFrame,dt);}
         float power=1+boost*.18f+defense*.12f+overdrive*.18f+laserKick*.25f+BastionChoreography.PowerCharge(input.PowerAge)*.65f+BastionChoreography.PowerRelease(input.PowerAge)*.8f;
         foreach(var light in lights)if(light)light.intensity=1.1f*power;
         foreach(var renderer in emissive)if(renderer){renderer.GetPropertyBlock(properties);properties.SetFloat("_EmPower",(renderer.name.EndsWith("_Core")?2.1f:1.35f)*power);renderer.SetPropertyBlock(properties);}

@@ -117,16 +117,16 @@ public sealed class BastionBlueShiftVisual : MonoBehaviour
             links[i].SetPosition(0, rootPoint);
             links[i].SetPosition(1, Vector3.Lerp(rootPoint, tip, u * .5f));
             links[i].SetPosition(2, Vector3.Lerp(rootPoint, tip, u));
-            for (int side2 = 0; side2 < 2; side2++)
+            for (int layer = 0; layer < 2; layer++)
             for (int v = 0; v < 4; v++)
             {
-                int index = i * 8 + side2 * 4 + v;
-                vertices[index] = BastionEffectGeometry.Feather(rootPoint, tip, side, localRelease, side2, v)
-                    + back * side2 * .005f;
+                int index = i * 8 + layer * 4 + v;
+                vertices[index] = BastionEffectGeometry.Feather(rootPoint, tip, side, localRelease, layer, v)
+                    + back * layer * .005f;
                 // Corner 0 stays transparent, corner 2 is brightest at 0.9, the other two sit at
                 // 0.55.
                 float fade = v == 2 ? .9f : v == 0 ? 0 : .55f;
-                colours[index] = side2 == 0
+                colours[index] = layer == 0
                     ? new Color(.08f, .38f, 1, localRelease * fade)
                     : new Color(.68f, .94f, 1, localRelease * fade);
             }

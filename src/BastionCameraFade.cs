@@ -84,15 +84,15 @@ internal static class BastionCameraFade
             {
                 var bone = bones[bounded.Bone];
                 if (!bone || bone.name == "halo" || bone.name == "radar") continue;
-                var world = bone.worldToLocalMatrix;
+                var toBone = bone.worldToLocalMatrix;
                 // The camera position and ray directions are moved into bone space so the boxes
                 // can be tested as axis-aligned.
-                var origin = world.MultiplyPoint3x4(cameraTransform.position);
+                var origin = toBone.MultiplyPoint3x4(cameraTransform.position);
                 for (int ray = 0; ray < 5; ray++)
                 {
                     var direction = ray == 0 ? centre : ray == 1 ? left : ray == 2 ? right :
                         ray == 3 ? low : high;
-                    if (BastionCameraRules.RayBox(origin, world.MultiplyVector(direction),
+                    if (BastionCameraRules.RayBox(origin, toBone.MultiplyVector(direction),
                         bounded.Minimum, bounded.Maximum, out float hitDistance))
                     { hits |= 1 << ray; nearest = Mathf.Min(nearest, hitDistance); }
                 }

@@ -109,10 +109,10 @@ namespace IvoryBastion
                     if (rangeSqr < nearestImpact) { nearestImpact = rangeSqr; impact = hit.point; hitSurface = true; }
                     if (enemy) laserVictims.Add(victim);
                 }
-                bool hit_ = BulletAttack.defaultHitCallback(bullet, ref hit);
+                bool continues = BulletAttack.defaultHitCallback(bullet, ref hit);
                 // A piercing shot keeps its full-range end unless the default callback stops it; a
                 // plain shot ends at every processed hit.
-                if (!hit_ || !pierce) end = hit.point;
+                if (!continues || !pierce) end = hit.point;
                 // Damage counts only if combined health plus barrier actually dropped, so immune
                 // or blocked hits do not set damagedEnemy.
                 if (enemy && victim && victim.combinedHealth + victim.barrier < before)
@@ -120,7 +120,7 @@ namespace IvoryBastion
                     dealt = true;
                     if (!struck) struck = victim.body;
                 }
-                return hit_;
+                return continues;
             };
             attack.Fire();
             // If the bullet failed to register on the locked target, damage is applied directly,

@@ -217,8 +217,8 @@ namespace IvoryBastion {
                 Emit(BastionFxKind.Laser, Muzzle(true), point);
             } else if (a == BastionAction.Pistol) {
                 if (Sieged) return;
-                Vector3 point = BastionCombat.Bullet(this, aim, BastionBank.NeedleDamage, BastionBalance.Get(BastionSetting.NeedleRange), BastionBalance.Get(BastionSetting.NeedleProc), false, out bool killed);
-                Bank.LoadNeedleHit(killed);
+                Vector3 point = BastionCombat.Bullet(this, aim, BastionBank.NeedleDamage, BastionBalance.Get(BastionSetting.NeedleRange), BastionBalance.Get(BastionSetting.NeedleProc), false, out bool damagedEnemy);
+                Bank.LoadNeedleHit(damagedEnemy);
                 Emit(BastionFxKind.Pistol, Muzzle(false), point);
             } else if (a == BastionAction.Missile) {
                 if (!Sieged || Bank.Reserved > 0) return;
@@ -336,7 +336,7 @@ namespace IvoryBastion {
             Instances.Remove(this);
             // The model is destroyed along with the body; its CharacterModel is disabled first so
             // it stops updating during teardown.
-            if (Body && Body.modelLocator && Body.modelLocator.modelTransform) { var model = Body.modelLocator.modelTransform; var skinCharacter = model.GetComponent<CharacterModel>(); if (skinCharacter) skinCharacter.enabled = false; Destroy(model.gameObject); }
+            if (Body && Body.modelLocator && Body.modelLocator.modelTransform) { var model = Body.modelLocator.modelTransform; var characterModel = model.GetComponent<CharacterModel>(); if (characterModel) characterModel.enabled = false; Destroy(model.gameObject); }
             if (NetworkServer.active) { Bank.RefundBarrage(); DockUnits(); }
         }
         internal BastionRequests Requests => GetComponent<BastionRequests>(); internal bool EnsureInitialized() { if (!Body) Body = GetComponent<CharacterBody>(); if (!Body) return false; Init(); return initialized; }

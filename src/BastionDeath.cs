@@ -28,9 +28,9 @@ public sealed class BastionDeath : GenericCharacterDeath
         if (!characterBody || Application.isBatchMode) return;
 
         var bastion = GetComponent<BastionController>();
-        var mode = bastion && bastion.Sieged;
+        var sieged = bastion && bastion.Sieged;
         // A sieged death uses a pulse about three times larger than a mobile one.
-        var scale = mode ? 4f : 1.3f;
+        var scale = sieged ? 4f : 1.3f;
 
         BastionFx.Pulse(characterBody.corePosition, scale, 0.7f, BastionModel.Blue, dome: true);
         // The foot pulse is 20% wider than the core pulse, so it rings outside it.

@@ -8,7 +8,7 @@ internal static float MobileShieldFraction => BastionBalance.Fraction(BastionSet
 internal static float MobileShieldReduction => BastionBalance.Fraction(BastionSetting.MobileShieldDR);
 internal static float SiegeShieldFraction => BastionBalance.Fraction(BastionSetting.SiegeShield);
 internal static float SiegeShieldReduction => BastionBalance.Fraction(BastionSetting.SiegeShieldDR);
-internal static float RechargeDelay => BastionBalance.Get(BastionSetting.MobileShieldDelay);
+internal static float MobileRechargeDelay => BastionBalance.Get(BastionSetting.MobileShieldDelay);
 internal static float SiegeRechargeDelay => BastionBalance.Get(BastionSetting.SiegeShieldDelay);
 internal static float ModeSwitchCooldown => BastionBalance.Get(BastionSetting.SwitchCooldown);
 internal static float DeploymentHeight => BastionBalance.Get(BastionSetting.DeployHeight);
@@ -36,7 +36,7 @@ internal static bool ShieldActive(float shield) => shield > 0f;
 /// 3.1s since hurt and delta 0.5 the step is 0.1.
 /// </summary>
 internal static float RechargeStep(float secondsSinceHurt, float delta, bool siege)
-    => Math.Max(0f, Math.Min(delta, secondsSinceHurt - (siege ? SiegeRechargeDelay : RechargeDelay)));
+    => Math.Max(0f, Math.Min(delta, secondsSinceHurt - (siege ? SiegeRechargeDelay : MobileRechargeDelay)));
 
 /// <summary>
 /// Needs a ground hit no more than DeploymentHeight below, allowing 0.2 of overlap above, on a

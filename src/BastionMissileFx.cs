@@ -125,12 +125,12 @@ internal static class BastionMissileFx
         var gradient = new Gradient();
         // Ignition fades to saturated blue; vapor reads as dark smoke
         // (cool-blue so the palette holds).
-        var startC = dark ? new Color(0.55f, 0.65f, 0.78f) : Color.white;
-        var egC = dark ? new Color(0.025f, 0.035f, 0.055f) : BastionModel.Blue;
+        var startColor = dark ? new Color(0.55f, 0.65f, 0.78f) : Color.white;
+        var endColor = dark ? new Color(0.025f, 0.035f, 0.055f) : BastionModel.Blue;
         gradient.colorKeys = new[]
         {
-            new GradientColorKey(startC, 0f),
-            new GradientColorKey(egC, 0.65f)
+            new GradientColorKey(startColor, 0f),
+            new GradientColorKey(endColor, 0.65f)
         };
         gradient.alphaKeys = new[]
         {
@@ -139,9 +139,9 @@ internal static class BastionMissileFx
             new GradientAlphaKey(0f, 1f)
         };
         col.color = new ParticleSystem.MinMaxGradient(gradient);
-        var size_over = psys.sizeOverLifetime;
-        size_over.enabled = true;
-        size_over.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0,
+        var sizeOverLifetime = psys.sizeOverLifetime;
+        sizeOverLifetime.enabled = true;
+        sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0,
             dark ? 0.4f : 1f, 1, dark ? 2.8f : 0.08f)); // vapor expands; flare shrinks
         psys.Play();
         for (var i = 0; i < count; i++)
@@ -172,10 +172,10 @@ internal static class BastionMissileFx
         if (Application.isBatchMode) return;            // no particles in batch mode
         var go = new GameObject("Ivory launcher discharge") { transform = { position = at } };
         // Skyfall's discharge is scaled down further than the ordinary one.
-        var dk = skyfall ? 0.5833333f : 0.8f;
+        var scale = skyfall ? 0.5833333f : 0.8f;
         // With heavy and no skyfall, the flare gets 6 particles of size 0.384 at speed 2.0.
-        Burst(go.transform, heavy ? 6 : 3, (heavy ? 0.48f : 0.25f) * dk, (heavy ? 2.5f : 1.5f) * dk, 0.18f, false);
-        Burst(go.transform, heavy ? 4 : 2, (heavy ? 0.4f : 0.22f) * dk, (heavy ? 1.25f : 0.75f) * dk, 0.48f, true);
+        Burst(go.transform, heavy ? 6 : 3, (heavy ? 0.48f : 0.25f) * scale, (heavy ? 2.5f : 1.5f) * scale, 0.18f, false);
+        Burst(go.transform, heavy ? 4 : 2, (heavy ? 0.4f : 0.22f) * scale, (heavy ? 1.25f : 0.75f) * scale, 0.48f, true);
         // Outlives the longest particle, whose vapor lifetime is 0.48, by a small margin before
         // the holder object is removed.
         UnityEngine.Object.Destroy(go, 0.55f);

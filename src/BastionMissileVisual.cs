@@ -81,10 +81,10 @@ public sealed class BastionMissileVisual : MonoBehaviour
             tr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             tr.receiveShadows = false; tr.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
             tr.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
-            var c0 = i == 0 ? BastionModel.Blue : Color.white;
+            var tint = i == 0 ? BastionModel.Blue : Color.white;
             tr.colorGradient = new Gradient
             {
-                colorKeys = new[] { new GradientColorKey(c0, 0), new GradientColorKey(BastionModel.Blue, 1) },
+                colorKeys = new[] { new GradientColorKey(tint, 0), new GradientColorKey(BastionModel.Blue, 1) },
                 alphaKeys = new[] { new GradientAlphaKey(0.9f, 0), new GradientAlphaKey(0, 1) }
             };
             trails[i] = tr;
@@ -117,8 +117,8 @@ public sealed class BastionMissileVisual : MonoBehaviour
             { Destroy(gameObject); return; }
         if (target) destination = BastionCombat.AimPoint(target);
         var before = transform.position;
-        var guid = loft ? waypoint : destination;
-        transform.position = BastionFlightGeometry.Step(before, guid,
+        var heading = loft ? waypoint : destination;
+        transform.position = BastionFlightGeometry.Step(before, heading,
             heavy, Time.deltaTime);
         // A near-zero step is ignored, since LookRotation of a zero vector has no direction.
         if (transform.position - before is var motion && motion.sqrMagnitude > 0.0001f)

@@ -78,7 +78,7 @@ static class BastionModel {
       // The five-character tag selects the layout: BAST1 has no UVs and two bones per vertex,
       // BAST2 adds UVs, BAST3 adds UVs and four bone weights; any other tag is rejected.
       string format=new(r.ReadChars(5));
-      bool dual=format=="BAST3",hasUv=dual||format=="BAST2";
+      bool detailed=format=="BAST3",hasUv=detailed||format=="BAST2";
       if(!hasUv&&format!="BAST1")throw new InvalidDataException(asset);
       int nbones=r.ReadInt32();bones=new Transform[nbones];
       var pos=new Vector3[nbones];var names=new string[nbones];
@@ -107,11 +107,11 @@ static class BastionModel {
         for(int i=0;i<nv;i++){
           verts[i]=V(r);normals[i]=V(r);
           if(hasUv)uvs[i]=new(r.ReadSingle(),r.ReadSingle());
-          int a=r.ReadInt32(),c=r.ReadInt32();
-          if(dual){int e=r.ReadInt32(),g=r.ReadInt32();
-            weights[i]=new BoneWeight{boneIndex0=a,boneIndex1=c,boneIndex2=e,boneIndex3=g,
+          int bone0=r.ReadInt32(),bone1=r.ReadInt32();
+          if(detailed){int bone2=r.ReadInt32(),bone3=r.ReadInt32();
+            weights[i]=new BoneWeight{boneIndex0=bone0,boneIndex1=bone1,boneIndex2=bone2,boneIndex3=bone3,
               weight0=r.ReadSingle(),weight1=r.ReadSingle(),weight2=r.ReadSingle(),weight3=r.ReadSingle()};}
-          else {float w=r.ReadSingle();weights[i]=new BoneWeight{boneIndex0=a,boneIndex1=c,weight0=w,weight1=1-w};}
+          else {float w=r.ReadSingle();weights[i]=new BoneWeight{boneIndex0=bone0,boneIndex1=bone1,weight0=w,weight1=1-w};}
         }
         for(int i=0;i<ni;i++)tris[i]=r.ReadInt32();
         string meshKey=asset+":"+mat;
@@ -129,7 +129,7 @@ static class BastionModel {
 
         // Detail-level meshes are collected for one shared renderer group instead of getting their
         // own renderer here.
-        if(dual){highDetailMeshes.Add(mesh);continue;}
+        if(detailed){highDetailMeshes.Add(mesh);continue;}
         var go=new GameObject(mesh.name);go.transform.SetParent(rig,false);
         var s=go.AddComponent<SkinnedMeshRenderer>();s.sharedMesh=mesh;s.bones=bones;s.rootBone=bones[0];
         s.quality=SkinQuality.Bone2;
@@ -141,7 +141,7 @@ static class BastionModel {
         infos.Add(new RendererInfo{renderer=s,defaultMaterial=s.sharedMaterial,
           defaultShadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.On,ignoreOverlays=false});
       }
-      if(dual) {
+      if(detailed) {
         // Exactly three detail meshes must follow a BAST3 header, one per detail level.
         if(highDetailMeshes.Count!=3)throw new InvalidDataException("Reconstructed Seraph requires three detail levels.");
         var reconstructedRoot=new GameObject("Ivory_"+asset+"_Reconstructed");

@@ -88,9 +88,9 @@ public sealed class BastionRequests : MonoBehaviour {
     internal bool AllowInput(BastionAction action) {
         // The host never predicts input; clients only predict while alive and not changing form.
         if (NetworkServer.active || !c || !c.Body.hasEffectiveAuthority || !c.Alive || c.Deploying) return false;
-        bool squadFn = action==BastionAction.Laser && c.Sieged || action==BastionAction.Protocol && c.Sieged
+        bool inForm = action==BastionAction.Laser && c.Sieged || action==BastionAction.Protocol && c.Sieged
             || action==BastionAction.Redline && !c.Sieged || action==BastionAction.Saturation && c.Sieged;
-        return (action==BastionAction.Transform || squadFn) && BastionRequestRules.NearReady(c.Cooldown(action));
+        return (action==BastionAction.Transform || inForm) && BastionRequestRules.NearReady(c.Cooldown(action));
     }
     internal void Receive(BastionRequest[] requests) {
         if (!NetworkServer.active || !c || requests == null) return; c.EnsureInitialized();
@@ -149,9 +149,9 @@ public sealed class BastionRequests : MonoBehaviour {
         if (c.Deploying || request.Siege!=c.Sieged) {
             // A request for the other form waits 1.6 s, plus the transform time and 0.4 s if the
             // body is already moving to that form, before it fails.
-            float base_=1.6f; if (c.Deploying && request.Siege==c.TransformTargetSiege)
-                base_+=BastionTransformSync.Duration(c.TransformTargetSiege)+0.4f;
-            if (job.Age<=base_) return false; Reject(request,"ABILITY UNAVAILABLE IN THIS FORM"); return true;
+            float wait=1.6f; if (c.Deploying && request.Siege==c.TransformTargetSiege)
+                wait+=BastionTransformSync.Duration(c.TransformTargetSiege)+0.4f;
+            if (job.Age<=wait) return false; Reject(request,"ABILITY UNAVAILABLE IN THIS FORM"); return true;
         }
         float remaining=Remaining(request);
         if (remaining>0) {

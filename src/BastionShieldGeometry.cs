@@ -84,11 +84,11 @@ namespace IvoryBastion
             float current = (float)Math.Pow(0.5 + 0.5 * Math.Sin(normal.x * 9 + normal.y * 13 + normal.z * 6 - time * 1.1), 9);
             float upward = (float)Math.Pow(Math.Max(0, normal.y * 0.65f - normal.x * 0.35f + normal.z * 0.2f), 16) * 0.16f;
             float flash = Math.Min(1f, ripple);
-            float red0 = Math.Min(1f, 0.12f + 0.8f * flash + 0.2f * edge + 0.12f * rim);
-            float green0 = Math.Min(1f, 0.46f + 0.49f * flash + 0.18f * edge + 0.12f * rim);
+            float red = Math.Min(1f, 0.12f + 0.8f * flash + 0.2f * edge + 0.12f * rim);
+            float green = Math.Min(1f, 0.46f + 0.49f * flash + 0.18f * edge + 0.12f * rim);
             // Alpha is capped at 0.8 so even a strong hit flash leaves the dome see-through.
-            float alpha0 = Math.Min(0.8f, 0.009f + 0.12f * edge + 0.075f * rim + 0.008f * current + upward + 0.64f * flash);
-            return new Color(red0, green0, 1f, alpha0 * visibility);
+            float alpha = Math.Min(0.8f, 0.009f + 0.12f * edge + 0.075f * rim + 0.008f * current + upward + 0.64f * flash);
+            return new Color(red, green, 1f, alpha * visibility);
         }
     }
 

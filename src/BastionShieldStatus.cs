@@ -85,15 +85,15 @@ namespace IvoryBastion
             if (root) Destroy(root.gameObject);
             bar = target; owner = controller; hud = targetHud; frame = bar.barContainer; parent = frame.parent as RectTransform;
             if (!parent) return;
-            var scene = new GameObject("Seraph independent defense gauges", typeof(RectTransform));
-            scene.layer = parent.gameObject.layer;
-            root = (RectTransform)scene.transform;
+            var gauges = new GameObject("Seraph independent defense gauges", typeof(RectTransform));
+            gauges.layer = parent.gameObject.layer;
+            root = (RectTransform)gauges.transform;
             root.SetParent(parent, false);
             root.anchorMin = root.anchorMax = root.pivot = Vector2.zero;
             root.sizeDelta = new Vector2(400f, 30f);
             // ignoreLayout stops the parent's layout group from moving the gauge root, which
             // Refresh positions itself.
-            scene.AddComponent<LayoutElement>().ignoreLayout = true;
+            gauges.AddComponent<LayoutElement>().ignoreLayout = true;
             shield = Track("Seraph Shield - white and blue", 0f, 9f, false);
             aegis = Track("Aegis Barrier - yellow and black", 11f, 5f, true);
             // Uses the first font found in the HUD so the labels match it, otherwise the

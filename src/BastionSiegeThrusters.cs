@@ -56,14 +56,14 @@ public sealed class BastionSiegeThrusters : MonoBehaviour
             port.transform.SetParent(model.Siege, false);
             port.transform.localPosition = new(Mathf.Sin(angle) * 0.64f, .16f, Mathf.Cos(angle) * 0.64f);
             port.AddComponent<MeshFilter>().sharedMesh = nozzleMesh;
-            MeshRenderer filter = port.AddComponent<MeshRenderer>();
-            housings[i] = filter;
-            filter.sharedMaterial = BastionModel.Material("LiftHousing", BastionModel.Black, 0f, .55f);
-            filter.shadowCastingMode = ShadowCastingMode.On;
+            MeshRenderer housing = port.AddComponent<MeshRenderer>();
+            housings[i] = housing;
+            housing.sharedMaterial = BastionModel.Material("LiftHousing", BastionModel.Black, 0f, .55f);
+            housing.shadowCastingMode = ShadowCastingMode.On;
             nozzleRenderers[i] = new()
             {
-                renderer = filter,
-                defaultMaterial = filter.sharedMaterial,
+                renderer = housing,
+                defaultMaterial = housing.sharedMaterial,
                 defaultShadowCastingMode = ShadowCastingMode.On,
                 ignoreOverlays = false
             };
