@@ -237,7 +237,7 @@ public sealed class BastionAccentFx : MonoBehaviour {
         if (!sparkMaterial) {
             sparkMaterial = new Material(BastionFx.LineMaterial) { name = "Seraph needle scintillation" };
             sparkMaterial.SetTexture("_MainTex", BastionContent.Icon("missile_flash").texture);
-            if (sparkMaterial.HasProperty("_DstBlend")) sparkMaterial.SetFloat("_DstBlend", 1f);
+            if (sparkMaterial.HasProperty("_DstBlend")) sparkMaterial.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
         }
 
         var go = new GameObject(impact ? "Needle impact sparks" : "Needle muzzle flash");

@@ -24,7 +24,7 @@ public sealed class BastionAegisVisual:MonoBehaviour{BastionController owner;Bas
  /// The geometry, vertex colors and per-slot angle arrays are built together on first need, so
  /// every array matches the vertex count.
  /// </summary>
- void Build(){geometry=BastionAegisHexGeometry.Build();colors=new Color[geometry.Vertices.Length];for(int i=0;i<hitAngles.Length;i++)hitAngles[i]=new float[colors.Length];mesh=new Mesh{name="Seraph Aegis hexagonal outer shell",vertices=geometry.Vertices,normals=geometry.Normals,triangles=geometry.Triangles,colors=colors};mesh.MarkDynamic();mesh.RecalculateBounds();material=new Material(BastionFx.LineMaterial){name="Seraph yellow Aegis",renderQueue=3100};if(material.HasProperty("_Cull"))material.SetFloat("_Cull",2);field=new GameObject("Seraph yellow hexagonal Aegis barrier");field.AddComponent<MeshFilter>().sharedMesh=mesh;MeshRenderer r=field.AddComponent<MeshRenderer>();r.sharedMaterial=material;r.shadowCastingMode=ShadowCastingMode.Off;r.receiveShadows=false;r.lightProbeUsage=LightProbeUsage.Off;r.reflectionProbeUsage=ReflectionProbeUsage.Off;}
+ void Build(){geometry=BastionAegisHexGeometry.Build();colors=new Color[geometry.Vertices.Length];for(int i=0;i<hitAngles.Length;i++)hitAngles[i]=new float[colors.Length];mesh=new Mesh{name="Seraph Aegis hexagonal outer shell",vertices=geometry.Vertices,normals=geometry.Normals,triangles=geometry.Triangles,colors=colors};mesh.MarkDynamic();mesh.RecalculateBounds();material=new Material(BastionFx.LineMaterial){name="Seraph yellow Aegis",renderQueue=3100};if(material.HasProperty("_Cull"))material.SetFloat("_Cull",(float)CullMode.Back);field=new GameObject("Seraph yellow hexagonal Aegis barrier");field.AddComponent<MeshFilter>().sharedMesh=mesh;MeshRenderer r=field.AddComponent<MeshRenderer>();r.sharedMaterial=material;r.shadowCastingMode=ShadowCastingMode.Off;r.receiveShadows=false;r.lightProbeUsage=LightProbeUsage.Off;r.reflectionProbeUsage=ReflectionProbeUsage.Off;}
  void LateUpdate(){
   if(Application.isBatchMode||!owner)return;
   // Fade-out runs faster than fade-in: full visibility takes about 0.22 s to reach and about 0.14
@@ -33,11 +33,11 @@ public sealed class BastionAegisVisual:MonoBehaviour{BastionController owner;Bas
   if(visibility<=0||!owner.Alive){if(field)field.SetActive(false);return;}
   // The outer shell sits 0.22 above the inner shield radius, or above 4.2 when there is no inner
   // shield.
-  if(!field)Build();field.SetActive(true);impact=Mathf.MoveTowards(impact,0,Time.deltaTime*4);field.transform.position=innerShield?innerShield.Center:owner.Body.corePosition;field.transform.rotation=Quaternion.identity;float radius=(innerShield?innerShield.CurrentRadius:4.2f)+.22f;field.transform.localScale=Vector3.one*(radius*owner.Body.currentScale);
+  if(!field)Build();field.SetActive(true);impact=Mathf.MoveTowards(impact,0,Time.deltaTime*4);field.transform.position=innerShield?innerShield.Center:owner.Body.corePosition;field.transform.rotation=Quaternion.identity;float radius=(innerShield?innerShield.CurrentRadius:BastionShieldGeometry.SiegeRadius)+BastionShieldGeometry.FortificationGap;field.transform.localScale=Vector3.one*(radius*owner.Body.currentScale);
   Camera cam=Camera.main;Vector3 view=(cam?cam.transform.position-field.transform.position:-owner.Body.inputBank.aimDirection).normalized;float age=Time.time-activated;
   // The reveal sweeps upward from the bottom: a vertex with normal.y of -1 starts at once, and one
   // at +1 starts 0.12 s later.
-  for(int i=0;i<colors.Length;i++){float reveal=Mathf.SmoothStep(0,1,(age-(geometry.Normals[i].y+1)*.06f)*6);float ripple=impact*.35f;for(int h=0;h<hitTimes.Length;h++)if(Time.time-hitTimes[h]<.85f)ripple+=BastionShieldGeometry.Ripple(hitAngles[h][i],Time.time-hitTimes[h],1f);colors[i]=BastionAegisHexGeometry.Tint(geometry.Kinds[i],geometry.Normals[i],view,age,Mathf.Clamp01(ripple),visibility*reveal);}mesh.colors=colors;
+  for(int i=0;i<colors.Length;i++){float reveal=Mathf.SmoothStep(0,1,(age-(geometry.Normals[i].y+1)*.06f)*6);float ripple=impact*.35f;for(int h=0;h<hitTimes.Length;h++)if(Time.time-hitTimes[h]<BastionShieldGeometry.RippleDuration)ripple+=BastionShieldGeometry.Ripple(hitAngles[h][i],Time.time-hitTimes[h],1f);colors[i]=BastionAegisHexGeometry.Tint(geometry.Kinds[i],geometry.Normals[i],view,age,Mathf.Clamp01(ripple),visibility*reveal);}mesh.colors=colors;
  }
  /// <summary>
  /// The mesh, material and field object are created here rather than shared, so this component

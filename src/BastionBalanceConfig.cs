@@ -129,8 +129,8 @@ internal static class BastionBalanceRuntime
     internal static void Receive(NetworkInstanceId runId, ulong seed, int schema, float[] values)
     {
         // A profile only counts for the current run, matched by both net id and seed, and only for
-        // schema 1. After one is applied, later copies are ignored.
-        if (NetworkServer.active || confirmed || !current || current!=Run.instance || current.netId!=runId || current.seed!=seed || schema!=1) return;
+        // the current Schema. After one is applied, later copies are ignored.
+        if (NetworkServer.active || confirmed || !current || current!=Run.instance || current.netId!=runId || current.seed!=seed || schema!=BastionBalance.Schema) return;
         // If Apply rejects the values, confirmed stays false and the client keeps asking.
         if (!BastionBalance.Apply(values)) return;
         confirmed=true; Applied();
@@ -154,7 +154,7 @@ public sealed class BastionBalanceProfile : INetMessage
     internal NetworkInstanceId RunId;
     internal ulong Seed;
     internal float[] Values;
-    private int schema = 1;
+    private int schema = BastionBalance.Schema;
 
     public void Serialize(NetworkWriter w)
     {

@@ -106,7 +106,7 @@ internal static Sample At(BastionExplosionLayer layer, int i, int tier, float ra
             sample.Size = Math.Min(0.35f, radius * 0.045f) * (1f - 0.65f * s);
             sample.Position = direction * (radius * 0.94f * Ease(s)) - UnityEngine.Vector3.up * (radius * 0.18f * s * s);
             sample.Alpha = (1f - s) * (1f - s);
-            sample.Rotation = -bearing * 57.29578f;
+            sample.Rotation = -bearing * Mathf.Rad2Deg;
         }
         var from = sample.Position.magnitude;
         var cap = Math.Max(0f, radius - sample.Size * 0.5f);

@@ -56,10 +56,10 @@ public sealed class BastionFireExplosion : MonoBehaviour
         // Additive layers queue one slot later, so flash and sparks draw over fireball and smoke.
         var mat = new Material(BastionFx.LineMaterial) { name = "Seraph " + name, renderQueue = additive ? 3101 : 3100 };
         mat.SetTexture("_MainTex", texture);
-        if (mat.HasProperty("_SrcBlend")) mat.SetFloat("_SrcBlend", 5);
-        // A destination factor of 1 makes flash and spark additive; the others use 10 for alpha
-        // blending.
-        if (mat.HasProperty("_DstBlend")) mat.SetFloat("_DstBlend", additive ? 1 : 10);
+        if (mat.HasProperty("_SrcBlend")) mat.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+        // A destination factor of One makes flash and spark additive; the others use
+        // OneMinusSrcAlpha for alpha blending.
+        if (mat.HasProperty("_DstBlend")) mat.SetFloat("_DstBlend", (float)(additive ? UnityEngine.Rendering.BlendMode.One : UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha));
         if (mat.HasProperty("_Boost")) mat.SetFloat("_Boost", 1f);
         materials[index] = mat;
         return mat;

@@ -58,7 +58,7 @@ namespace IvoryBastion
    // Reuses the HUD's own font when any child text has one, otherwise the TextMeshPro default.
    font=GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t=>t.font)?.font??TMP_Settings.defaultFontAsset;
    // The layout group ignores this module, so its manual position is not overridden.
-   root=Rect("Seraph combat module",CombatFrame(),0,0,336,132);root.gameObject.AddComponent<LayoutElement>().ignoreLayout=true;
+   root=Rect("Seraph combat module",CombatFrame(),0,0,HudPlacement.CombatWidth,HudPlacement.CombatHeight);root.gameObject.AddComponent<LayoutElement>().ignoreLayout=true;
    chrome=root.gameObject.AddComponent<BastionChrome>();chrome.raycastTarget=false;chrome.Angled=false;
    Frame(root,-124,6,62,66,new Color(.68f,.84f,.98f,.55f));
    portrait=Image(root,-124,6,60,64,Color.white,"hud_mobile");
@@ -69,7 +69,7 @@ namespace IvoryBastion
    secondaryFill=ResourceBar(root,36,-26,232,5);
    Image(root,0,-37,304,1,new Color(.32f,.52f,.7f,.35f));
    system=Label(root,"",0,-49,304,18,10.5f,Ready);
-   factory=Rect("Seraph fabrication module",root,0,0,224,94);factory.gameObject.AddComponent<LayoutElement>().ignoreLayout=true;
+   factory=Rect("Seraph fabrication module",root,0,0,HudPlacement.FactoryWidth,HudPlacement.FactoryHeight);factory.gameObject.AddComponent<LayoutElement>().ignoreLayout=true;
    var bankChrome=factory.gameObject.AddComponent<BastionChrome>();bankChrome.raycastTarget=false;bankChrome.Angled=false;
    Image(factory,-85,29,21,21,Color.white,"factory");Label(factory,"FABRICATION",21,29,160,18,11,Color.white);
    currency=Label(factory,"",-35,6,124,27,24,Color.white);factoryRate=Label(factory,"",67,6,62,24,10,Quiet);factoryRate.alignment=TextAlignmentOptions.Right;
@@ -241,10 +241,10 @@ namespace IvoryBastion
   void AlignFactory()
   {
    if(!factory||!root)return;const float width=168*.96f,height=70.5f*.96f;
-   factory.localScale=Vector3.one*.72f;
+   factory.localScale=Vector3.one*HudPlacement.FactoryScale;
    // Places the fabrication module 12 units left of the combat module with their bottom edges
    // aligned. Its half height is 70.5*.96/2 ≈ 33.8.
-   factory.anchoredPosition=new Vector2(-root.rect.width*.5f-12-width*.5f,-root.rect.height*.5f+height*.5f);
+   factory.anchoredPosition=new Vector2(-root.rect.width*.5f-HudPlacement.ModuleGap-width*.5f,-root.rect.height*.5f+height*.5f);
   }
   void Position()
   {
@@ -257,10 +257,10 @@ namespace IvoryBastion
    var pr=parent.rect;panel.localScale=Vector3.one*Mathf.Min(1,Mathf.Min((pr.width-32)/1040,(pr.height-32)/680));
    // Scales the 336-wide module to the width of the skill row. For example, a 504-unit row gives
    // scale 1.5. The .01 floor keeps the scale from reaching zero or going negative.
-   var p=Bounds(parent,space);float scale=found?Mathf.Max(.01f,(b.Right-b.Left)/336):1;
+   var p=Bounds(parent,space);float scale=found?Mathf.Max(.01f,(b.Right-b.Left)/HudPlacement.CombatWidth):1;
    // These are the defaults used when no icon was found. They are overwritten by AboveSkills
    // otherwise.
-   float w=336*scale,h=132*scale,x=p.Right-w*.5f-24,y=p.Bottom+235;
+   float w=HudPlacement.CombatWidth*scale,h=HudPlacement.CombatHeight*scale,x=p.Right-w*.5f-24,y=p.Bottom+235;
    if(found)HudPlacement.AboveSkills(p,b,w,h,angle,out x,out y);
    root.localScale=Vector3.one*scale;root.localRotation=Quaternion.Euler(0,0,angle);root.localPosition=new Vector3(x,y,0);
    AlignFactory();

@@ -54,7 +54,7 @@ internal static class BastionMissileFx
             glow = new Material(BastionFx.LineMaterial) { name = "Ivory missile plasma", renderQueue = 3101 };
             // A destination blend factor of 1 (One) makes the glow add onto the scene instead of
             // covering it.
-            if (glow.HasProperty("_DstBlend")) glow.SetFloat("_DstBlend", 1);
+            if (glow.HasProperty("_DstBlend")) glow.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
             if (glow.HasProperty("_Boost")) glow.SetFloat("_Boost", 1.5f);
             return glow;
         }
@@ -172,7 +172,7 @@ internal static class BastionMissileFx
         if (Application.isBatchMode) return;            // no particles in batch mode
         var go = new GameObject("Ivory launcher discharge") { transform = { position = at } };
         // Skyfall's discharge is scaled down further than the ordinary one.
-        var scale = skyfall ? 0.5833333f : 0.8f;
+        var scale = skyfall ? BastionFlightGeometry.SkyfallVisualWidthScale : BastionFlightGeometry.BatteryVisualWidthScale;
         // With heavy and no skyfall, the flare gets 6 particles of size 0.384 at speed 2.0.
         Burst(go.transform, heavy ? 6 : 3, (heavy ? 0.48f : 0.25f) * scale, (heavy ? 2.5f : 1.5f) * scale, 0.18f, false);
         Burst(go.transform, heavy ? 4 : 2, (heavy ? 0.4f : 0.22f) * scale, (heavy ? 1.25f : 0.75f) * scale, 0.48f, true);

@@ -63,7 +63,7 @@ public sealed class BastionMissileVisual : MonoBehaviour
     void BuildExhaust()
     {
         // With heavy, s is 1.44 and every trail and exhaust width below scales by it.
-        var s = scale * 0.8f;
+        var s = scale * BastionFlightGeometry.BatteryVisualWidthScale;
         // Two short persistent trails: a blue wake and a white core, both
         // cooling to blue and fading out.
         trails = new TrailRenderer[2];

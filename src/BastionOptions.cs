@@ -20,8 +20,8 @@ static class BastionOptions {
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
   static void Register() {
     ModSettingsManager.SetModDescription("Audio and controls apply immediately. Balance changes apply when the host starts the next run. Multiplayer clients automatically use the host's balance; their own saved settings are preserved.",
-      "com.raldetec.ivorybastion","Ivory Bastion");
-    ModSettingsManager.SetModIcon(BastionContent.Portrait,"com.raldetec.ivorybastion","Ivory Bastion");
+      Guid,"Ivory Bastion");
+    ModSettingsManager.SetModIcon(BastionContent.Portrait,Guid,"Ivory Bastion");
     foreach(var pair in Settings) {
       var entry=pair.Value;
       var balance=BastionBalanceConfig.Find(entry);
@@ -34,25 +34,25 @@ static class BastionOptions {
       switch(entry) {
         case ConfigEntry<bool> value:
           ModSettingsManager.AddOption(new CheckBoxOption(value,new CheckBoxConfig{name=name,category=category,
-            description=description,restartRequired=false}),"com.raldetec.ivorybastion","Ivory Bastion");
+            description=description,restartRequired=false}),Guid,"Ivory Bastion");
           break;
         case ConfigEntry<int> value:
           var integerRange=entry.Description.AcceptableValues as AcceptableValueRange<int>;
           // An int entry without a declared range gets a 0 to 100 slider.
           ModSettingsManager.AddOption(new IntSliderOption(value,new IntSliderConfig{name=name,
             category=category,description=description,min=integerRange?.MinValue??0,
-            max=integerRange?.MaxValue??100,formatString="{0}",restartRequired=false}),"com.raldetec.ivorybastion","Ivory Bastion");
+            max=integerRange?.MaxValue??100,formatString="{0}",restartRequired=false}),Guid,"Ivory Bastion");
           break;
         case ConfigEntry<float> value:
           var floatRange=entry.Description.AcceptableValues as AcceptableValueRange<float>;
           ModSettingsManager.AddOption(new StepSliderOption(value,new StepSliderConfig{name=name,
             category=category,description=description,min=floatRange?.MinValue??0,max=floatRange?.MaxValue??1,
             increment=balance!=null?balance.Step:.01f,
-            FormatString=ReferenceEquals(entry,AudioVolume)?"{0:0%}":"{0:0.##}",restartRequired=false}),"com.raldetec.ivorybastion","Ivory Bastion");
+            FormatString=ReferenceEquals(entry,AudioVolume)?"{0:0%}":"{0:0.##}",restartRequired=false}),Guid,"Ivory Bastion");
           break;
         case ConfigEntry<KeyboardShortcut> value:
           ModSettingsManager.AddOption(new KeyBindOption(value,new KeyBindConfig{name=name,
-            category=category,description=description,restartRequired=false}),"com.raldetec.ivorybastion","Ivory Bastion");
+            category=category,description=description,restartRequired=false}),Guid,"Ivory Bastion");
           break;
         // Unsupported entry types are logged and skipped instead of failing registration.
         default:BastionPlugin.Log.LogWarning("No Risk of Options control for "+entry.Definition);break;

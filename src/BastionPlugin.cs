@@ -12,7 +12,7 @@ namespace IvoryBastion {
 [BepInPlugin(Guid, "Ivory Bastion", Version), BepInDependency("com.bepis.r2api.content_management"),
  BepInDependency("com.bepis.r2api.prefab"), BepInDependency("com.bepis.r2api.language"),
  BepInDependency("com.bepis.r2api.recalculatestats", "1.7.0"), BepInDependency("com.bepis.r2api.networking"),
- BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
+ BepInDependency(BastionOptions.PluginGuid, BepInDependency.DependencyFlags.SoftDependency), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
 public sealed class BastionPlugin : BaseUnityPlugin {
     /// <summary>
     /// Guid is the BepInEx plugin ID; with EveryoneNeedSameModVersion the Version must match on all

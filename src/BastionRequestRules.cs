@@ -29,7 +29,7 @@ internal static class BastionRequestRules
     /// near ready.
     /// </summary>
     internal static bool NearReady(float remaining) =>
-        !float.IsNaN(remaining) && !float.IsInfinity(remaining) && remaining <= .35f && remaining >= 0;
+        !float.IsNaN(remaining) && !float.IsInfinity(remaining) && remaining <= InputGrace && remaining >= 0;
 }
 
 // duplicate packets from the fixed outbox can arrive long after later inputs;

@@ -13,7 +13,7 @@ public sealed class BastionRequestBatch : EntityState {
         base.OnSerialize(w);
         // Count goes out as one byte and is capped at 24, the same cap the reader and Receive
         // keep.
-        int count = Math.Min(Requests.Length, 24); w.Write((byte)count);
+        int count = Math.Min(Requests.Length, BastionRequestRules.BatchSize); w.Write((byte)count);
         for (int i=0;i<count;i++) { var r=Requests[i]; w.Write(r.Id); w.Write((byte)r.Kind);
             w.Write(r.Direction); w.Write(r.Token); w.Write(r.Branch); w.Write(r.Choice); w.Write(r.Flag); }
     }
@@ -21,7 +21,7 @@ public sealed class BastionRequestBatch : EntityState {
         base.OnDeserialize(r);
         int count=r.ReadByte(); var list=new List<BastionRequest>();
         // Every entry is read even past 24 so the stream stays in step; extra entries are dropped.
-        for (int i=0;i<count;i++) { var parsed=new BastionRequest{Id=r.ReadUInt32(),Kind=(BastionRequestKind)r.ReadByte(),Direction=r.ReadVector3(),Token=r.ReadUInt32(),Branch=r.ReadInt32(),Choice=r.ReadInt32(),Flag=r.ReadBoolean()}; if(i<24) list.Add(parsed); }
+        for (int i=0;i<count;i++) { var parsed=new BastionRequest{Id=r.ReadUInt32(),Kind=(BastionRequestKind)r.ReadByte(),Direction=r.ReadVector3(),Token=r.ReadUInt32(),Branch=r.ReadInt32(),Choice=r.ReadInt32(),Flag=r.ReadBoolean()}; if(i<BastionRequestRules.BatchSize) list.Add(parsed); }
         Requests=list.ToArray();
     }
 }
@@ -82,7 +82,7 @@ public sealed class BastionRequests : MonoBehaviour {
         if (localBoost==held && (!held || Time.unscaledTime<nextBoost)) return;
         // Sending again at the same held state is only a heartbeat every 0.35 s; the host lease of
         // 1.5 s covers a few lost packets.
-        localBoost=held; nextBoost=Time.unscaledTime+0.35f;
+        localBoost=held; nextBoost=Time.unscaledTime+BastionRequestRules.BoostHeartbeat;
         Submit(BastionRequestKind.Boost, flag: held);
     }
     internal bool AllowInput(BastionAction action) {
@@ -94,12 +94,12 @@ public sealed class BastionRequests : MonoBehaviour {
     }
     internal void Receive(BastionRequest[] requests) {
         if (!NetworkServer.active || !c || requests == null) return; c.EnsureInitialized();
-        foreach (var r in requests.Take(24)) {
+        foreach (var r in requests.Take(BastionRequestRules.BatchSize)) {
             // ID 0 is not a constructible command. Unknown kinds are also dropped
             // without acknowledgement so older/newer clients never produce phantom
             // Unavailable replies.
             if (r.Id==0 || r.Kind>BastionRequestKind.Loadout) continue; acks.Add(r.Id); if (!received.Accept(r.Id)) continue;
-            if (jobs.Count>=512) {
+            if (jobs.Count>=BastionRequestRules.PendingLimit) {
                 // When 512 jobs are queued, an incoming non-shot drops the oldest queued shot; an
                 // incoming shot, or a full queue with no shot, is rejected.
                 int drop=r.Shot?-1:jobs.FindIndex(j=>j.Request.Shot);
@@ -127,7 +127,7 @@ public sealed class BastionRequests : MonoBehaviour {
         if (!machine) return;
         var batch=outbox.Batch(Time.unscaledTime);
         if (batch.Length==0) return;
-        machine.SetNextState(new BastionRequestBatch { Requests=batch }); nextFlush=Time.unscaledTime+0.05f;
+        machine.SetNextState(new BastionRequestBatch { Requests=batch }); nextFlush=Time.unscaledTime+BastionRequestRules.Flush;
     }
     private bool Process(Job job) {
         var request=job.Request;
@@ -139,7 +139,7 @@ public sealed class BastionRequests : MonoBehaviour {
         if (request.Kind==BastionRequestKind.Boost) {
             // Only the newest boost id counts, so a late press can't undo a later release.
             if (latestBoost==0 || BastionRequestRules.Newer(request.Id,latestBoost)) {
-                latestBoost=request.Id; boostLease=Time.unscaledTime+1.5f;
+                latestBoost=request.Id; boostLease=Time.unscaledTime+BastionRequestRules.BoostLease;
                 bool wanted=request.Flag && !c.Sieged && !c.Deploying;
                 if (wanted && !serverBoost) c.Emit(BastionFxKind.Boost,c.Body.corePosition,c.Body.inputBank.aimDirection);
                 c.BoostRequested=serverBoost=wanted;
@@ -149,8 +149,8 @@ public sealed class BastionRequests : MonoBehaviour {
         if (c.Deploying || request.Siege!=c.Sieged) {
             // A request for the other form waits 1.6 s, plus the transform time and 0.4 s if the
             // body is already moving to that form, before it fails.
-            float wait=1.6f; if (c.Deploying && request.Siege==c.TransformTargetSiege)
-                wait+=BastionTransformSync.Duration(c.TransformTargetSiege)+0.4f;
+            float wait=BastionRequestRules.FormGrace; if (c.Deploying && request.Siege==c.TransformTargetSiege)
+                wait+=BastionTransformSync.Duration(c.TransformTargetSiege)+BastionRequestRules.GroundGrace;
             if (job.Age<=wait) return false; Reject(request,"ABILITY UNAVAILABLE IN THIS FORM"); return true;
         }
         float remaining=Remaining(request);
@@ -198,7 +198,7 @@ public sealed class BastionRequests : MonoBehaviour {
         if (activeTransform!=0 && activeTransform!=request.Id) {
             // Another transform in progress keeps this one waiting for up to 1.6 s, then it is
             // reported as interrupted.
-            if (job.Age<=1.6f) return false;
+            if (job.Age<=BastionRequestRules.FormGrace) return false;
             ResolveTransform(request,BastionTransformResult.Interrupted); return true;
         }
         if (c.Bank.Toggle>0) {
@@ -217,7 +217,7 @@ public sealed class BastionRequests : MonoBehaviour {
         var result=c.SetSiege(request.Flag);
         // A blocked or too-high result gets 0.4 s more to clear before it is final.
         if ((result==BastionTransformResult.TooHigh||result==BastionTransformResult.Blocked)
-            && job.Age-job.StartedAt<duration+0.4f) return false;
+            && job.Age-job.StartedAt<duration+BastionRequestRules.GroundGrace) return false;
         ResolveTransform(request,result);
         return true;
     }

@@ -90,7 +90,7 @@ namespace IvoryBastion
             root = (RectTransform)gauges.transform;
             root.SetParent(parent, false);
             root.anchorMin = root.anchorMax = root.pivot = Vector2.zero;
-            root.sizeDelta = new Vector2(400f, 30f);
+            root.sizeDelta = new Vector2(400f, BastionDefenseGaugeLayout.Height);
             // ignoreLayout stops the parent's layout group from moving the gauge root, which
             // Refresh positions itself.
             gauges.AddComponent<LayoutElement>().ignoreLayout = true;
@@ -166,9 +166,9 @@ namespace IvoryBastion
             reservedRect = panel;
             // Moving by 36 times the pivot y keeps the panel's lower edge in place as its height
             // grows, for example pivot 0.5 shifts it by 18.
-            reservedOffset = new Vector2(0f, 36f * panel.pivot.y);
-            layout.spacing += 36f;
-            panel.sizeDelta += new Vector2(0f, 36f);
+            reservedOffset = new Vector2(0f, BastionDefenseGaugeLayout.ReservedSpace * panel.pivot.y);
+            layout.spacing += BastionDefenseGaugeLayout.ReservedSpace;
+            panel.sizeDelta += new Vector2(0f, BastionDefenseGaugeLayout.ReservedSpace);
             panel.anchoredPosition += reservedOffset;
             LayoutRebuilder.ForceRebuildLayoutImmediate(panel);
         }
@@ -177,10 +177,10 @@ namespace IvoryBastion
         {
             // Undoes exactly what ReserveSlot added, and resetting the fields afterwards makes a
             // second call do nothing.
-            if (reservedLayout) reservedLayout.spacing -= 36f;
+            if (reservedLayout) reservedLayout.spacing -= BastionDefenseGaugeLayout.ReservedSpace;
             if (reservedRect)
             {
-                reservedRect.sizeDelta -= new Vector2(0f, 36f);
+                reservedRect.sizeDelta -= new Vector2(0f, BastionDefenseGaugeLayout.ReservedSpace);
                 reservedRect.anchoredPosition -= reservedOffset;
                 LayoutRebuilder.MarkLayoutForRebuild(reservedRect);
             }
@@ -210,7 +210,7 @@ namespace IvoryBastion
             // The placement is computed in frame space, then converted through world space into
             // the parent's space where root lives.
             root.localPosition = parent.InverseTransformPoint(frame.TransformPoint(new Vector3(placement.Left, placement.Bottom, 0f)));
-            root.sizeDelta = new Vector2(placement.Right - placement.Left, 30f);
+            root.sizeDelta = new Vector2(placement.Right - placement.Left, BastionDefenseGaugeLayout.Height);
             shield.Fraction = owner.AbilityShield.Capacity > 0f ? owner.AbilityShield.Charge / owner.AbilityShield.Capacity : 0f;
             aegis.Fraction = owner.AegisBarrier.Capacity > 0f ? owner.AegisBarrier.Charge / owner.AegisBarrier.Capacity : 0f;
             shieldText.text = $"SERAPH  {Mathf.CeilToInt(owner.AbilityShield.Charge - .001f)} / {Mathf.RoundToInt(owner.AbilityShield.Capacity)}";

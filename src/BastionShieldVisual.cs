@@ -166,7 +166,7 @@ public sealed class BastionShieldVisual : MonoBehaviour
             for (int h = 0; h < hitTimes.Length; h++)
             {
                 float age = now - hitTimes[h];
-                if (age < .85f)
+                if (age < BastionShieldGeometry.RippleDuration)
                     ripple += BastionShieldGeometry.Ripple(distances[h][v], age, strengths[h]);
             }
             // Caps the sum of overlapping ripples so four close hits cannot over-brighten or

@@ -9,7 +9,7 @@ namespace IvoryBastion
     internal static class BastionThrusterGeometry
     {
         /// <summary>
-        /// Frames must equal Columns times Rows; UV hardcodes the 8 by 4 atlas layout.
+        /// Frames must equal Columns times Rows, the atlas layout that UV reads.
         /// </summary>
         internal const int Frames = 32, Columns = 8, Rows = 4, Planes = 3, Flecks = 14;
         internal const int TileWidth = 256, TileHeight = 512;
@@ -25,7 +25,7 @@ namespace IvoryBastion
         internal static Vector3 Vertex(int plane, int corner)
         { float angle = plane * Mathf.PI / Planes, lateral = corner is 0 or 3 ? -0.5f : 0.5f; return new Vector3((float)Math.Cos(angle) * lateral, corner >= 2 ? 1f : 0f, (float)Math.Sin(angle) * lateral); }
         internal static Vector2 UV(int corner, int frame)
-        { float u = corner is 0 or 3 ? 0.5f / TileWidth : (TileWidth - 0.5f) / TileWidth, v = corner >= 2 ? (TileHeight - 0.5f) / TileHeight : 0.5f / TileHeight; return new Vector2((frame % 8 + u) / 8f, (3 - frame / 8 + v) / 4f); }
+        { float u = corner is 0 or 3 ? 0.5f / TileWidth : (TileWidth - 0.5f) / TileWidth, v = corner >= 2 ? (TileHeight - 0.5f) / TileHeight : 0.5f / TileHeight; return new Vector2((frame % Columns + u) / Columns, (Rows - 1 - frame / Columns + v) / Rows); }
         internal static Vector3 Fleck(int index, int seed, float time, out float alpha, out float size)
         { float p = Frac(time * (1.15f + index % 3 * 0.15f) + index * 0.618034f + seed * 0.137f), angle = index * 2.399963f + seed + time * 0.45f, radius = (0.08f + 0.18f * p) * (index % 2 == 0 ? 1f : -1f); alpha = (float)Math.Pow(Math.Sin(p * Math.PI), 2) * (0.18f + index % 3 * 0.045f); size = 0.045f + 0.06f * p; return new Vector3((float)Math.Cos(angle) * radius, 0.12f + p * 0.86f, (float)Math.Sin(angle) * radius); }
     }
@@ -44,15 +44,14 @@ namespace IvoryBastion
         readonly ParticleSystem.Particle[] fleckParticles = new ParticleSystem.Particle[BastionThrusterGeometry.Flecks];
         readonly ParticleSystem glow, flecks; readonly int seed; float phase; int lastFrame = -1;
         /// <summary>
-        /// Additive materials use destination blend One; the others use 10, which in Unity's
-        /// BlendMode is OneMinusSrcAlpha.
+        /// Additive materials use destination blend One; the others use OneMinusSrcAlpha.
         /// </summary>
         static Material Material(string name, string asset, bool additive)
         {
             Material result = new Material(BastionFx.LineMaterial);
             result.name = name; result.renderQueue = 3098;
             result.SetTexture("_MainTex", BastionContent.Icon(asset).texture);
-            if (result.HasProperty("_DstBlend")) result.SetFloat("_DstBlend", additive ? 1f : 10f);
+            if (result.HasProperty("_DstBlend")) result.SetFloat("_DstBlend", (float)(additive ? BlendMode.One : BlendMode.OneMinusSrcAlpha));
             if (result.HasProperty("_Boost")) result.SetFloat("_Boost", 1f);
             return result;
         }

@@ -52,7 +52,7 @@ namespace IvoryBastion
             }
             // The 8 second cap, or death, releases the state without a reply so the character
             // cannot stay locked in transform.
-            if (!c.Alive || fixedAge >= 8f)
+            if (!c.Alive || fixedAge >= BastionTransformSync.Timeout)
             {
                 c.Model?.CancelTransform();
                 if (c.Alive) { c.Notice = "TRANSFORM: NO HOST CONFIRMATION / TRY AGAIN"; c.NoticeUntil = Time.unscaledTime + 3f; }

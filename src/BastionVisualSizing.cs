@@ -24,10 +24,10 @@ namespace IvoryBastion {
 	}
 	internal static class BastionVisualSizing {
 		private const BindingFlags HiddenInstance = BindingFlags.Instance | BindingFlags.NonPublic;
-		private static readonly PropertyInfo baseRadius = typeof(CharacterBody).GetProperty("baseRadius", BindingFlags.Instance | BindingFlags.NonPublic);
-		private static readonly PropertyInfo baseHeight = typeof(CharacterBody).GetProperty("baseHeight", BindingFlags.Instance | BindingFlags.NonPublic);
-		private static readonly MethodInfo updateSize = typeof(CharacterBody).GetMethod("UpdateSizeProperties", BindingFlags.Instance | BindingFlags.NonPublic);
-		private static readonly MethodInfo skinApplied = typeof(CharacterModel).GetMethod("OnSkinApplied", BindingFlags.Instance | BindingFlags.NonPublic);
+		private static readonly PropertyInfo baseRadius = typeof(CharacterBody).GetProperty("baseRadius", HiddenInstance);
+		private static readonly PropertyInfo baseHeight = typeof(CharacterBody).GetProperty("baseHeight", HiddenInstance);
+		private static readonly MethodInfo updateSize = typeof(CharacterBody).GetMethod("UpdateSizeProperties", HiddenInstance);
+		private static readonly MethodInfo skinApplied = typeof(CharacterModel).GetMethod("OnSkinApplied", HiddenInstance);
 		internal static void Install() => On.RoR2.CharacterBody.UpdateSingleTemporaryVisualEffect_refTemporaryVisualEffect_GameObject_float_bool_string += Effect;
 		internal static void Remove() => On.RoR2.CharacterBody.UpdateSingleTemporaryVisualEffect_refTemporaryVisualEffect_GameObject_float_bool_string -= Effect;
 		internal static void SetBodySize(CharacterBody body, bool siege) {

@@ -182,11 +182,11 @@ public sealed class BastionWarheadVisual : MonoBehaviour {
 		BastionMissileFx.Launch(message.A, true, true);
 	}
 	private void Build() {
-		const float scale = 1f, trailScale = scale * .5833333f;
+		const float trailScale = BastionFlightGeometry.SkyfallVisualWidthScale;
 		trails = new TrailRenderer[2];
 		for (int i = 0; i < trails.Length; i++) {
 			var rail = new GameObject(i == 0 ? "Siege warhead blue contrail" : "Siege warhead white core"); rail.transform.SetParent(transform, false);
-			rail.transform.localPosition = Vector3.back * (2.35f * scale); var trail = rail.AddComponent<TrailRenderer>(); trail.sharedMaterial = BastionMissileFx.Glow;
+			rail.transform.localPosition = Vector3.back * 2.35f; var trail = rail.AddComponent<TrailRenderer>(); trail.sharedMaterial = BastionMissileFx.Glow;
 			trail.time = .55f; trail.minVertexDistance = .2f; trail.widthMultiplier = (i == 0 ? .65f : .2f) * trailScale; trail.numCapVertices = 2; trail.numCornerVertices = 2; trail.widthCurve = AnimationCurve.Linear(0f,1f,1f,0f);
 			trail.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; trail.receiveShadows = false; trail.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off; trail.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
 			Color tint = i == 0 ? BastionModel.Blue : Color.white; trail.colorGradient = new Gradient { colorKeys = new[] { new GradientColorKey(tint,0f), new GradientColorKey(BastionModel.Blue,1f) }, alphaKeys = new[] { new GradientAlphaKey(.85f,0f), new GradientAlphaKey(.0f,1f) } };
@@ -198,7 +198,7 @@ public sealed class BastionWarheadVisual : MonoBehaviour {
 		markerRoot = new GameObject("Skyfall impact footprint"); markerRoot.transform.position = to + Vector3.up * .04f;
 		marker = BastionFx.Line(markerRoot.transform, 97, .065f, BastionModel.Blue, false);
 		// 97 points over i/96 make the last point equal the first, which closes the ring.
-		for (int i = 0; i < 97; i++) { float angle = i / 96f * 3.14159265f * 2f; marker.SetPosition(i, new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle)) * BastionWarheadGeometry.Radius); }
+		for (int i = 0; i < 97; i++) { float angle = i / 96f * Mathf.PI * 2f; marker.SetPosition(i, new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle)) * BastionWarheadGeometry.Radius); }
 		var vertices = new Vector3[16]; var triangles = new int[24];
 		for (int quadrant = 0; quadrant < 4; quadrant++) {
 			for (int segment = 0; segment < 4; segment++) vertices[quadrant*4+segment] = BastionEffectGeometry.SkyfallArrow(quadrant, segment, BastionWarheadGeometry.Radius);
@@ -217,7 +217,7 @@ public sealed class BastionWarheadVisual : MonoBehaviour {
 		// Up is derived from the flight plane; a vertical flight falls back to world right so
 		// LookRotation stays defined.
 		if (rearward.sqrMagnitude > .0001f) { Vector3 side = Vector3.Cross(to - from, Vector3.up); if (side.sqrMagnitude < .001f) side = Vector3.right; transform.rotation = Quaternion.LookRotation(rearward, Vector3.Cross(side, rearward)); }
-		float reentry = 1f; BastionMissileFx.Exhaust(exhaust, core, Vector3.back * (2.35f * reentry), Vector3.back, (2.8f + Mathf.Sin(age * 39f) * .12f) * reentry);
+		BastionMissileFx.Exhaust(exhaust, core, Vector3.back * 2.35f, Vector3.back, 2.8f + Mathf.Sin(age * 39f) * .12f);
 		// Only one footprint is shown per landing area, within 3.2 units. The oldest visual wins,
 		// and ties go to the ordinal key order.
 		bool primary = true; foreach (BastionWarheadVisual other in live.Values) if (other && other != this && (other.to - to).sqrMagnitude < 10.24f && (other.age > age || (other.age == age && string.CompareOrdinal(other.key, key) < 0))) { primary = false; break; }

@@ -23,7 +23,7 @@ internal sealed class BastionWaveOut : IDisposable {
 	internal BastionWaveOut(BastionPcmMixer mixer, Action<string> failure = null) {
 		this.mixer = mixer; this.failure = failure;
 		try {
-			Format format = new() { Tag = 1, Channels = 2, SamplesPerSecond = 44100, AverageBytesPerSecond = 44100 * 4, BlockAlign = 4, BitsPerSample = 16 };
+			Format format = new() { Tag = 1, Channels = 2, SamplesPerSecond = BastionPcmMixer.Rate, AverageBytesPerSecond = BastionPcmMixer.Rate * 4, BlockAlign = 4, BitsPerSample = 16 };
 			// uint.MaxValue selects the wave mapper. A failure disposes whatever was allocated and
 			// rethrows.
 			Check(waveOutOpen(out device, uint.MaxValue, ref format, IntPtr.Zero, UIntPtr.Zero, 0), "open audio device");
