@@ -8,7 +8,7 @@ internal sealed class BastionAegisReserve{
   reduction=float.IsNaN(reduction)||float.IsInfinity(reduction)?0f:Math.Max(0f,Math.Min(.95f,reduction));
   // With 0.5 reduction, each point of charge covers 2 damage, so 10 charge fully absorbs a hit of
   // 20.
-  double keep=1d-reduction;double absorbed=Math.Min((double)damage,Charge/keep);
+  double keep=1d-reduction;double absorbed=Math.Min(damage,Charge/keep);
   Charge=(float)Math.Max(0d,Charge-absorbed*keep);return (float)Math.Max(0d,damage-absorbed);
  }
  internal void Tick(float delta,float limit){

@@ -138,15 +138,15 @@ namespace IvoryBastion
             var prefab=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/Drone1Master");
             for(int i=0;i<4;i++)
             {
-                // The unit kind is cast through a byte, so BastionUnitKind must define values 0 to
+                // The unit kind is cast from the index, so BastionUnitKind must define values 0 to
                 // 3 and their names become the prefab names.
-                var master=PrefabAPI.InstantiateClone(prefab,"Bastion"+((BastionUnitKind)(byte)i)+"Master",true);
-                var body=PrefabAPI.InstantiateClone(prefab.GetComponent<CharacterMaster>().bodyPrefab,"Bastion"+((BastionUnitKind)(byte)i)+"Body",true);
+                var master=PrefabAPI.InstantiateClone(prefab,"Bastion"+((BastionUnitKind)i)+"Master",true);
+                var body=PrefabAPI.InstantiateClone(prefab.GetComponent<CharacterMaster>().bodyPrefab,"Bastion"+((BastionUnitKind)i)+"Body",true);
                 // Units have 400 health and 9 damage at every level; their armor comes from
                 // BastionUnitRules and also does not scale.
                 var unitBody=body.GetComponent<CharacterBody>();unitBody.baseNameToken="BASTION_UNIT_"+i;unitBody.baseMaxHealth=400f;unitBody.levelMaxHealth=0f;
-                unitBody.baseDamage=9f;unitBody.levelDamage=0f;unitBody.baseArmor=BastionUnitRules.Armor((BastionUnitKind)(byte)i);unitBody.levelArmor=0f;
-                body.AddComponent<BastionUnit>().Kind=(BastionUnitKind)(byte)i;
+                unitBody.baseDamage=9f;unitBody.levelDamage=0f;unitBody.baseArmor=BastionUnitRules.Armor((BastionUnitKind)i);unitBody.levelArmor=0f;
+                body.AddComponent<BastionUnit>().Kind=(BastionUnitKind)i;
                 body.AddComponent<BastionBalanceBody>();
                 // Clearing every AI skill slot stops the cloned drone drivers from firing drone
                 // skills; BastionUnit then controls the units.

@@ -45,14 +45,14 @@ internal static class BastionDamageHook
             if (aegisAbsorbed > 0f && Time.time - controller.LastAegisImpact >= 0.06f)
             {
                 controller.LastAegisImpact = Time.time;
-                var incoming = ((bool)info.attacker ? info.attacker.transform.position : info.position) - controller.Body.corePosition;
+                var incoming = (info.attacker ? info.attacker.transform.position : info.position) - controller.Body.corePosition;
                 controller.Emit(BastionFxKind.AegisHit, incoming.normalized, Vector3.zero);
             }
             
             if (shieldAbsorbed > 0f && Time.time - controller.LastShieldImpact >= 0.06f)
             {
                 controller.LastShieldImpact = Time.time;
-                var incoming = ((bool)info.attacker ? info.attacker.transform.position : info.position) - controller.Body.corePosition;
+                var incoming = (info.attacker ? info.attacker.transform.position : info.position) - controller.Body.corePosition;
                 // Intensity starts at 0.45 and grows with the share of capacity lost; absorbing 55
                 // of a 100 capacity reaches 1.0, and the Max(1) keeps a zero capacity from
                 // dividing by zero.
