@@ -185,9 +185,9 @@ namespace IvoryBastion
    if(!open)return;
    header.text=$"ENGINEERING   <size=19><color=#91D766>{Mathf.FloorToInt(bank.Fabrication)} FABRICATION</color></size>";
    notice.text=!c.Sieged?$"FLIGHT / Deploy within {BastionBalance.Get(BastionSetting.DeployHeight):0.#}m of solid ground to purchase.":!BastionController.RunTimerAdvancing?"RUN TIMER PAUSED / Fabrication income paused.":$"{BastionBank.IdleFabricationPerMinute} FAB/min idle  /  {BastionBank.CombatFabricationPerMinute} FAB/min in combat  /  upgrades persist between stages";
-   // DefaultIfEmpty(0) keeps Min from throwing when every branch is at rank 3, and a next cost of
-   // zero or less fills the bar instead of dividing.
-   int next=bank.Ranks.Where(r=>r<3).Select(BastionBank.Cost).DefaultIfEmpty(0).Min();Fill(fabFill,984,next<=0?1:bank.Fabrication/next);
+   // The cheapest next upgrade found above sets the panel bar too; a complete bank or a cost of
+   // zero or less fills it instead of dividing.
+   Fill(fabFill,984,complete||need<=0?1:bank.Fabrication/need);
    var texts=BastionBalanceText.UpgradeCards;
    for(int branch=0;branch<4;branch++)
    {
